@@ -138,8 +138,8 @@ public static class ClaudeSessionParser
         // Agent usage is added only for the totals. The fill level below comes from the session's
         // own LastUsage.
         var gesamt = agentLedger is null ? scan.Ledger : scan.Ledger + agentLedger;
-        // SessionTokens covers only usage after the cutoff, which is now minus the window (5 hours
-        // by default). RecentTokens is the ledger total.
+        // WindowTokens covers only usage after the cutoff, which is now minus the window (5 hours
+        // by default). Tokens is the ledger total.
         var schwelle = nun - zeitraum;
 
         // Füllstand aus derselben Nutzungsangabe wie der Zähler, nicht aus dem höchsten je
@@ -154,20 +154,20 @@ public static class ClaudeSessionParser
             : 0L;
 
         return new SessionActivity(
-            SessionId: sessionId,
+            Id: sessionId,
             Title: Sanitize.Line(scan.CustomTitle ?? scan.AiTitle ?? scan.Slug ?? projektname, 90),
             ProjectName: Sanitize.Line(projektname, 60),
             Model: scan.Model is { } m ? Sanitize.Line(m, 40) : null,
             Effort: scan.Effort is { } e ? Sanitize.Line(e, 20) : null,
-            LastOutput: scan.LastAssistantText is { } t ? Sanitize.Line(t, 200) : null,
-            LastSeenActivityAt: scan.LastTimestamp ?? DateTimeOffset.MinValue,
-            AgentRuns: auftraege,
+            LastMessage: scan.LastAssistantText is { } t ? Sanitize.Line(t, 200) : null,
+            LastActivity: scan.LastTimestamp ?? DateTimeOffset.MinValue,
+            Agents: auftraege,
             State: State(scan, auftraege, nun, ruhe),
-            RecentTokens: gesamt.Total,
-            SessionTokens: gesamt.Sum(schwelle),
-            CurrentFillTokens: fuellstand,
-            ContextLimitTokens: ContextLimit(scan.Model, fuellstand),
-            WorkingDirectory: scan.Cwd,
+            Tokens: gesamt.Total,
+            WindowTokens: gesamt.Sum(schwelle),
+            ContextTokens: fuellstand,
+            ContextLimit: ContextLimit(scan.Model, fuellstand),
+            ProjectPath: scan.Cwd,
             TranscriptPath: transcriptPath);
     }
 
@@ -237,10 +237,10 @@ public static class ClaudeSessionParser
 
         return scan.LastKind switch
         {
-            EntryKind.AssistantText => verstrichen > idleAfter * 8 ? SessionState.Stalled : SessionState.Idle,
+            EntryKind.AssistantText => verstrichen > idleAfter * 8 ? SessionState.Waiting : SessionState.Idle,
 
             EntryKind.AssistantTool or EntryKind.ToolResult or EntryKind.UserText
-                => verstrichen > idleAfter ? SessionState.Stalled : SessionState.Working,
+                => verstrichen > idleAfter ? SessionState.Waiting : SessionState.Working,
 
             _ => SessionState.Idle,
         };

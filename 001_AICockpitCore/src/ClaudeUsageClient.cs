@@ -60,7 +60,7 @@ public sealed class ClaudeUsageClient
     {
         // FetchTierAsync sends the same three headers. A change to one request probably belongs in
         // both.
-        using var request = HttpJson.Request(UsageUrl, new()
+        using var request = HttpJson.Request(UsageUrl, new Dictionary<string, string>
         {
             ["Authorization"] = $"Bearer {accessToken}",
             ["anthropic-beta"] = "oauth-2025-04-20",
@@ -79,7 +79,7 @@ public sealed class ClaudeUsageClient
     {
         try
         {
-            using var request = HttpJson.Request(ProfileUrl, new()
+            using var request = HttpJson.Request(ProfileUrl, new Dictionary<string, string>
             {
                 ["Authorization"] = $"Bearer {accessToken}",
                 ["anthropic-beta"] = "oauth-2025-04-20",

@@ -42,35 +42,35 @@ public static class DemoWerte
     // repeatable figures. Without one, the current UTC time is used.
     var t = jetzt ?? DateTimeOffset.UtcNow;
     return new ClaudeLimits(
-      Session: new LimitWindow("5 Stunden", 63.4, t.AddSeconds(7860), WindowMinutes: 5 * 60),
-      Woche: new LimitWindow("7 Tage", 81.7, t.AddSeconds(280800), WindowMinutes: 7 * 24 * 60),
-      WochePersistent: new[]
+      FiveHour: new LimitWindow("5 Stunden", 63.4, t.AddSeconds(7860), WindowMinutes: 5 * 60),
+      Weekly: new LimitWindow("7 Tage", 81.7, t.AddSeconds(280800), WindowMinutes: 7 * 24 * 60),
+      WeeklyScoped: new[]
       {
         new LimitWindow("Fable", 37.2, t.AddSeconds(280800), WindowMinutes: 7 * 24 * 60),
       },
-      Abgerufen: t.AddSeconds(-142));
+      FetchedAt: t.AddSeconds(-142));
   }
 
   public static ClaudeLimits Claude2(DateTimeOffset? jetzt = null)
   {
     var t = jetzt ?? DateTimeOffset.UtcNow;
     return new ClaudeLimits(
-      Session: new LimitWindow("5 Stunden", 12.8, t.AddSeconds(16620), WindowMinutes: 5 * 60),
-      Woche: new LimitWindow("7 Tage", 24.1, t.AddSeconds(439200), WindowMinutes: 7 * 24 * 60),
-      WochePersistent: Array.Empty<LimitWindow>(),
-      Abgerufen: t.AddSeconds(-71));
+      FiveHour: new LimitWindow("5 Stunden", 12.8, t.AddSeconds(16620), WindowMinutes: 5 * 60),
+      Weekly: new LimitWindow("7 Tage", 24.1, t.AddSeconds(439200), WindowMinutes: 7 * 24 * 60),
+      WeeklyScoped: Array.Empty<LimitWindow>(),
+      FetchedAt: t.AddSeconds(-71));
   }
 
   public static CodexLimits Codex(DateTimeOffset? jetzt = null)
   {
     var t = jetzt ?? DateTimeOffset.UtcNow;
     return new CodexLimits(
-      Session: new LimitWindow("5 Stunden", 49.0, t.AddSeconds(5160), WindowMinutes: 5 * 60),
-      Woche: new LimitWindow("7 Tage", 72.0, t.AddSeconds(374400), WindowMinutes: 7 * 24 * 60),
-      Plan: "plus",
-      Guthaben: "1284.50",
-      Abgerufen: t.AddSeconds(-361),
-      Quelle: CodexSource.AppServer);
+      FiveHour: new LimitWindow("5 Stunden", 49.0, t.AddSeconds(5160), WindowMinutes: 5 * 60),
+      Weekly: new LimitWindow("7 Tage", 72.0, t.AddSeconds(374400), WindowMinutes: 7 * 24 * 60),
+      PlanType: "plus",
+      CreditBalance: "1284.50",
+      ObservedAt: t.AddSeconds(-361),
+      Source: CodexSource.AppServer);
   }
 
   public static CodexCreditClient.Status CodexGuthaben(DateTimeOffset? jetzt = null)
@@ -137,7 +137,7 @@ public static class DemoWerte
   public static KimiClient.CodingQuota KimiKontingent(DateTimeOffset? jetzt = null)
   {
     var t = jetzt ?? DateTimeOffset.UtcNow;
-    return new KimiClient.CodingQuota(Limit: 12000, Used: 4380, Reset: t.AddSeconds(66240));
+    return new KimiClient.CodingQuota(Limit: 12000, Remaining: 12000 - 4380, ResetsAt: t.AddSeconds(66240));
   }
 
   public static DeepSeekClient.Stand DeepSeek(DateTimeOffset? jetzt = null)
@@ -154,7 +154,7 @@ public static class DemoWerte
     var t = jetzt ?? DateTimeOffset.UtcNow;
     return new OpenRouterClient.Stand(
       Gesamt: Geld(14822), Heute: Geld(142), Woche: Geld(987), Monat: Geld(3165),
-      LimitObergrenze: Geld(5000), LimitRest: Geld(1835), ZuruecksetzungsArt: "monthly",
+      Limit: Geld(5000), Rest: Geld(1835), ZuruecksetzungsRhythmus: "monthly",
       0m, false, t.AddSeconds(-492));
   }
 
@@ -172,13 +172,13 @@ public static class DemoWerte
     // billing month.
     var z = t.ToUniversalTime();
     return new CopilotClient.Stand(
-      Kontingent: 412, Verbraucht: 300, Uebrig: 112, Kosten: Geld(448),
-      Posten: new[]
+      Anfragen: 412, Inbegriffen: 300, Berechnet: 112, Betrag: Geld(448),
+      Modelle: new[]
       {
         new CopilotClient.Posten("GPT-5", 268, Geld(291)),
         new CopilotClient.Posten("Claude Sonnet 4", 144, Geld(157)),
       },
-      Jahr: z.Year, Monat: z.Month, Abgerufen: t.AddSeconds(-318),
+      Jahr: z.Year, Monat: z.Month, FetchedAt: t.AddSeconds(-318),
       null, CopilotClient.Abrechnung.PremiumAnfragen);
   }
 
@@ -192,9 +192,9 @@ public static class DemoWerte
     return new[]
     {
       new SessionActivity(
-        SessionId: "demo-1", WorkspaceName: "AI Project 1", WorkspacePath: "workspace-1",
-        Modell: "claude-opus-5", Denkaufwand: "high", LetzteNachricht: SitzungEinsNachricht,
-        Letzte: t.AddSeconds(-14),
+        Id: "demo-1", Title: "AI Project 1", ProjectName: "workspace-1",
+        Model: "claude-opus-5", Effort: "high", LastMessage: SitzungEinsNachricht,
+        LastActivity: t.AddSeconds(-14),
         Agents: new[]
         {
           new AgentRun("demo-1-a", AgentEinsBeschreibung, "general-purpose",
@@ -202,28 +202,28 @@ public static class DemoWerte
           new AgentRun("demo-1-b", AgentZweiBeschreibung, "general-purpose",
             "claude-sonnet-5", "low", t.AddSeconds(-341), t.AddSeconds(-294), AgentStatus.Completed),
         },
-        State: SessionState.Working, Heute: new SessionTokens(41800, 14600, 72300, 1842000),
-        Gesamt: new SessionTokens(18400, 6200, 31700, 812000),
-        Kontext: 148200, KontextMax: 200000, null, null),
+        State: SessionState.Working, Tokens: new SessionTokens(41800, 14600, 72300, 1842000),
+        WindowTokens: new SessionTokens(18400, 6200, 31700, 812000),
+        ContextTokens: 148200, ContextLimit: 200000, null, null),
       new SessionActivity(
-        SessionId: "demo-2", WorkspaceName: "AI Project 2", WorkspacePath: "workspace-2",
-        Modell: "claude-sonnet-5", Denkaufwand: "medium", LetzteNachricht: SitzungZweiNachricht,
-        Letzte: t.AddSeconds(-137),
+        Id: "demo-2", Title: "AI Project 2", ProjectName: "workspace-2",
+        Model: "claude-sonnet-5", Effort: "medium", LastMessage: SitzungZweiNachricht,
+        LastActivity: t.AddSeconds(-137),
         Agents: new[]
         {
           new AgentRun("demo-2-a", AgentDreiBeschreibung, "general-purpose",
             "claude-sonnet-5", "medium", t.AddSeconds(-458), t.AddSeconds(-320), AgentStatus.Completed),
         },
-        State: SessionState.Waiting, Heute: new SessionTokens(16200, 7400, 28900, 704000),
-        Gesamt: new SessionTokens(7100, 2900, 12400, 341000),
-        Kontext: 96400, KontextMax: 200000, null, null),
+        State: SessionState.Waiting, Tokens: new SessionTokens(16200, 7400, 28900, 704000),
+        WindowTokens: new SessionTokens(7100, 2900, 12400, 341000),
+        ContextTokens: 96400, ContextLimit: 200000, null, null),
       new SessionActivity(
-        SessionId: "demo-3", WorkspaceName: "AI Project 3", WorkspacePath: "workspace-3",
-        Modell: "claude-fable-5", Denkaufwand: "low", LetzteNachricht: SitzungDreiNachricht,
-        Letzte: t.AddSeconds(-2680), Agents: Array.Empty<AgentRun>(),
-        State: SessionState.Idle, Heute: new SessionTokens(5900, 2300, 9800, 214000),
-        Gesamt: new SessionTokens(2600, 1100, 4300, 96000),
-        Kontext: 31800, KontextMax: 200000, null, null),
+        Id: "demo-3", Title: "AI Project 3", ProjectName: "workspace-3",
+        Model: "claude-fable-5", Effort: "low", LastMessage: SitzungDreiNachricht,
+        LastActivity: t.AddSeconds(-2680), Agents: Array.Empty<AgentRun>(),
+        State: SessionState.Idle, Tokens: new SessionTokens(5900, 2300, 9800, 214000),
+        WindowTokens: new SessionTokens(2600, 1100, 4300, 96000),
+        ContextTokens: 31800, ContextLimit: 200000, null, null),
     };
   }
 

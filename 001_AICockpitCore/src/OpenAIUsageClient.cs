@@ -9,9 +9,9 @@ namespace AICockpit.Core;
 public sealed class OpenAIUsageClient
 {
     private static readonly HttpJson.Messages Meldungen = new(
-        provider: "OpenAI",
-        invalidAdmin: "OpenAI-Schlüssel ungültig",
-        missingScope: "Der Schlüssel hat keine Leseberechtigung für Nutzungsdaten — es braucht einen Admin-Schlüssel");
+        Subject: "OpenAI",
+        Unauthorized: "OpenAI-Schlüssel ungültig",
+        Forbidden: "Der Schlüssel hat keine Leseberechtigung für Nutzungsdaten — es braucht einen Admin-Schlüssel");
     private readonly HttpClient _client;
 
     public sealed record Snapshot

@@ -7,7 +7,7 @@ namespace AICockpit.Core;
 public sealed record LimitWindow(
     string Label,
     double UsedPercent,
-    DateTimeOffset? ResetsAt,
+    DateTimeOffset? ResetsAt = null,
     int? WindowMinutes = null)
 {
     public string Label { get; init; } = Label;
@@ -79,6 +79,24 @@ public sealed record OpenAICosts(
     DateTimeOffset? Since,
     string Currency,
     DateTimeOffset FetchedAt);
+
+/// <summary>
+/// Anthropic API spend: today, this month and overall, with the lines and the daily series.
+/// </summary>
+public sealed record AnthropicCosts(
+    decimal Today,
+    decimal Month,
+    decimal Total,
+    DateTimeOffset? Since,
+    string Currency,
+    DateTimeOffset FetchedAt,
+    IReadOnlyList<CostLine> Lines,
+    IReadOnlyList<UsageSample> Daily);
+
+/// <summary>
+/// One value of a series at one point in time.
+/// </summary>
+public readonly record struct UsageSample(DateTimeOffset At, double Value);
 
 /// <summary>
 /// Spend for one project or item, this month and overall.

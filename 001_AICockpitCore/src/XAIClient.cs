@@ -26,10 +26,10 @@ public sealed class XAIClient
 
     /// <summary>Der gewöhnliche API-Schlüssel kommt hier nie an: es ist der Schlüssel der Management-API, den es braucht.</summary>
     private static readonly HttpJson.Messages Meldungen = new(
-        Herkunft: "xAI",
-        Annahmeverweigerung: "xAI nimmt diesen Schlüssel nicht an — es braucht einen Management-Schlüssel aus der Konsole " +
+        Subject: "xAI",
+        Unauthorized: "xAI nimmt diesen Schlüssel nicht an — es braucht einen Management-Schlüssel aus der Konsole " +
                              "unter Settings → Management Keys, nicht den gewöhnlichen API-Schlüssel (xai-…).",
-        Unbekannt: "xAI kennt diese Mannschaft nicht — die Kennung passt nicht zum Schlüssel.");
+        NotFound: "xAI kennt diese Mannschaft nicht — die Kennung passt nicht zum Schlüssel.");
 
     private readonly HttpClient _client;
 
@@ -160,7 +160,7 @@ public sealed class XAIClient
 
     private Task<JsonElement> GetAsync(Uri url, string managementKey, CancellationToken ct)
     {
-        var anfrage = HttpJson.Request(url, new()
+        var anfrage = HttpJson.Request(url, new Dictionary<string, string>
         {
             ["Authorization"] = $"Bearer {managementKey}",
             ["Content-Type"] = "application/json",

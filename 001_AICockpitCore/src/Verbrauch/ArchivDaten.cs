@@ -100,7 +100,7 @@ public sealed record MessZeile(
     double Delta,
     int Resets,
     int Punkte,
-    double? Stand,
+    double? Stand = null,
     int Charge = 0)
 {
     /// <summary>

@@ -51,7 +51,7 @@ public sealed class CodexZaehler
         // The ordinal sort keeps the file order the same across runs and cultures, which fixes
         // which copy of a duplicated turn is kept.
         return new[] { "sessions", "archived_sessions" }
-            .SelectMany(u => Dateiliste.Rekursiv(Path.Combine(codexWurzel, u), IstRollout).Select(d => d.datei))
+            .SelectMany(u => Dateiliste.Rekursiv(Path.Combine(codexWurzel, u), IstRollout).Select(d => d.Datei))
             .OrderBy(p => p, StringComparer.Ordinal)
             .ToList();
     }

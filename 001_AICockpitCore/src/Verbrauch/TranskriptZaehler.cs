@@ -493,7 +493,7 @@ public static class TranskriptZaehler
                 schluessel);
 
             // A repeated key is only added to the order list the first time.
-            if (Gesehen.Aufnehmen(datensatz).Art == AufnahmeArt.Neu)
+            if (Gesehen.Aufnehmen(datensatz).Art == DatensatzSammlung.Art.Neu)
             {
                 Reihenfolge.Add(schluessel);
             }

@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using AICockpit.Core.Usage;
 using AICockpit.Core.Verbrauch;
 
 namespace AICockpit.Core.Verbrauch

@@ -19,7 +19,7 @@ public sealed class VerbrauchsArchivFehler : Exception
     /// The message depends on the kind: an update already running names no file, a write failure
     /// names the file.
     /// </summary>
-    public VerbrauchsArchivFehler(Art art, string datei, Exception? inner = null)
+    public VerbrauchsArchivFehler(Art art, string datei = "", Exception? inner = null)
         : base(art == Art.LaeuftSchon
             ? "Verbrauchsarchiv: Aktualisierung läuft schon."
             : "Verbrauchsarchiv: " + datei + " nicht schreibbar.", inner)

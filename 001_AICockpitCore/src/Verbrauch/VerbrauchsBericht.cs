@@ -165,7 +165,7 @@ public static class VerbrauchsBericht
         // to.
         html.Append(T(Text.Stand)).Append(' ').Append(Esc(bericht.DatumZeit(e.Jetzt)))
             .Append(" · ").Append(T(Text.Zeitzone)).Append(' ').Append(Esc(e.Zeitzone.Id))
-            .Append(" · ").Append(T(e.Ergebnis.Gewicht == GewichtungsArt.Gegenwert ? Text.GewichtGegenwert : Text.GewichtTokens));
+            .Append(" · ").Append(T(e.Ergebnis.Gewicht == Gewicht.Gegenwert ? Text.GewichtGegenwert : Text.GewichtTokens));
         if (e.RueckwirkendAb is { } rueckwirkendAb)
         {
             html.Append("<br>").Append(T(Text.Rueckwirkend)).Append(' ').Append(Esc(bericht.Datum(rueckwirkendAb)));
