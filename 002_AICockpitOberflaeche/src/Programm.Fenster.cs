@@ -191,11 +191,11 @@ public partial class Programm
     {
         if (_claude is { } erstes)
         {
-            erstes.Titel = Konto.Anzeigename(KontoKennung.Erstes, _einstellungen.ClaudeName);
+            erstes.Titel = Konto.Anzeigename(KontoKennung.Eins, _einstellungen.ClaudeName);
         }
         if (_claude2 is { } zweites)
         {
-            zweites.Titel = Konto.Anzeigename(KontoKennung.Zweites, _einstellungen.Claude2Name);
+            zweites.Titel = Konto.Anzeigename(KontoKennung.Zwei, _einstellungen.Claude2Name);
         }
     }
 

@@ -27,9 +27,9 @@ public partial class Programm
         _design.Anwenden(_einstellungen.AppearanceMode);
         var ablage = new WindowsCredentialStore();
         _ablage = ablage;
-        var claude = new ClaudeModell(ablage, _einstellungen, KontoKennung.Erstes);
+        var claude = new ClaudeModell(ablage, _einstellungen, KontoKennung.Eins);
         _claude = claude;
-        var claude2 = new ClaudeModell(ablage, _einstellungen, KontoKennung.Zweites);
+        var claude2 = new ClaudeModell(ablage, _einstellungen, KontoKennung.Zwei);
         _claude2 = claude2;
         var sitzungen = new SitzungenModell(_einstellungen);
         _sitzungen = sitzungen;

@@ -2,8 +2,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using AICockpit.Core.Gesamtkosten;
-using AICockpit.Core.Kostenbremse;
+using static AICockpit.Core.Gesamtkosten;
+using static AICockpit.Core.Kostenbremse;
 using AICockpit.Oberflaeche.Modell;
 
 namespace AICockpit.Oberflaeche.Ansichten;

@@ -77,7 +77,7 @@ public sealed class AnthropicModell : Kartenmodell
             Aufzeichnen(UsageHistory.Series.AnthropicTotal, (double)kosten.Total);
             Uebernommen();
         }
-        catch (ProviderError fehler) when (fehler.Kind == ProviderErrorKind.Auth)
+        catch (ProviderError fehler) when (fehler.Kind == ProviderErrorKind.Unauthorized)
         {
             // A rejected key drops the old figures so no stale amounts stay visible. The metric
             // lock is left as it was.

@@ -94,13 +94,13 @@ internal static class Budgetbremse
         }
         // Grey never notifies. With notifications switched off, the marker above is still
         // advanced, so the alert is not sent later.
-        if (stufe is { } neu && neu != Kostenbremse.Stufe.Grau && einstellungen.NotifyEnabled)
+        if (stufe is { } neu && neu != Kostenbremse.Stufe.Normal && einstellungen.NotifyEnabled)
         {
             // Only the red level is delivered as critical; the warning level is not.
             melden(
-                neu == Kostenbremse.Stufe.Rot ? Texte.MeldungBudgetErreicht : Texte.MeldungBudgetWarnung,
+                neu == Kostenbremse.Stufe.Erreicht ? Texte.MeldungBudgetErreicht : Texte.MeldungBudgetWarnung,
                 Texte.MeldungBudgetText(Texte.BudgetDollar(ausgaben), Texte.BudgetDollar(budget)),
-                neu == Kostenbremse.Stufe.Rot);
+                neu == Kostenbremse.Stufe.Erreicht);
         }
         return aendert;
     }

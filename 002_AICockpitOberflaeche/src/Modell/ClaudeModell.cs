@@ -23,7 +23,7 @@ public sealed class ClaudeModell : Kartenmodell
     /// <inheritdoc cref="Kartenmodell(string, string, string, Einstellungen)"
     ///     path="/param[@name='kennung']|/param[@name='titel']|/param[@name='tastenname']|/param[@name='einstellungen']"/>
     /// <param name="konto">Welches der Claude-Konten diese Karte meint.</param>
-    public ClaudeModell(ICredentialStore zugangsdaten, Einstellungen einstellungen, KontoKennung konto = KontoKennung.Haupt)
+    public ClaudeModell(ICredentialStore zugangsdaten, Einstellungen einstellungen, KontoKennung konto = KontoKennung.Eins)
         : base(Konto.Kennung(konto), Konto.Anzeigename(konto, Name(einstellungen, konto)), Konto.Kennung(konto), einstellungen)
     {
         ArgumentNullException.ThrowIfNull(zugangsdaten);
@@ -36,7 +36,7 @@ public sealed class ClaudeModell : Kartenmodell
     private static string Name(Einstellungen einstellungen, KontoKennung konto)
     {
         ArgumentNullException.ThrowIfNull(einstellungen);
-        return konto == KontoKennung.Haupt ? einstellungen.ClaudeName : einstellungen.Claude2Name;
+        return konto == KontoKennung.Eins ? einstellungen.ClaudeName : einstellungen.Claude2Name;
     }
 
     protected override double TaktSekunden => Einstellungen.ClaudeInterval;
@@ -178,7 +178,7 @@ public sealed class ClaudeModell : Kartenmodell
                 if (stand != _abmeldung) return; // Per Hand abgemeldet, während der Erneuerung lief.
                 _zugangsdaten.WriteTokens(token, _zugang);
             }
-            var limits = await _abfrage.FetchAsync(token.AccessToken, cancellationToken: abbruch).ConfigureAwait(true);
+            var limits = await _abfrage.FetchAsync(token.AccessToken, ct: abbruch).ConfigureAwait(true);
             // A fetch that finishes after sign-out must not repopulate the card with the old
             // account's limits.
             if (stand != _abmeldung) return;
@@ -186,7 +186,7 @@ public sealed class ClaudeModell : Kartenmodell
 
             await AbostufeNachholenAsync(token, stand, abbruch).ConfigureAwait(true);
         }
-        catch (ProviderError ex) when (ex.Kind == ProviderErrorKind.AuthExpired)
+        catch (ProviderError ex) when (ex.Kind == ProviderErrorKind.Unauthorized)
         {
             // Das Token wurde verworfen: einmal erneuern und noch einmal abrufen.
             try
@@ -196,7 +196,7 @@ public sealed class ClaudeModell : Kartenmodell
                 token = await _anmeldedienst.RefreshAsync(token, abbruch).ConfigureAwait(true);
                 if (stand != _abmeldung) return;
                 _zugangsdaten.WriteTokens(token, _zugang);
-                var limits = await _abfrage.FetchAsync(token.AccessToken, cancellationToken: abbruch).ConfigureAwait(true);
+                var limits = await _abfrage.FetchAsync(token.AccessToken, ct: abbruch).ConfigureAwait(true);
                 if (stand != _abmeldung) return;
                 Uebernehmen(limits);
             }
@@ -205,7 +205,7 @@ public sealed class ClaudeModell : Kartenmodell
             {
                 // A rejected refreshed token means the stored credentials are no longer usable;
                 // the user is pointed to sign in rather than shown a generic error.
-                if (retry.Kind == ProviderErrorKind.AuthExpired) ZugangshinweisSetzen(Texte.ZugangClaude);
+                if (retry.Kind == ProviderErrorKind.Unauthorized) ZugangshinweisSetzen(Texte.ZugangClaude);
                 else Fehlschlag(retry);
             }
         }
@@ -289,9 +289,9 @@ public sealed class ClaudeModell : Kartenmodell
             Zeilen.Add(new Limitzeile(
                 Texte.FensterSiebenTageModell(scoped.Label),
                 scoped, warn, kritisch, Anzeige,
-                Sparkline: reihe is { } r ? Sparkline(r) : null,
-                Hochrechnung: reihe is { } s ? Hochrechnung(s, scoped) : null,
-                ZeigeZeitmarke: ZeigtZeitmarke));
+                verlauf: reihe is { } r ? Sparkline(r) : null,
+                hochrechnung: reihe is { } s ? Hochrechnung(s, scoped) : null,
+                zeitmarke: ZeigtZeitmarke));
         }
 
         Kurzfassungbauen(limits, warn);
@@ -338,13 +338,13 @@ public sealed class ClaudeModell : Kartenmodell
             if (_limits is not { } limits) yield break;
             var warn = Einstellungen.WarnThreshold;
             if (limits.FiveHour is { } fuenf)
-                yield return new Kennzahl(Kennung + "-5h", Texte.KennzahlFenster(Titel, Texte.KurzFuenfStunden), Texte.Anteil(fuenf.UsedPercent, Anzeige), Farbschluessel, warnt: fuenf.UsedPercent >= warn);
+                yield return new Kennzahl(Kennung + "-5h", Texte.KennzahlFenster(Titel, Texte.KurzFuenfStunden), Texte.Anteil(fuenf.UsedPercent, Anzeige), Farbschluessel, Warnt: fuenf.UsedPercent >= warn);
             if (limits.Weekly is { } woche)
-                yield return new Kennzahl(Kennung + "-7d", Texte.KennzahlFenster(Titel, Texte.KurzSiebenTage), Texte.Anteil(woche.UsedPercent, Anzeige), Farbschluessel, warnt: woche.UsedPercent >= warn);
+                yield return new Kennzahl(Kennung + "-7d", Texte.KennzahlFenster(Titel, Texte.KurzSiebenTage), Texte.Anteil(woche.UsedPercent, Anzeige), Farbschluessel, Warnt: woche.UsedPercent >= warn);
             // The key includes the model label, so two model windows with the same label would
             // give duplicate keys.
             foreach (var scoped in limits.WeeklyScoped)
-                yield return new Kennzahl(Kennung + "-7d-" + scoped.Label, Texte.KennzahlFenster(Titel, Sprache.AusDemKern(scoped.Label)), Texte.Anteil(scoped.UsedPercent, Anzeige), Farbschluessel, warnt: scoped.UsedPercent >= warn);
+                yield return new Kennzahl(Kennung + "-7d-" + scoped.Label, Texte.KennzahlFenster(Titel, Sprache.AusDemKern(scoped.Label)), Texte.Anteil(scoped.UsedPercent, Anzeige), Farbschluessel, Warnt: scoped.UsedPercent >= warn);
         }
     }
 
@@ -402,9 +402,9 @@ public sealed class ClaudeModell : Kartenmodell
                 Zugangsproblem = null;
 
                 // Das Zweitkonto nennt seine Stufe nur aus den Tokens.
-                Etikett = _konto == KontoKennung.Zweit
+                Etikett = _konto == KontoKennung.Zwei
                     ? (tokens.Value.SubscriptionType is { Length: > 0 } stufe ? ClaudeAccount.Describe(stufe) : null)
-                    : ClaudeAccount.Subscription(tokens.Value.SubscriptionType, null, new WindowsPathProvider(null, null));
+                    : ClaudeAccount.Subscription(tokens.Value.SubscriptionType, null, new PathProvider(null, null));
                 break;
 
             // Die Ablage verweigert den Zugriff.
@@ -454,8 +454,8 @@ public sealed class ClaudeModell : Kartenmodell
     public override void DemowerteZeigen()
     {
         // The demo values bypass history recording and tokens; only the display state is set.
-        _limits = _konto == KontoKennung.Haupt ? DemoWerte.Claude() : DemoWerte.Claude2();
-        Etikett = _konto == KontoKennung.Haupt ? "Max 5×" : "Pro";
+        _limits = _konto == KontoKennung.Eins ? DemoWerte.Claude() : DemoWerte.Claude2();
+        Etikett = _konto == KontoKennung.Eins ? "Max 5×" : "Pro";
         Angemeldet = true;
         Zugangsproblem = null;
         Fehler = null;

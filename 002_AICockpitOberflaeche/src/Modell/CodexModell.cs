@@ -39,7 +39,7 @@ public sealed class CodexModell : Kartenmodell
         HttpClient? netz = null)
         : base("chatgpt", Texte.AnbieterChatGpt, "chatGPT", einstellungen)
     {
-        _pfade = pfade ?? new WindowsPathProvider();
+        _pfade = pfade ?? new PathProvider();
         _zugangsdaten = zugangsdaten;
         _anmeldedienst = new CodexAuth(netz);
         _abfrage = new CodexUsageClient(netz, "AI-Cockpit/1.0 (Windows)");
@@ -114,7 +114,7 @@ public sealed class CodexModell : Kartenmodell
             CodexLimits limits;
             try
             {
-                limits = await _abfrage.FetchAsync(token.AccessToken, token.AccountId, cancellationToken: abbruch)
+                limits = await _abfrage.FetchAsync(token.AccessToken, token.AccountId, ct: abbruch)
                     .ConfigureAwait(true);
             }
             catch (ProviderError e) when (e.Kind == ProviderErrorKind.Unauthorized && !schonErneuert)
@@ -124,7 +124,7 @@ public sealed class CodexModell : Kartenmodell
                 token = await _anmeldedienst.ErneuereAsync(token, abbruch).ConfigureAwait(true);
                 if (stand != _abmeldung) return false;
                 TokenSichern(token);
-                limits = await _abfrage.FetchAsync(token.AccessToken, token.AccountId, cancellationToken: abbruch)
+                limits = await _abfrage.FetchAsync(token.AccessToken, token.AccountId, ct: abbruch)
                     .ConfigureAwait(true);
             }
             // Same check after the fetch: results from a discarded attempt must not reach the
@@ -168,7 +168,7 @@ public sealed class CodexModell : Kartenmodell
         // The due time is moved before the await, so a failing balance fetch is not retried until
         // the next interval either.
         _guthabenFaellig = jetzt + CodexCreditClient.Takt;
-        _guthaben = await _guthabenabfrage.FetchAsync(token.AccessToken, token.AccountId, cancellationToken: abbruch)
+        _guthaben = await _guthabenabfrage.FetchAsync(token.AccessToken, token.AccountId, ct: abbruch)
             .ConfigureAwait(true);
     }
     // ===================== Dienst + Protokoll (Rueckfall) ===================

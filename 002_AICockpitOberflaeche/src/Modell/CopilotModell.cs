@@ -57,11 +57,11 @@ public sealed class CopilotModell : Kartenmodell
                 }
                 _nutzer = nutzer;
             }
-            var stand = await _abfrage.StandAsync(token, nutzer, cancellationToken: abbruch).ConfigureAwait(true);
+            var stand = await _abfrage.StandAsync(token, nutzer, ct: abbruch).ConfigureAwait(true);
             _stand = stand;
             Aufzeichnen(UsageHistory.Series.CopilotAnfragen, stand.Anfragen);
         }
-        catch (ProviderError e) when ((e.Kind is ProviderErrorKind.Unauthorized or ProviderErrorKind.Forbidden) && !Quellenzustand.IstAbbruch(e))
+        catch (ProviderError e) when ((e.Kind is ProviderErrorKind.Unauthorized or ProviderErrorKind.Unauthorized) && !Quellenzustand.IstAbbruch(e))
         {
             // The name is dropped as well, since a new token may belong to another account.
             _nutzer = null;

@@ -34,7 +34,7 @@ public sealed class DeepSeekModell : Kartenmodell
         DeepSeekClient.Stand stand;
         try
         {
-            stand = await _abfrage.StandAsync(token, cancellationToken: abbruch)
+            stand = await _abfrage.StandAsync(token, ct: abbruch)
                 .ConfigureAwait(true);
         }
         catch (ProviderError e) when (e.Kind == ProviderErrorKind.Unauthorized)

@@ -48,7 +48,7 @@ public sealed class KimiModell : Kartenmodell
     private KimiClient.Region Region =>
         Enum.TryParse(Einstellungen.KimiRegion, ignoreCase: true, out KimiClient.Region gewaehlt)
             ? gewaehlt
-            : KimiClient.Region.Global;
+            : KimiClient.Region.International;
 
     private void EtikettNachziehen() => Etikett =
         Region == KimiClient.Region.China
@@ -91,7 +91,7 @@ public sealed class KimiModell : Kartenmodell
             {
                 // ConfigureAwait(true) keeps the continuation on the UI context because model
                 // fields and rows are changed afterwards.
-                var kontostand = await _abfrage.BalanceAsync(api, Region, cancellationToken: abbruch).ConfigureAwait(true);
+                var kontostand = await _abfrage.BalanceAsync(api, Region, ct: abbruch).ConfigureAwait(true);
                 _kontostand = kontostand;
                 geglueckt = true;
                 // Only a successful balance is recorded, so the sparkline never gets a point for a
@@ -100,7 +100,7 @@ public sealed class KimiModell : Kartenmodell
             }
             catch (ProviderError fehler) when (!Quellenzustand.IstAbbruch(fehler))
             {
-                if (fehler.Kind == ProviderErrorKind.NeedsLogin)
+                if (fehler.Kind == ProviderErrorKind.NotSignedIn)
                 {
                     // A rejected key clears its half, while other errors keep the last balance on
                     // screen.
@@ -137,7 +137,7 @@ public sealed class KimiModell : Kartenmodell
             }
             catch (ProviderError fehler) when (!Quellenzustand.IstAbbruch(fehler))
             {
-                if (fehler.Kind == ProviderErrorKind.NeedsLogin)
+                if (fehler.Kind == ProviderErrorKind.NotSignedIn)
                 {
                     _kontingent = null;
                     geraeumt = true;
@@ -195,7 +195,7 @@ public sealed class KimiModell : Kartenmodell
                 Einstellungen.WarnThreshold,
                 Einstellungen.CriticalThreshold,
                 Anzeige,
-                ZeigtZeitmarke: ZeigtZeitmarke));
+                zeitmarke: ZeigtZeitmarke));
         }
         if (_kontostand is { } kontostand)
         {
@@ -203,8 +203,8 @@ public sealed class KimiModell : Kartenmodell
             Werte.Add(new Wertzeile(
                 Texte.WertGuthaben,
                 Texte.Geld(kontostand.Available, waehrung),
-                Farbe: Farbschluessel,
-                Verlauf: Sparkline(UsageHistory.Series.KimiBalance)));
+                farbschluessel: Farbschluessel,
+                verlauf: Sparkline(UsageHistory.Series.KimiBalance)));
             Werte.Add(new Wertzeile(Texte.WertGutschein, Texte.Geld(kontostand.Voucher, waehrung)));
             Werte.Add(new Wertzeile(Texte.WertBarguthaben, Texte.Geld(kontostand.Cash, waehrung)));
         }

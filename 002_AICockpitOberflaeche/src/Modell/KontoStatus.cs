@@ -28,9 +28,9 @@ public sealed record KontoStatus(KontoStatusArt Art, string? Vorschau = null)
 
         Ablagezustand.Verweigert => new KontoStatus(KontoStatusArt.Verweigert),
 
-        Ablagezustand.Unlesbar => new KontoStatus(istAnmeldung ? KontoStatusArt.Anmeldung : KontoStatusArt.Unlesbar),
+        Ablagezustand.Unlesbar => new KontoStatus(istAnmeldung ? KontoStatusArt.Abgelaufen : KontoStatusArt.Fehler),
 
-        _ => problem ? new KontoStatus(istAnmeldung ? KontoStatusArt.Anmeldung : KontoStatusArt.Unlesbar)
+        _ => problem ? new KontoStatus(istAnmeldung ? KontoStatusArt.Abgelaufen : KontoStatusArt.Fehler)
             : !string.IsNullOrEmpty(vorschau) ? new KontoStatus(KontoStatusArt.Vorschau, vorschau)
             : new KontoStatus(KontoStatusArt.Aktiv),
     };

@@ -39,12 +39,12 @@ public sealed class Limitzeile
             // Before and after always sum to 1 so the two sides fill the bar exactly.
             ZeitmarkeNach = 1.0 - ZeitmarkeVor;
             Planlage = Texte.Planlage(tm);
-            UeberPlan = tm.Lage == AICockpit.Core.Planlage.Voraus;
+            UeberPlan = tm.Lage == AICockpit.Core.Planlage.UeberPlan;
         }
         // A history needs at least two points to draw a line; only free display converts each
         // point, otherwise the list is used as given.
         Verlauf = verlauf is { Count: >= 2 }
-            ? (anzeige == ProzentAnzeige.Frei
+            ? (anzeige == ProzentAnzeige.Verbleibend
                 ? new EingefrorenerStapel<double>(verlauf.Select(w => ProzentAnzeigeRegel.Wert(anzeige, w)).ToList())
                 : verlauf)
             : null;

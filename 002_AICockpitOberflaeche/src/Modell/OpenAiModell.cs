@@ -1,7 +1,7 @@
 using AICockpit.Core;
 using AICockpit.Core.Abstractions;
-using AICockpit.Core.Kostenbremse;
-using AICockpit.Core.UsageHistory;
+using static AICockpit.Core.Kostenbremse;
+using static AICockpit.Core.UsageHistory;
 using AICockpit.Core.Verbrauch;
 using AICockpit.Platform;
 
@@ -60,9 +60,9 @@ public sealed class OpenAiModell : Kartenmodell
         {
             // The recorded top-up day is passed so the client can report spending since that day;
             // a future day has already been turned into null by Aufladetag.
-            stand = await _abfrage.FetchAsync(schluessel, guthabenAb: Aufladetag, ct: abbruch).ConfigureAwait(true);
+            stand = await _abfrage.FetchAsync(schluessel, creditSince: Aufladetag, ct: abbruch).ConfigureAwait(true);
         }
-        catch (ProviderError fehler) when (fehler.Kind == ProviderErrorKind.NotConfigured)
+        catch (ProviderError fehler) when (fehler.Kind == ProviderErrorKind.NotSignedIn)
         {
             _stand = null;
             InhaltLeeren();
@@ -126,7 +126,7 @@ public sealed class OpenAiModell : Kartenmodell
         Werte.Add(new(Texte.WertMonat, Texte.Geld(stand.Costs.Month, waehrung)));
         Werte.Add(new(Texte.WertGesamt, Texte.Geld(stand.Costs.Total, waehrung),
             stand.Costs.Since is { } seit ? Texte.WertSeit(Texte.Zeitpunkt(seit)) : null,
-            Sparkline: Sparkline(Series.OpenAiTotal)));
+            verlauf: Sparkline(Series.OpenAiTotal)));
 
         // Der vom Konto festgelegte Ausgabendeckel ist die wirkliche Grenze; fehlt er,
         // greift das in den Einstellungen gesetzte Budget.
@@ -221,7 +221,7 @@ public sealed class OpenAiModell : Kartenmodell
             Models = stand.Models,
             Daily = stand.Daily,
             // Der Bericht erscheint in der Sprache der Oberfläche.
-            Sprache = Sprache.IstDeutsch ? BerichtSprache.Deutsch : BerichtSprache.Englisch
+            Sprache = Sprache.IstDeutsch ? BerichtSprache.De : BerichtSprache.En
         };
 
         var sprache = eingabe.Sprache;

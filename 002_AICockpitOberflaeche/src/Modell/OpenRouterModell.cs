@@ -1,7 +1,7 @@
 using AICockpit.Core;
 using AICockpit.Core.Abstractions;
-using AICockpit.Core.Kostenbremse;
-using AICockpit.Core.UsageHistory;
+using static AICockpit.Core.Kostenbremse;
+using static AICockpit.Core.UsageHistory;
 using AICockpit.Platform;
 
 namespace AICockpit.Oberflaeche.Modell;
@@ -49,7 +49,7 @@ public sealed class OpenRouterModell : Kartenmodell
         {
             stand = await _abfrage.StandAsync(schluessel, ct: abbruch).ConfigureAwait(true);
         }
-        catch (ProviderError fehler) when (fehler.Kind == ProviderErrorKind.NotConfigured)
+        catch (ProviderError fehler) when (fehler.Kind == ProviderErrorKind.NotSignedIn)
         {
             // Der Schlüssel ist nicht angekommen: Anzeige verwerfen und Zugangshinweis zeigen.
             _stand = null;
@@ -89,8 +89,8 @@ public sealed class OpenRouterModell : Kartenmodell
         Werte.Add(new(Texte.WertWoche, Texte.Geld(stand.Woche, "USD")));
         Werte.Add(new(Texte.WertMonat, Texte.Geld(stand.Monat, "USD")));
         Werte.Add(new(Texte.WertGesamt, Texte.Geld(stand.Gesamt, "USD"),
-            Farbschluessel: Farbschluessel,
-            Sparkline: Sparkline(Series.OpenRouterTotal)));
+            farbschluessel: Farbschluessel,
+            verlauf: Sparkline(Series.OpenRouterTotal)));
         // Costs over the user's own keys appear only when positive, to keep the card short for
         // accounts without them.
         if (stand.ByokMonat > 0)

@@ -26,7 +26,7 @@ public sealed class SitzungenModell : Kartenmodell
         : base("sitzungen", Texte.AnbieterSitzungen, "sessions", einstellungen)
     {
         ArgumentNullException.ThrowIfNull(einstellungen);
-        _pfade = pfade ?? new WindowsPathProvider();
+        _pfade = pfade ?? new PathProvider();
         _fensterSekunden = einstellungen.ActivityWindow;
         _leser = LeserBauen(_fensterSekunden);
     }
@@ -102,7 +102,7 @@ public sealed class SitzungenModell : Kartenmodell
 
         Kurzfassung = Texte.VonInsgesamt(anzahl, _sitzungen.Count);
         // Eine ablaufende Sitzung lässt die Kurzfassung warnen.
-        KurzfassungWarnt = _sitzungen.Any(x => x.State == SessionState.Active);
+        KurzfassungWarnt = _sitzungen.Any(x => x.State == SessionState.Working);
 
         double schwelle = Einstellungen.ContextWarnThreshold;
         for (int k = 0; k < anzahl; k++)
@@ -115,7 +115,7 @@ public sealed class SitzungenModell : Kartenmodell
             {
                 // Ein Limitbalken je Sitzung: Belegung über die Spanne, Alarm bei weitem Kontext.
                 var fenster = new LimitWindow(sitzung.Title, anteil * 100, null, null);
-                Zeilen.Add(new Limitzeile(Sitzungstitel(sitzung), fenster, schwelle, 100, ProzentAnzeige.VerbraucheVerfuegbar, neben));
+                Zeilen.Add(new Limitzeile(Sitzungstitel(sitzung), fenster, schwelle, 100, ProzentAnzeige.Verbraucht, neben));
             }
             else
             {
@@ -152,7 +152,7 @@ public sealed class SitzungenModell : Kartenmodell
             if (_sitzungen.Count == 0) yield break;
             yield return new Kennzahl(Kennung, Texte.KennzahlSitzungen,
                 _sitzungen.Count.ToString(CultureInfo.InvariantCulture), Farbschluessel,
-                Gewarnt: _sitzungen.Any(x => x.State == SessionState.Active));
+                Warnt: _sitzungen.Any(x => x.State == SessionState.Working));
         }
     }
 }

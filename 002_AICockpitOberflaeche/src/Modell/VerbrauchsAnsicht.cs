@@ -32,7 +32,7 @@ public sealed class VerbrauchsAnsicht
         _jetzt = jetzt;
         // The equivalent value is used only for Claude and only when the full result is weighted
         // raw; every other case counts raw tokens.
-        NachGegenwert = voll.Gewicht == Gewicht.Roh && quelle == Quellen.Claude;
+        NachGegenwert = voll.Gewicht == Gewicht.RohTokens && quelle == Quellen.Claude;
         var nurQuelle = voll.Nur(Kern(quelle));
         Ergebnis = nurQuelle.Gefiltert(zeitraum, jetzt, zone);
         // The pseudonyms are derived from the source-only set before the period filter, so a

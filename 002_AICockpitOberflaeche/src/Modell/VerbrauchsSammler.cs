@@ -119,7 +119,7 @@ public sealed class VerbrauchsSammler : IDisposable
                 try
                 {
                     foreach (var (reihe, beispiel) in verlauf())
-                        _archiv.NimmMessung(reihe, beispiel.At, beispiel.Value);
+                        _archiv.NimmMessung(reihe, beispiel.At, beispiel.Value, null);
                 }
                 catch (IOException) { }
             }
@@ -204,7 +204,7 @@ public sealed class VerbrauchsSammler : IDisposable
             geaendert = !abbruch.IsCancellationRequested;
         }
         catch (OperationCanceledException) { }
-        catch (VerbrauchsArchivFehler f) when (f.Fehlerart == VerbrauchsArchivFehler.Art.VorschauVerworfen) { }
+        catch (VerbrauchsArchivFehler f) when (f.Fehlerart == VerbrauchsArchivFehler.Art.LaeuftSchon) { }
         catch (Exception ex)
         {
             LetzterFehler = ex.Message;
@@ -311,10 +311,10 @@ public sealed class VerbrauchsSammler : IDisposable
         var fenster = limits.FiveHour;
         // A missing window produces no entry for that series.
         if (fenster != null)
-            _messEingang.Enqueue((MessReihe.Sitzung, limits.FetchedAt, fenster.UsedPercent, fenster.ResetsAt));
+            _messEingang.Enqueue((MessReihe.Claude5h, limits.FetchedAt, fenster.UsedPercent, fenster.ResetsAt));
         var woche = limits.Weekly;
         if (woche != null)
-            _messEingang.Enqueue((MessReihe.Woche, limits.FetchedAt, woche.UsedPercent, woche.ResetsAt));
+            _messEingang.Enqueue((MessReihe.Claude7d, limits.FetchedAt, woche.UsedPercent, woche.ResetsAt));
     }
 
     private void MesseingangLeeren()

@@ -38,7 +38,7 @@ public sealed class Verlaufsdienst
         {
             _aufbewahrungTage = _einstellungen.HistoryRetention;
             // Retention below one day is raised to one day.
-            _ablage = new UsageHistory(retention: TimeSpan.FromDays(Math.Max(1.0, _aufbewahrungTage)));
+            _ablage = new UsageHistory(aufbewahrung: TimeSpan.FromDays(Math.Max(1.0, _aufbewahrungTage)));
             return _ablage;
         }
         catch (System.IO.IOException) { _abgeschaltet = true; return null; }
@@ -74,7 +74,7 @@ public sealed class Verlaufsdienst
         {
             // A fresh store is used so deletion works even when the service is disabled;
             // afterwards the cached store is dropped so the next access rebuilds it.
-            new UsageHistory(retention: TimeSpan.FromDays(Math.Max(1.0, _einstellungen.HistoryRetention)))
+            new UsageHistory(aufbewahrung: TimeSpan.FromDays(Math.Max(1.0, _einstellungen.HistoryRetention)))
                 .RemoveAll();
         }
         catch (System.IO.IOException) { }

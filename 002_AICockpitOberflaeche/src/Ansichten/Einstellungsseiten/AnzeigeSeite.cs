@@ -158,10 +158,10 @@ internal static class AnzeigeSeite
         // Sets the switch's initial enabled state from the stored values before any edit happens.
         Gesamtaktiv();
         seite.Children.Add(Betragszeile(
-            Konto.Anzeigename(KontoKennung.Claude, w.ClaudeName), w.FixkostenClaudeEins,
+            Konto.Anzeigename(KontoKennung.Eins, w.ClaudeName), w.FixkostenClaudeEins,
             wert => w.FixkostenClaudeEins = wert, modell, Gesamtaktiv));
         seite.Children.Add(Betragszeile(
-            Konto.Anzeigename(KontoKennung.ClaudeZwei, w.Claude2Name), w.FixkostenClaudeZwei,
+            Konto.Anzeigename(KontoKennung.Zwei, w.Claude2Name), w.FixkostenClaudeZwei,
             wert => w.FixkostenClaudeZwei = wert, modell, Gesamtaktiv));
         seite.Children.Add(Betragszeile(Texte.AbokostenChatGpt, w.FixkostenChatGPT,
             wert => w.FixkostenChatGPT = wert, modell, Gesamtaktiv));

@@ -209,10 +209,10 @@ internal sealed class Kontenansicht : ContentControl
 		switch (dienst)
 		{
 			case KontoDienst.Claude:
-				ClaudeTeil(seite, KontoKennung.Claude);
+				ClaudeTeil(seite, KontoKennung.Eins);
 				break;
 			case KontoDienst.Claude2:
-				ClaudeTeil(seite, KontoKennung.Claude2);
+				ClaudeTeil(seite, KontoKennung.Zwei);
 				break;
 			case KontoDienst.ChatGpt:
 				ChatGptTeil(seite);
@@ -244,7 +244,7 @@ internal sealed class Kontenansicht : ContentControl
 		zustand.Margin = new Thickness(4, 0, 0, 0);
 		// Claude and Claude 2 map one to one from KontoKennung to KontoDienst to fetch the
 		// matching card.
-		ClaudeModell? karte = _modell.Karte(konto == KontoKennung.Claude ? KontoDienst.Claude : KontoDienst.Claude2) as ClaudeModell;
+		ClaudeModell? karte = _modell.Karte(konto == KontoKennung.Eins ? KontoDienst.Claude : KontoDienst.Claude2) as ClaudeModell;
 		StackPanel anmelden = new() { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 4) };
 		Button? knopf = null;
 		// Without a ClaudeModell card there is no sign-in button, but the state can still be
@@ -259,7 +259,7 @@ internal sealed class Kontenansicht : ContentControl
 		anmelden.Children.Add(zustand);
 		seite.Children.Add(anmelden);
 		seite.Children.Add(Namenszeile(konto));
-		if (konto == KontoKennung.Claude2)
+		if (konto == KontoKennung.Zwei)
 			seite.Children.Add(Bausteine.Erlaeuterung(Texte.Claude2Erlaeuterung));
 		seite.Children.Add(Bausteine.Erlaeuterung(Texte.KontonamenErlaeuterung));
 
@@ -269,7 +269,7 @@ internal sealed class Kontenansicht : ContentControl
 			zustand.SetResourceReference(TextBlock.ForegroundProperty, _modell.ClaudeAngemeldet(konto) ? "accent" : "secondary");
 			// Signing in or out of the second subscription can change whether it is shown
 			// elsewhere, so its visibility is refreshed along with the state.
-			if (konto == KontoKennung.Claude2)
+			if (konto == KontoKennung.Zwei)
 				_modell.Claude2SichtbarkeitNachziehen();
 			if (knopf is not null)
 				knopf.Content = _modell.ClaudeAngemeldet(konto) ? Texte.Abmelden : Texte.Anmelden;
@@ -346,14 +346,14 @@ internal sealed class Kontenansicht : ContentControl
 	private FrameworkElement Namenszeile(KontoKennung konto)
 	{
 		Einstellungen werte = _modell.Werte;
-		TextBox feld = Bausteine.Eingabefeld(konto == KontoKennung.Claude ? werte.ClaudeName : werte.Claude2Name, 200);
+		TextBox feld = Bausteine.Eingabefeld(konto == KontoKennung.Eins ? werte.ClaudeName : werte.Claude2Name, 200);
 		// Names are capped at 24 characters so they fit in headers and rows.
 		feld.MaxLength = 24;
 		// Every keystroke saves and refreshes the sheet header, so the name in the heading follows
 		// the field at once.
 		feld.TextChanged += (_, _) =>
 		{
-			if (konto == KontoKennung.Claude) werte.ClaudeName = feld.Text;
+			if (konto == KontoKennung.Eins) werte.ClaudeName = feld.Text;
 			else werte.Claude2Name = feld.Text;
 			_modell.Uebernehmen(Einstellungsbereich.Anzeige);
 			_kopfNachziehen?.Invoke();
@@ -371,8 +371,8 @@ internal sealed class Kontenansicht : ContentControl
 	private string Dienstname(KontoDienst dienst) => dienst switch
 	{
 		// Ohne eigenen Namen gilt die Vorgabe, damit die Seite nicht leer dasteht.
-		KontoDienst.Claude => _modell.Werte.ClaudeName is { Length: > 0 } name ? name : AICockpit.Core.Konto.Vorgabename(KontoKennung.Claude),
-		KontoDienst.Claude2 => _modell.Werte.Claude2Name is { Length: > 0 } name ? name : AICockpit.Core.Konto.Vorgabename(KontoKennung.Claude2),
+		KontoDienst.Claude => _modell.Werte.ClaudeName is { Length: > 0 } name ? name : AICockpit.Core.Konto.Vorgabename(KontoKennung.Eins),
+		KontoDienst.Claude2 => _modell.Werte.Claude2Name is { Length: > 0 } name ? name : AICockpit.Core.Konto.Vorgabename(KontoKennung.Zwei),
 		KontoDienst.ChatGpt => Texte.KontenChatGpt,
 		KontoDienst.OpenAi => Texte.AbschnittOpenAi,
 		KontoDienst.Anthropic => Texte.AbschnittAnthropic,
