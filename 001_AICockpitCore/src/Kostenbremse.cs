@@ -105,6 +105,13 @@ public static class Kostenbremse
         : decimal.TryParse(wert.ToString("R", System.Globalization.CultureInfo.InvariantCulture),
             System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : null;
 
+    /// <summary>
+    /// Ob die Gesamtkostenzeile im Panel erscheint: eingeschaltet, und mit Fixkosten oder einem Budget,
+    /// dessen Balken sie tragen kann.
+    /// </summary>
+    public static bool ZeileSichtbar(bool zeigen, IReadOnlyList<decimal?> abos, double gesamtBudget) =>
+        Gesamtkosten.Sichtbar(zeigen, abos) || (zeigen && Betrag(gesamtBudget) is not null);
+
     /// <summary>Ein Kosten-Stand und der Zeitpunkt seiner Abfrage.</summary>
     public sealed record Monatswert(decimal Betrag, DateTimeOffset Abgerufen);
 }
