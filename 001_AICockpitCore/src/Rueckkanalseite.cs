@@ -28,4 +28,14 @@ public sealed record Rueckkanalseite(
         WartenTitel: "AI-Cockpit",
         WartenHinweis: "Warte auf die Anmeldung …",
         Fehlertext: fehler => fehler.UserMessage);
+
+    /// <summary>Die Seite auf Englisch.</summary>
+    public static Rueckkanalseite Englisch { get; } = new(
+        Sprachcode: "en",
+        AngemeldetTitel: "Signed in",
+        AngemeldetHinweis: "You can close this window.",
+        FehlgeschlagenTitel: "Sign-in failed",
+        WartenTitel: "AI-Cockpit",
+        WartenHinweis: "Waiting for the sign-in …",
+        Fehlertext: fehler => fehler.UserMessage);
 }

@@ -16,5 +16,7 @@ public enum Zeitraum
     Tage90,
     Tage180,
     Tage365,
-    Alles
+    Alles,
+    /// <summary>Das laufende Jahr bis heute, ab dem 1. Januar.</summary>
+    JahrBisher
 }

@@ -19,6 +19,11 @@ public static class ZeitraumInfo
     public static DateTimeOffset? Beginn(this Zeitraum z, DateTimeOffset jetzt, TimeZoneInfo zone)
     {
         ArgumentNullException.ThrowIfNull(zone);
+        // Das laufende Jahr beginnt am 1. Januar des heutigen Datums in der Zone.
+        if (z == Zeitraum.JahrBisher)
+        {
+            return Ortszeit.Mitternacht(new DateTime(TimeZoneInfo.ConvertTime(jetzt, zone).Year, 1, 1), zone);
+        }
         if (z.Tage() is not { } tage)
         {
             return null;

@@ -27,10 +27,10 @@ public partial class VerbrauchFenster : Window
   /// series past the sixth, so later series share one colour.
   /// </summary>
   private static readonly string[] Farben = ["claude", "chatGPT", "kimi", "openRouter", "xai", "copilot", "faint"];
-  private static readonly Zeitraum[] Zeitraeume = [Zeitraum.Heute, Zeitraum.Woche, Zeitraum.Monat, Zeitraum.JahrBisher, Zeitraum.Jahr, Zeitraum.Alles];
+  private static readonly Zeitraum[] Zeitraeume = [Zeitraum.Heute, Zeitraum.Tage7, Zeitraum.Tage30, Zeitraum.JahrBisher, Zeitraum.Tage365, Zeitraum.Alles];
 
   private readonly VerbrauchsSammler _sammler;
-  private Zeitraum _zeitraum = Zeitraum.Monat;
+  private Zeitraum _zeitraum = Zeitraum.Tage30;
   private VerbrauchsAnsicht.Quellen _quelle = VerbrauchsAnsicht.Quellen.Claude;
   private Gewicht _gewicht = Gewicht.Gegenwert;
   private bool _anonym;
@@ -81,7 +81,7 @@ public partial class VerbrauchFenster : Window
     VerteilenBeschriftung.Text = Texte.VerbrauchVerteilenNach;
     // Gegenwert starts checked to match the initial value of _gewicht.
     _gewichtKnoepfe.Add(Segment("gewicht", Texte.VerbrauchGegenwert, true, () => GewichtSetzen(Gewicht.Gegenwert)));
-    _gewichtKnoepfe.Add(Segment("gewicht", Texte.VerbrauchRoheTokens, false, () => GewichtSetzen(Gewicht.RohToken)));
+    _gewichtKnoepfe.Add(Segment("gewicht", Texte.VerbrauchRoheTokens, false, () => GewichtSetzen(Gewicht.RohTokens)));
     foreach (var knopf in _gewichtKnoepfe)
     {
       knopf.ToolTip = Texte.VerbrauchVerteilenHinweis;
@@ -734,7 +734,7 @@ public partial class VerbrauchFenster : Window
         return;
       var info = _sammler.Info;
       var eingabe = new VerbrauchsBericht.Eingabe(ergebnis, DateTimeOffset.Now, TimeZoneInfo.Local,
-          Sprache.IstDeutsch ? BerichtSprache.Deutsch : BerichtSprache.Englisch, _anonym,
+          Sprache.IstDeutsch ? BerichtSprache.De : BerichtSprache.En, _anonym,
           info?.RueckwirkendAb, info?.GesichertSeit);
       // Building the report runs off the UI thread so the window stays responsive.
       var bericht = await Task.Run(() => html ? VerbrauchsBericht.Html(eingabe) : VerbrauchsBericht.Csv(eingabe));

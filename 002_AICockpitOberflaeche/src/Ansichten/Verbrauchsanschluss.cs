@@ -29,7 +29,7 @@ internal static class Verbrauchsanschluss
         // exists.
         if (_sammler != null) return;
 
-        var wege = new WindowsPathProvider();
+        var wege = new AICockpit.Core.Abstractions.PathProvider();
         var sammler = new VerbrauchsSammler(
             VerbrauchsArchiv.StandardOrdner,
             VerbrauchsOptionen.StandardPfad,
@@ -105,9 +105,9 @@ internal static class Verbrauchsanschluss
     {
         // History from the last 9600 seconds, about 2 hours 40 minutes, for both series.
         const double fuerJeneSekunden = 9600d;
-        foreach (var w in verlauf.Werte(UsageHistory.Series.ClaudeFiveHour, fuerJeneSekunden))
-            yield return (MessReihe.Fuenf, w);
-        foreach (var w in verlauf.Werte(UsageHistory.Series.ClaudeWeekly, fuerJeneSekunden))
-            yield return (MessReihe.Sieben, w);
+        foreach (var w in verlauf.Werte(UsageHistory.Series.ClaudeFiveHour, fuerJeneSekunden / 3600d))
+            yield return (MessReihe.Claude5h, w);
+        foreach (var w in verlauf.Werte(UsageHistory.Series.ClaudeWeekly, fuerJeneSekunden / 3600d))
+            yield return (MessReihe.Claude7d, w);
     }
 }

@@ -106,8 +106,8 @@ public abstract class Kartenmodell : INotifyPropertyChanged, IDisposable
             return null;
         }
 
-        // Both sparkline and forecast read the same six most recent values; with fewer than two
-        // there is no slope, so nothing is shown.
+        // Both sparkline and forecast read the values of the same last six hours; with fewer than
+        // two there is no slope, so nothing is shown.
         var werte = verlauf.Werte(serie, 6);
         if (werte.Count < 2)
         {

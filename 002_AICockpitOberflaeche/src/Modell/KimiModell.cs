@@ -100,7 +100,7 @@ public sealed class KimiModell : Kartenmodell
             }
             catch (ProviderError fehler) when (!Quellenzustand.IstAbbruch(fehler))
             {
-                if (fehler.Kind == ProviderErrorKind.NotSignedIn)
+                if (fehler.Kind == ProviderErrorKind.Unauthorized)
                 {
                     // A rejected key clears its half, while other errors keep the last balance on
                     // screen.
@@ -137,7 +137,7 @@ public sealed class KimiModell : Kartenmodell
             }
             catch (ProviderError fehler) when (!Quellenzustand.IstAbbruch(fehler))
             {
-                if (fehler.Kind == ProviderErrorKind.NotSignedIn)
+                if (fehler.Kind == ProviderErrorKind.Unauthorized)
                 {
                     _kontingent = null;
                     geraeumt = true;

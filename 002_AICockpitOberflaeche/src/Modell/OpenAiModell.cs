@@ -28,14 +28,15 @@ public sealed class OpenAiModell : Kartenmodell
     private const double AusreisserSchwelle = 1.8;
 
     private readonly ICredentialStore _zugangsdaten;
-    private readonly OpenAIUsageClient _abfrage = new();
+    private readonly OpenAIUsageClient _abfrage;
     private OAuszug.Snapshot? _stand;
 
-    public OpenAiModell(ICredentialStore zugangsdaten, Einstellungen einstellungen)
+    public OpenAiModell(ICredentialStore zugangsdaten, Einstellungen einstellungen, HttpClient? netz = null)
         : base("openai", Texte.AnbieterOpenAi, "openAI", einstellungen)
     {
         ArgumentNullException.ThrowIfNull(zugangsdaten);
         _zugangsdaten = zugangsdaten;
+        _abfrage = new OpenAIUsageClient(netz);
     }
 
     protected override double TaktSekunden => Einstellungen.OpenAIInterval;
@@ -62,7 +63,7 @@ public sealed class OpenAiModell : Kartenmodell
             // a future day has already been turned into null by Aufladetag.
             stand = await _abfrage.FetchAsync(schluessel, creditSince: Aufladetag, ct: abbruch).ConfigureAwait(true);
         }
-        catch (ProviderError fehler) when (fehler.Kind == ProviderErrorKind.NotSignedIn)
+        catch (ProviderError fehler) when (fehler.Kind == ProviderErrorKind.Unauthorized)
         {
             _stand = null;
             InhaltLeeren();
@@ -199,16 +200,27 @@ public sealed class OpenAiModell : Kartenmodell
 
     private void Bericht(Func<CostReport.Input, string> bauen, string endung, string filter)
     {
+        // Der Bericht ist ein vorläufiger Monatsstand, der Monat ist noch nicht abgelaufen.
+        var jetzt = DateTimeOffset.Now;
+        if (Berichtseingabe(jetzt) is not { } eingabe) return;
+
+        var sprache = eingabe.Sprache;
+        var grob = bauen(eingabe);
+        // The file name suggestion uses the same time stamp and language as the report content.
+        Berichtsexport.Sichern(grob, CostReport.SuggestedFilename(jetzt, sprache), endung, filter);
+    }
+
+    /// <summary>Die Eingabe der Berichte aus dem gehaltenen Stand; ohne Stand keine.</summary>
+    internal CostReport.Input? Berichtseingabe(DateTimeOffset jetzt)
+    {
         // The snapshot is read into a local once, so a concurrent refresh cannot mix two states
         // into one report.
         var stand = _stand;
-        if (stand is null) return;
+        if (stand is null) return null;
 
-        // Der Bericht ist ein vorläufiger Monatsstand, der Monat ist noch nicht abgelaufen.
-        var jetzt = DateTimeOffset.Now;
         // The month is the current one even if the snapshot was fetched earlier, since the report
         // covers the running month.
-        var eingabe = new CostReport.Input
+        return new CostReport.Input
         {
             GeneratedAt = jetzt,
             Month = jetzt,
@@ -223,11 +235,6 @@ public sealed class OpenAiModell : Kartenmodell
             // Der Bericht erscheint in der Sprache der Oberfläche.
             Sprache = Sprache.IstDeutsch ? BerichtSprache.De : BerichtSprache.En
         };
-
-        var sprache = eingabe.Sprache;
-        var grob = bauen(eingabe);
-        // The file name suggestion uses the same time stamp and language as the report content.
-        Berichtsexport.Sichern(grob, CostReport.SuggestedFilename(jetzt, sprache), endung, filter);
     }
 
     /// <summary>

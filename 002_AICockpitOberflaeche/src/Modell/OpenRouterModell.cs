@@ -49,7 +49,7 @@ public sealed class OpenRouterModell : Kartenmodell
         {
             stand = await _abfrage.StandAsync(schluessel, ct: abbruch).ConfigureAwait(true);
         }
-        catch (ProviderError fehler) when (fehler.Kind == ProviderErrorKind.NotSignedIn)
+        catch (ProviderError fehler) when (fehler.Kind == ProviderErrorKind.Unauthorized)
         {
             // Der Schlüssel ist nicht angekommen: Anzeige verwerfen und Zugangshinweis zeigen.
             _stand = null;

@@ -127,7 +127,7 @@ public sealed class SitzungenModell : Kartenmodell
             Werte.Add(new Wertzeile("", "", Texte.SitzungenWeitere(_sitzungen.Count - anzahl)));
     }
 
-    private static string Sitzungstitel(SessionActivity sitzung)
+    internal static string Sitzungstitel(SessionActivity sitzung)
     {
         if (!string.IsNullOrWhiteSpace(sitzung.Title)) return sitzung.Title;
         if (!string.IsNullOrWhiteSpace(sitzung.ProjectName)) return sitzung.ProjectName;

@@ -31,8 +31,8 @@ public sealed class VerbrauchsAnsicht
         _zone = zone;
         _jetzt = jetzt;
         // The equivalent value is used only for Claude and only when the full result is weighted
-        // raw; every other case counts raw tokens.
-        NachGegenwert = voll.Gewicht == Gewicht.RohTokens && quelle == Quellen.Claude;
+        // by equivalent; every other case counts raw tokens.
+        NachGegenwert = voll.Gewicht == Gewicht.Gegenwert && quelle == Quellen.Claude;
         var nurQuelle = voll.Nur(Kern(quelle));
         Ergebnis = nurQuelle.Gefiltert(zeitraum, jetzt, zone);
         // The pseudonyms are derived from the source-only set before the period filter, so a
@@ -173,9 +173,11 @@ public sealed class VerbrauchsAnsicht
         var startTag = stunden
             ? heute
             : Ortszeit.Lokal(ZeitraumInfo.Beginn(Zeitraum, _jetzt, _zone) ?? _jetzt, _zone).Date;
-        // Periods without a fixed length fall back to 30 day slots, so a longer period shows only
-        // its first 30 days and later bars are dropped as outside the window.
-        var anzahl = stunden ? 24 : ZeitraumInfo.Tage(Zeitraum) ?? 30; // ohne feste Länge: 30 Tage
+        // Year to date gets one slot per day from 1 January through today. Other periods without a
+        // fixed length fall back to 30 day slots, so a longer period shows only its first 30 days
+        // and later bars are dropped as outside the window.
+        var anzahl = stunden ? 24 : ZeitraumInfo.Tage(Zeitraum)
+            ?? (Zeitraum == Zeitraum.JahrBisher ? (heute - startTag).Days + 1 : 30); // ohne feste Länge: 30 Tage
         var slots = new Dictionary<string, double>[anzahl];
         for (var i = 0; i < anzahl; i++) slots[i] = new(StringComparer.Ordinal);
         foreach (var b in balken)

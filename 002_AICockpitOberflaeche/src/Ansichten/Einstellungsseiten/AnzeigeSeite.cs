@@ -153,8 +153,8 @@ internal static class AnzeigeSeite
             modell.Uebernehmen(Einstellungsbereich.Anzeige);
         });
         // Re-evaluated after every cost field edit and every budget edit. The total-cost switch
-        // can only be used when KostenRegel.GesamtAktiv allows it for the three cost values.
-        void Gesamtaktiv() => kostenschalter.IsEnabled = KostenRegel.GesamtAktiv(w.CostClaude, w.CostClaude2, w.CostChatGpt);
+        // can only be used when Gesamtkosten.HatFixkosten allows it for the three cost values.
+        void Gesamtaktiv() => kostenschalter.IsEnabled = Gesamtkosten.HatFixkosten([w.FixkostenClaudeEinsWert, w.FixkostenClaudeZweiWert, w.FixkostenChatGPTWert]);
         // Sets the switch's initial enabled state from the stored values before any edit happens.
         Gesamtaktiv();
         seite.Children.Add(Betragszeile(

@@ -306,7 +306,8 @@ internal sealed class Kontenansicht : ContentControl
 		}
 		StackPanel anmelden = new() { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 4) };
 		Button knopf = Bausteine.Knopf(Texte.ChatGptAnmelden, karte.AnmeldungAnfordern);
-		Button abmelden = Bausteine.Knopf(Texte.Abmelden, () => { karte.Abmelden(); Nachziehen(); });
+		Button abmelden = null!;
+		abmelden = Bausteine.Knopf(Texte.Abmelden, () => { karte.Abmelden(); Nachziehen(); });
 		void Nachziehen()
 		{
 			abmelden.Visibility = karte.Angemeldet ? Visibility.Visible : Visibility.Collapsed;

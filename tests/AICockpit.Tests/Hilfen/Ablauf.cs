@@ -1,0 +1,2 @@
+// Die Sprache der Oberfläche ist ein gemeinsamer Zustand: die Tests laufen nacheinander.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]

@@ -1,0 +1,102 @@
+using AICockpit.Core;
+using AICockpit.Core.Abstractions;
+using AICockpit.Oberflaeche.Modell;
+using AICockpit.Platform;
+
+namespace AICockpit.Tests;
+
+public sealed class HinweisdienstTests : IDisposable
+{
+    private readonly string _home = Directory.CreateTempSubdirectory("hinweise-").FullName;
+    private readonly Melder _melder = new();
+    private readonly Einstellungen _einstellungen = new();
+    private DateTimeOffset _jetzt = DateTimeOffset.UtcNow;
+
+    public void Dispose() => Directory.Delete(_home, true);
+
+    /// <summary>Hält die Mitteilungen fest, statt sie am Symbol zu zeigen.</summary>
+    private sealed class Melder : IMelder
+    {
+        public List<(string Titel, string Text, bool Dringend)> Mitteilungen { get; } = [];
+
+        public void Melden(string titel, string text, bool dringend) => Mitteilungen.Add((titel, text, dringend));
+    }
+
+    /// <summary>Ein Abruf der Karte, bis sie ihre Änderung gemeldet hat.</summary>
+    private static async Task AbrufenAsync(Kartenmodell karte)
+    {
+        var fertig = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        EventHandler gemeldet = (_, _) => fertig.TrySetResult();
+        karte.Geaendert += gemeldet;
+        karte.JetztAbrufen();
+        await fertig.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        karte.Geaendert -= gemeldet;
+    }
+
+    /// <summary>Die Kimi-Karte mit einem Coding-Kontingent, dessen Rest der Test vorgibt.</summary>
+    private (KimiModell Karte, Action<int> Verbraucht) Kimikarte()
+    {
+        var ablage = new InMemoryCredentialStore();
+        ablage.Write("token", "kimi-coding-token");
+        var verbraucht = 0;
+        var netz = new HttpClient(new AntwortHandler(_ => AntwortHandler.Json(
+            $$"""{"limit":100,"remaining":{{100 - verbraucht}}}""")));
+        return (new KimiModell(ablage, _einstellungen, netz), wert => verbraucht = wert);
+    }
+
+    private async Task<int> AnstiegMeldenAsync()
+    {
+        var (karte, verbraucht) = Kimikarte();
+        using var dienst = new Hinweisdienst(_einstellungen, _melder, () => _jetzt);
+        dienst.Beobachten(karte);
+
+        // The first state is taken silently; then 80 % crosses warn (75), 95 % critical (90).
+        foreach (var wert in new[] { 50, 80, 95, 96 })
+        {
+            verbraucht(wert);
+            await AbrufenAsync(karte);
+            _jetzt += TimeSpan.FromMinutes(11);
+        }
+        return _melder.Mitteilungen.Count;
+    }
+
+    [Fact]
+    public async Task LimitMeldetWarnungUndKritischJeEinmal()
+    {
+        await AnstiegMeldenAsync();
+
+        Assert.Equal([false, true], _melder.Mitteilungen.Select(m => m.Dringend));
+    }
+
+    [Fact]
+    public async Task OhneHinweiseKeineMitteilung()
+    {
+        _einstellungen.NotifyEnabled = false;
+
+        Assert.Equal(0, await AnstiegMeldenAsync());
+    }
+
+    [Fact]
+    public async Task WartendeSitzungMeldetEinmal()
+    {
+        var karte = new SitzungenModell(_einstellungen, new PathProvider(_home, Path.Combine(_home, "appdata")));
+        using var dienst = new Hinweisdienst(_einstellungen, _melder, () => _jetzt);
+        dienst.Beobachten(karte);
+        var transkript = Path.Combine(_home, ".claude", "projects", "-home-x-demo", "s1.jsonl");
+        Directory.CreateDirectory(Path.GetDirectoryName(transkript)!);
+        void Schreiben(int sekundenHer) => File.WriteAllText(transkript, $$$"""
+            {"type":"user","timestamp":"{{{DateTimeOffset.UtcNow.AddSeconds(-sekundenHer):o}}}","cwd":"/home/x/demo","message":{"role":"user","content":"los"}}
+
+            """);
+
+        // Working first, then waiting: a user line older than the idle span of 180 s.
+        Schreiben(10);
+        await AbrufenAsync(karte);
+        Schreiben(300);
+        await AbrufenAsync(karte);
+        await AbrufenAsync(karte);
+
+        Assert.Equal(SessionState.Waiting, Assert.Single(karte.Sitzungen).State);
+        Assert.Single(_melder.Mitteilungen);
+    }
+}
