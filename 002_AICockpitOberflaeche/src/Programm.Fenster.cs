@@ -410,7 +410,7 @@ public partial class Programm
             // Irrelevant sources get a completed null result, so the arrays stay index-aligned
             // with the sources.
             aufgaben[i] = Stoerungsanzeige.IstRelevant(quellen[i], demo, KarteZaehlt)
-                ? ProviderStatus.FetchAsync(quellen[i].Abfrage, cancellationToken: abbruch)
+                ? ProviderStatus.FetchAsync(quellen[i].Abfrage, ct: abbruch)
                 : Task.FromResult<ProviderStatus.Meldung?>(null);
         }
         // All fetches run in parallel; results are distributed only after all of them finish.

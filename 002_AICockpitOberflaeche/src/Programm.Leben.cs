@@ -1,5 +1,6 @@
 using System.Windows;
 using AICockpit.Core;
+using AICockpit.Oberflaeche.Design;
 using AICockpit.Oberflaeche.Infobereich;
 using AICockpit.Oberflaeche.Modell;
 using AICockpit.Oberflaeche.Ansichten;
@@ -135,14 +136,15 @@ public partial class Programm
         // Das Antippen der Zugangszeile öffnet die Einstellungen auf dem Konto
         // der Karte.
         Kartenmodell.ZugangOeffnen = kennung => EinstellungenZeigen(kennung);
+        // Der Demomodus steht vor dem ersten Abruf, sonst ginge jede Karte einmal ins Netz.
+        if (_einstellungen.DemoMode)
+        {
+            DemomodusAnwenden();
+        }
         foreach (var karte in _karten)
         {
             // Cards start only after every handler is attached, so no early change is lost.
             karte.Starten();
-        }
-        if (_einstellungen.DemoMode)
-        {
-            DemomodusAnwenden();
         }
         _ = StoerungsschleifeAsync(_stoerungsabbruch.Token);
         MinutentaktStarten();

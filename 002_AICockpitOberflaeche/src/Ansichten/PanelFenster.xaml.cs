@@ -132,10 +132,10 @@ public partial class PanelFenster : Window
             return;
         }
 
-        // Only Nahe and Überschritten get a warning colour. Every other Stufe falls back to the
+        // Only Warnung and Erreicht get a warning colour. Every other Stufe falls back to the
         // neutral resource keys below.
-        string? budgetSchlüssel = budget.Stufe is Stufe.Nahe ? "orange"
-            : budget.Stufe is Stufe.Überschritten ? "red" : null;
+        string? budgetSchlüssel = budget.Stufe is Stufe.Warnung ? "orange"
+            : budget.Stufe is Stufe.Erreicht ? "red" : null;
         Budgettext.Text = Texte.BudgetZeile(Texte.BudgetBetrag(budget.Ausgaben), Texte.BudgetGrenze(budget.Budget));
         Budgettext.ToolTip = Texte.BudgetAnteil(budget.Prozent);
         Budgettext.SetResourceReference(TextBlock.ForegroundProperty, budgetSchlüssel ?? "secondary");
