@@ -81,7 +81,7 @@ public sealed record OpenAICosts(
     DateTimeOffset FetchedAt);
 
 /// <summary>
-/// Anthropic API spend: today, this month and overall, with the lines and the daily series.
+/// Die API-Ausgaben bei Anthropic: heute, im Monat und insgesamt, mit den Posten und der Tagesreihe.
 /// </summary>
 public sealed record AnthropicCosts(
     decimal Today,
@@ -94,7 +94,7 @@ public sealed record AnthropicCosts(
     IReadOnlyList<UsageSample> Daily);
 
 /// <summary>
-/// One value of a series at one point in time.
+/// Ein Wert einer Reihe zu einem Zeitpunkt.
 /// </summary>
 public readonly record struct UsageSample(DateTimeOffset At, double Value);
 

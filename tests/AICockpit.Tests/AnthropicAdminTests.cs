@@ -49,17 +49,16 @@ public sealed class AnthropicAdminTests
             kosten.Daily.Select(w => (w.At.DateTime, w.Value)));
     }
 
-    [Theory]
-    [InlineData(HttpStatusCode.Unauthorized, "Anthropic-Admin-Schlüssel ungültig")]
-    [InlineData(HttpStatusCode.Forbidden, "Der Schlüssel darf keine Kostendaten lesen")]
-    public async Task Abgewiesener_Schluessel_meldet_Unauthorized_mit_Anthropic_Text(HttpStatusCode status, string anfang)
+    // Ein 401 räumt die Karte (ApiKartenTests); ein 403 nennt eigens den fehlenden Admin-Schlüssel.
+    [Fact]
+    public async Task Schluessel_ohne_Kostenrecht_meldet_Unauthorized_mit_Anthropic_Text()
     {
-        var handler = new AntwortHandler(_ => AntwortHandler.Json("""{"type":"error"}""", status));
+        var handler = new AntwortHandler(_ => AntwortHandler.Json("""{"type":"error"}""", HttpStatusCode.Forbidden));
 
         var fehler = await Assert.ThrowsAsync<ProviderError>(
             () => new AnthropicAdminClient(new HttpClient(handler)).FetchAsync("falsch", DateTimeOffset.Now));
 
         Assert.Equal(ProviderErrorKind.Unauthorized, fehler.Kind);
-        Assert.StartsWith(anfang, fehler.Detail);
+        Assert.StartsWith("Der Schlüssel darf keine Kostendaten lesen", fehler.Detail);
     }
 }

@@ -10,11 +10,12 @@ public sealed class CodexAppServerTests : IDisposable
 
     public void Dispose() => Directory.Delete(_ordner, true);
 
-    // Das Testskript ist ein Bash-Skript: unter Windows startet es nicht.
+    // Das Testskript ist ein Bash-Skript: unter Windows startet es nicht, der Test endet dort gleich.
     [Fact]
     [UnsupportedOSPlatform("windows")]
     public async Task AppServer_liefert_Kontingente_und_endet_beim_Entsorgen()
     {
+        if (OperatingSystem.IsWindows()) return;
         // Das Skript aus den Testdaten als ausführbares Programm in einen eigenen Ordner legen.
         string skript = Path.Combine(_ordner, "codex");
         File.Copy(Path.Combine(AppContext.BaseDirectory, "Daten", "codex-app-server.sh"), skript);

@@ -61,7 +61,7 @@ public sealed class CopilotModell : Kartenmodell
             _stand = stand;
             Aufzeichnen(UsageHistory.Series.CopilotAnfragen, stand.Anfragen);
         }
-        catch (ProviderError e) when ((e.Kind is ProviderErrorKind.Unauthorized or ProviderErrorKind.Unauthorized) && !Quellenzustand.IstAbbruch(e))
+        catch (ProviderError e) when ((e.Kind is ProviderErrorKind.Unauthorized) && !Quellenzustand.IstAbbruch(e))
         {
             // The name is dropped as well, since a new token may belong to another account.
             _nutzer = null;

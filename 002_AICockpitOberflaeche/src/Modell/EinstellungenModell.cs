@@ -313,13 +313,13 @@ public sealed class EinstellungenModell : IDisposable
     /// Die letzten Zeichen des abgelegten Schlüssels — damit man weiß, welcher gespeichert ist,
     /// ohne ihn lesen zu können.
     /// </summary>
-    public string? Schluesselvorschau(string kennung)
+    public string Schluesselvorschau(string kennung)
         => _zugangsdaten.Inspect(kennung) is CredentialLookup.Found found
             ? Kontenuebersicht.Vorschau(Encoding.UTF8.GetString(found.Data))
             : null;
 
     /// <summary>Die Karte, die zum Dienst gehört, falls es sie gibt.</summary>
-    public Kartenmodell? Karte(KontoDienst dienst)
+    public Kartenmodell Karte(KontoDienst dienst)
     {
         var kennung = Kontenuebersicht.Karte(dienst);
         // The match is ordinal and case-sensitive, so the card's Kennung must match exactly. When
