@@ -14,17 +14,6 @@ namespace AICockpit.Tests;
 /// </summary>
 public sealed class ApiKartenTests
 {
-    /// <summary>Ein Abruf, wie ihn das Programm anstößt; fertig ist er, wenn die Karte sich meldet.</summary>
-    private static async Task Abrufen(Kartenmodell karte)
-    {
-        var fertig = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        EventHandler gemeldet = (_, _) => fertig.TrySetResult();
-        karte.Geaendert += gemeldet;
-        karte.JetztAbrufen();
-        await fertig.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        karte.Geaendert -= gemeldet;
-    }
-
     private static InMemoryCredentialStore Ablage(string konto, string schluessel)
     {
         var ablage = new InMemoryCredentialStore();
@@ -64,7 +53,7 @@ public sealed class ApiKartenTests
     {
         var karte = new OpenAiModell(Ablage("openai-admin-key", "sk-admin"), new Einstellungen(),
             new HttpClient(new AntwortHandler(OpenAi)));
-        await Abrufen(karte);
+        await Kartenabruf.AbrufenAsync(karte);
         return karte;
     }
 
@@ -121,7 +110,7 @@ public sealed class ApiKartenTests
             """));
         var karte = new AnthropicModell(Ablage("anthropic-admin-key", "sk-ant-admin"), new Einstellungen(), new HttpClient(handler));
 
-        await Abrufen(karte);
+        await Kartenabruf.AbrufenAsync(karte);
 
         Assert.Null(karte.Fehler);
         Assert.Equal(Texte.Geld(4.25m, "USD"), Wert(karte, Texte.WertHeute));
@@ -141,7 +130,7 @@ public sealed class ApiKartenTests
         ablage.Write("kimi-coding-token", "kimi-coding-token");
         var karte = new KimiModell(ablage, new Einstellungen { KimiRegion = "china" }, new HttpClient(handler));
 
-        await Abrufen(karte);
+        await Kartenabruf.AbrufenAsync(karte);
 
         Assert.Null(karte.Fehler);
         Assert.Contains(handler.Anfragen, a => a.RequestUri!.Host == "api.moonshot.cn");
@@ -162,7 +151,7 @@ public sealed class ApiKartenTests
             """));
         var karte = new OpenRouterModell(Ablage("openrouter-api-key", "sk-or"), new Einstellungen(), new HttpClient(handler));
 
-        await Abrufen(karte);
+        await Kartenabruf.AbrufenAsync(karte);
 
         Assert.Null(karte.Fehler);
         Assert.Equal(Texte.Geld(0.5m, "USD"), Wert(karte, Texte.WertHeute));
@@ -187,7 +176,7 @@ public sealed class ApiKartenTests
         var einstellungen = new Einstellungen();
         var karte = new XaiModell(Ablage(CredentialAccount.XaiManagementKey, "xai-mgmt"), einstellungen, new HttpClient(handler));
 
-        await Abrufen(karte);
+        await Kartenabruf.AbrufenAsync(karte);
 
         Assert.Null(karte.Fehler);
         Assert.Equal("Bearer xai-mgmt", handler.Anfragen[0].Headers.Authorization!.ToString());
@@ -201,7 +190,7 @@ public sealed class ApiKartenTests
         // Ein eingestelltes Team gilt ohne Frage nach den Teams.
         einstellungen.XaiTeamId = "team-9";
         handler.Anfragen.Clear();
-        await Abrufen(karte);
+        await Kartenabruf.AbrufenAsync(karte);
 
         Assert.DoesNotContain(handler.Anfragen, a => a.RequestUri == XAIClient.TeamsUrl);
         Assert.Contains(handler.Anfragen, a => a.RequestUri == XAIClient.GuthabenUrl("team-9"));
@@ -219,7 +208,7 @@ public sealed class ApiKartenTests
                 """));
         var karte = new CopilotModell(Ablage("github-token", "github_pat_x"), new Einstellungen(), new HttpClient(handler));
 
-        await Abrufen(karte);
+        await Kartenabruf.AbrufenAsync(karte);
 
         Assert.Null(karte.Fehler);
         Assert.Contains(handler.Anfragen, a => a.RequestUri == CopilotClient.KreditUrl("octo"));
@@ -238,7 +227,7 @@ public sealed class ApiKartenTests
             """));
         var karte = new DeepSeekModell(Ablage("deepseek-api-key", "sk-ds"), new Einstellungen(), new HttpClient(handler));
 
-        await Abrufen(karte);
+        await Kartenabruf.AbrufenAsync(karte);
 
         Assert.Null(karte.Fehler);
         Assert.Equal(Texte.Geld(110m, "CNY"), Wert(karte, Texte.WertGuthaben));
@@ -274,7 +263,7 @@ public sealed class ApiKartenTests
         ablage.Write("   ", konto);
         var karte = bau(ablage, new Einstellungen(), new HttpClient(handler));
 
-        await Abrufen(karte);
+        await Kartenabruf.AbrufenAsync(karte);
 
         Assert.Empty(handler.Anfragen);
         Assert.Equal(ohneSchluessel, karte.Fehler);
@@ -291,7 +280,7 @@ public sealed class ApiKartenTests
         var handler = new AntwortHandler(_ => AntwortHandler.Json("""{"error":{"message":"invalid key"}}""", HttpStatusCode.Unauthorized));
         var karte = bau(Ablage(konto, "falsch"), new Einstellungen(), new HttpClient(handler));
 
-        await Abrufen(karte);
+        await Kartenabruf.AbrufenAsync(karte);
 
         Assert.NotEmpty(handler.Anfragen);
         Assert.True(karte.ZeigtZugangshinweis);
@@ -312,11 +301,11 @@ public sealed class ApiKartenTests
             return antwort;
         });
         var karte = new DeepSeekModell(Ablage("deepseek-api-key", "sk-ds"), new Einstellungen(), new HttpClient(handler));
-        await Abrufen(karte);
+        await Kartenabruf.AbrufenAsync(karte);
 
         gedrosselt = true;
         var vorher = DateTimeOffset.UtcNow;
-        await Abrufen(karte);
+        await Kartenabruf.AbrufenAsync(karte);
 
         // Die Karte wartet mindestens die genannten 800 Sekunden (der Takt allein wären 300).
         Assert.True(karte.Zustand.NaechsterVersuch >= vorher.AddSeconds(799));

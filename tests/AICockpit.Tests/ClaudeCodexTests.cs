@@ -131,7 +131,7 @@ public sealed class ClaudeCodexTests : IDisposable
         });
         using var karte = new CodexModell(new Einstellungen(), ablage, new PathProvider(_home, _home), new HttpClient(handler));
 
-        await AbrufenAsync(karte);
+        await Kartenabruf.AbrufenAsync(karte);
 
         Assert.Null(karte.Fehler);
         Assert.Equal("konto-1", handler.Anfragen[0].Headers.GetValues("ChatGPT-Account-Id").Single());
@@ -158,7 +158,7 @@ public sealed class ClaudeCodexTests : IDisposable
         var einstellungen = new Einstellungen { CodexBinaryPath = Path.Combine(_home, "fehlt", "codex") };
         using var karte = new CodexModell(einstellungen, new InMemoryCredentialStore(), new PathProvider(_home, _home), new HttpClient(handler));
 
-        await AbrufenAsync(karte);
+        await Kartenabruf.AbrufenAsync(karte);
 
         Assert.Empty(handler.Anfragen);
         Assert.False(karte.Angemeldet);
@@ -233,7 +233,7 @@ public sealed class ClaudeCodexTests : IDisposable
         });
         using var karte = new CodexModell(new Einstellungen(), ablage, new PathProvider(_home, _home), new HttpClient(handler));
 
-        await AbrufenAsync(karte);
+        await Kartenabruf.AbrufenAsync(karte);
 
         Assert.Equal(1, erneuerungen);
         Assert.Equal(neu, ablage.ReadCodexToken()!.AccessToken);
@@ -248,15 +248,6 @@ public sealed class ClaudeCodexTests : IDisposable
             Assert.True(karte.ZeigtZugangshinweis);
             Assert.Empty(karte.Zeilen);
         }
-    }
-
-    /// <summary>Ein Abruf außer der Reihe; fertig, sobald die Karte ihn meldet.</summary>
-    private static async Task AbrufenAsync(Kartenmodell karte)
-    {
-        var fertig = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        karte.Geaendert += (_, _) => fertig.TrySetResult();
-        karte.JetztAbrufen();
-        await fertig.Task.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
     /// <summary>Ein unsigniertes JWT mit der gegebenen Nutzlast.</summary>

@@ -22,17 +22,6 @@ public sealed class HinweisdienstTests : IDisposable
         public void Melden(string titel, string text, bool dringend) => Mitteilungen.Add((titel, text, dringend));
     }
 
-    /// <summary>Ein Abruf der Karte, bis sie ihre Änderung gemeldet hat.</summary>
-    private static async Task AbrufenAsync(Kartenmodell karte)
-    {
-        var fertig = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        EventHandler gemeldet = (_, _) => fertig.TrySetResult();
-        karte.Geaendert += gemeldet;
-        karte.JetztAbrufen();
-        await fertig.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        karte.Geaendert -= gemeldet;
-    }
-
     /// <summary>Die Kimi-Karte mit einem Coding-Kontingent, dessen Rest der Test vorgibt.</summary>
     private (KimiModell Karte, Action<int> Verbraucht) Kimikarte()
     {
@@ -54,7 +43,7 @@ public sealed class HinweisdienstTests : IDisposable
         foreach (var wert in new[] { 50, 80, 95, 96 })
         {
             verbraucht(wert);
-            await AbrufenAsync(karte);
+            await Kartenabruf.AbrufenAsync(karte);
             _jetzt += TimeSpan.FromMinutes(11);
         }
         return _melder.Mitteilungen.Count;
@@ -91,10 +80,10 @@ public sealed class HinweisdienstTests : IDisposable
 
         // Working first, then waiting: a user line older than the idle span of 180 s.
         Schreiben(10);
-        await AbrufenAsync(karte);
+        await Kartenabruf.AbrufenAsync(karte);
         Schreiben(300);
-        await AbrufenAsync(karte);
-        await AbrufenAsync(karte);
+        await Kartenabruf.AbrufenAsync(karte);
+        await Kartenabruf.AbrufenAsync(karte);
 
         Assert.Equal(SessionState.Waiting, Assert.Single(karte.Sitzungen).State);
         Assert.Single(_melder.Mitteilungen);
