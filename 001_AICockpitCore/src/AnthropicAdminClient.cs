@@ -45,6 +45,8 @@ public sealed class AnthropicAdminClient(HttpClient? client = null)
                     .ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture)),
                 "bucket_width=1d",
                 "limit=31",
+                // Only grouped by description does each result name what it was spent on.
+                "group_by[]=description",
             };
             // The page token exists only after a response has returned one, so the first request
             // goes out without it.

@@ -28,8 +28,10 @@ public sealed class AnthropicAdminTests
             {"data":[{"starting_at":"{{Mittag(6, 15)}}","results":[{"amount":"150","currency":"USD","description":"Claude Haiku"}]}],
              "has_more":false,"next_page":null}
             """;
-        var handler = new AntwortHandler(anfrage => AntwortHandler.Json(
-            anfrage.RequestUri!.Query.Contains("page=seite-2") ? seite2 : seite1));
+        // Ohne Gruppierung nach description nennt die API keine Zeilen; der Abruf muss sie erbitten.
+        var handler = new AntwortHandler(anfrage => !anfrage.RequestUri!.Query.Contains("group_by[]=description")
+            ? AntwortHandler.Json("{}", HttpStatusCode.BadRequest)
+            : AntwortHandler.Json(anfrage.RequestUri.Query.Contains("page=seite-2") ? seite2 : seite1));
         var jetzt = new DateTimeOffset(new DateTime(2025, 6, 15, 18, 0, 0, DateTimeKind.Local));
 
         var kosten = await new AnthropicAdminClient(new HttpClient(handler)).FetchAsync("sk-ant-admin-test", jetzt);

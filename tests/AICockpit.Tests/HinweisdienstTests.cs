@@ -22,25 +22,25 @@ public sealed class HinweisdienstTests : IDisposable
         public void Melden(string titel, string text, bool dringend) => Mitteilungen.Add((titel, text, dringend));
     }
 
-    /// <summary>Die Kimi-Karte mit einem Coding-Kontingent, dessen Rest der Test vorgibt.</summary>
+    /// <summary>Die Kimi-Karte mit einem Coding-Kontingent von 1000, dessen Verbrauch der Test vorgibt.</summary>
     private (KimiModell Karte, Action<int> Verbraucht) Kimikarte()
     {
         var ablage = new InMemoryCredentialStore();
         ablage.Write("token", "kimi-coding-token");
         var verbraucht = 0;
         var netz = new HttpClient(new AntwortHandler(_ => AntwortHandler.Json(
-            $$"""{"limit":100,"remaining":{{100 - verbraucht}}}""")));
+            $$"""{"limit":1000,"remaining":{{1000 - verbraucht}}}""")));
         return (new KimiModell(ablage, _einstellungen, netz), wert => verbraucht = wert);
     }
 
-    private async Task<int> AnstiegMeldenAsync()
+    private async Task<int> AnstiegMeldenAsync(int[]? werte = null)
     {
         var (karte, verbraucht) = Kimikarte();
         using var dienst = new Hinweisdienst(_einstellungen, _melder, () => _jetzt);
         dienst.Beobachten(karte);
 
         // The first state is taken silently; then 80 % crosses warn (75), 95 % critical (90).
-        foreach (var wert in new[] { 50, 80, 95, 96 })
+        foreach (var wert in werte ?? [500, 800, 950, 960])
         {
             verbraucht(wert);
             await Kartenabruf.AbrufenAsync(karte);
@@ -63,6 +63,15 @@ public sealed class HinweisdienstTests : IDisposable
         _einstellungen.NotifyEnabled = false;
 
         Assert.Equal(0, await AnstiegMeldenAsync());
+    }
+
+    [Fact]
+    public async Task VerbleibendAnzeigeMisstUngerundetWieVerbraucht()
+    {
+        _einstellungen.ProzentAnzeige = ProzentAnzeigeRegel.RohwertVerbleibend;
+
+        // 74.6 % used shows as 25 % left, yet stays under the warning at 75 %.
+        Assert.Equal(0, await AnstiegMeldenAsync([500, 746]));
     }
 
     [Fact]

@@ -110,14 +110,11 @@ internal sealed class Hinweisdienst : IDisposable
     {
         var warn = _einstellungen.WarnThreshold;
         var kritisch = _einstellungen.CriticalThreshold;
-        var verbleibend = ProzentAnzeigeRegel.AusRohwert(_einstellungen.ProzentAnzeige) == ProzentAnzeige.Verbleibend;
         foreach (var zeile in karte.Zeilen)
         {
             var schluessel = karte.Kennung + "|" + zeile.Titel;
-            // A row carries the displayed value; with the remaining share shown, the used share is
-            // its counterpart.
-            var verbraucht = verbleibend ? 100 - zeile.Prozent : zeile.Prozent;
-            var stufe = NotificationGate.LevelFor(verbraucht, warn, kritisch);
+            // Like the row's colour, the thresholds compare the unrounded used share, whatever the display.
+            var stufe = NotificationGate.LevelFor(zeile.Verbraucht, warn, kritisch);
             // The gate is asked even with notifications off, so switching them on later does not
             // bring up an old crossing.
             if (_gate.Rise("stufe|" + schluessel, stufe, jetzt, basis) && _einstellungen.NotifyEnabled)

@@ -17,6 +17,7 @@ public sealed class Limitzeile
         ArgumentNullException.ThrowIfNull(fenster);
         Titel = titel;
         Prozent = ProzentAnzeigeRegel.Wert(anzeige, fenster.UsedPercent);
+        Verbraucht = fenster.UsedPercent;
         ProzentText = Texte.AnteilMitWort(fenster.UsedPercent, anzeige);
         // Thresholds compare the raw used percent, not the displayed value, so inverted display
         // does not change the colour.
@@ -86,6 +87,9 @@ public sealed class Limitzeile
     public string Titel { get; }
 
     public double Prozent { get; }
+
+    /// <summary>Der verbrauchte Anteil ungerundet, an dem die Schwellen messen — gleich welche Anzeige.</summary>
+    internal double Verbraucht { get; }
 
     public string ProzentText { get; }
     public string Farbschluessel { get; }
