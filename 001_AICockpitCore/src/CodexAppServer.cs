@@ -131,10 +131,10 @@ namespace AICockpit.Core
                 // because it was launched with no token.
                 await vorgang.WaitAsync(cancellationToken).ConfigureAwait(false);
             }
-            catch
+            catch when (vorgang.IsFaulted)
             {
-                // On failure or cancellation the shared start task is forgotten, but only if it is
-                // still the one awaited, so a newer start by another caller survives.
+                // On failure the shared start task is forgotten, but only if it is still the one
+                // awaited, so a newer start by another caller survives; a cancelled wait leaves it.
                 await tor.WaitAsync(CancellationToken.None).ConfigureAwait(false);
                 try
                 {

@@ -16,11 +16,7 @@ public sealed class CodexAppServerTests : IDisposable
     public async Task AppServer_liefert_Kontingente_und_endet_beim_Entsorgen()
     {
         if (OperatingSystem.IsWindows()) return;
-        // Das Skript aus den Testdaten als ausführbares Programm in einen eigenen Ordner legen.
-        string skript = Path.Combine(_ordner, "codex");
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "Daten", "codex-app-server.sh"), skript);
-        File.SetUnixFileMode(skript, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        var dienst = new CodexAppServer(skript);
+        var dienst = new CodexAppServer(Skript());
 
         var limits = await dienst.ReadLimitsAsync();
 
@@ -40,6 +36,33 @@ public sealed class CodexAppServerTests : IDisposable
             await Task.Delay(50);
         }
         Assert.False(Laeuft(pid));
+    }
+
+    [Fact]
+    [UnsupportedOSPlatform("windows")]
+    public async Task Abgebrochenes_Warten_laesst_den_Start_fuer_den_naechsten_Abruf_stehen()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        File.WriteAllText(Path.Combine(_ordner, "langsam"), "");
+        using var dienst = new CodexAppServer(Skript());
+        using var abbruch = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
+
+        // Der erste Abruf gibt das Warten auf, während der Dienst noch initialisiert.
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => dienst.ReadLimitsAsync(abbruch.Token));
+        var limits = await dienst.ReadLimitsAsync();
+
+        Assert.Equal("plus", limits.PlanType);
+        Assert.Single(File.ReadAllLines(Path.Combine(_ordner, "pid")));
+    }
+
+    /// <summary>Legt das Skript aus den Testdaten als ausführbares Programm in den eigenen Ordner.</summary>
+    [UnsupportedOSPlatform("windows")]
+    private string Skript()
+    {
+        string skript = Path.Combine(_ordner, "codex");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "Daten", "codex-app-server.sh"), skript);
+        File.SetUnixFileMode(skript, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        return skript;
     }
 
     private static bool Laeuft(int pid)

@@ -2,14 +2,25 @@
 # Spielt "codex app-server --stdio" für die Tests: je Zeile eine JSON-RPC-Nachricht, je Anfrage eine
 # Antwortzeile mit derselben id. Mitteilungen (ohne id) bleiben unbeantwortet.
 [[ "$1 $2" == "app-server --stdio" ]] || exit 2
-# Die eigene Prozessnummer neben das Skript legen: der Test prüft damit, dass der Prozess endet.
-echo $$ > "$(dirname "$0")/pid"
+# Die eigene Prozessnummer neben das Skript anhängen: der Test prüft damit, dass der Prozess endet
+# und dass nur einer gestartet wurde.
+echo $$ >> "$(dirname "$0")/pid"
+bereit=
 while IFS= read -r zeile; do
+  [[ $zeile =~ \"method\":\"([^\"]+)\" ]] || continue
+  methode=${BASH_REMATCH[1]}
+  [[ $methode == initialized ]] && bereit=1
   [[ $zeile =~ \"id\":([0-9]+) ]] || continue
   id=${BASH_REMATCH[1]}
-  [[ $zeile =~ \"method\":\"([^\"]+)\" ]] || continue
-  case ${BASH_REMATCH[1]} in
+  # Vor der Mitteilung "initialized" beantwortet der Dienst nur "initialize".
+  if [[ -z $bereit && $methode != initialize ]]; then
+    echo "{\"id\":$id,\"error\":{\"code\":-32002,\"message\":\"nicht initialisiert\"}}"
+    continue
+  fi
+  case $methode in
     initialize)
+      # Liegt "langsam" neben dem Skript, dauert der Start eine Sekunde.
+      [[ -e "$(dirname "$0")/langsam" ]] && sleep 1
       echo "{\"id\":$id,\"result\":{\"userAgent\":\"codex-test/0.0\"}}" ;;
     account/rateLimits/read)
       # Erst eine Mitteilung des Dienstes, dann die Antwort.
