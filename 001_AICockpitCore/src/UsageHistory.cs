@@ -327,7 +327,9 @@ public sealed class UsageHistory
         if (!double.TryParse(vText, NumberStyles.Float, CultureInfo.InvariantCulture, out double v)) { return null; }
         // Seconds with a fraction are kept to the millisecond. For example, 1778227701.5 becomes
         // 1778227701500 ms.
-        DateTimeOffset zeitpunkt = DateTimeOffset.FromUnixTimeMilliseconds((long)Math.Round(atSekunden * 1000, MidpointRounding.AwayFromZero));
+        double atMillis = Math.Round(atSekunden * 1000, MidpointRounding.AwayFromZero);
+        if (!(atMillis >= DateTimeOffset.MinValue.ToUnixTimeMilliseconds() && atMillis <= DateTimeOffset.MaxValue.ToUnixTimeMilliseconds())) { return null; }
+        DateTimeOffset zeitpunkt = DateTimeOffset.FromUnixTimeMilliseconds((long)atMillis);
         return new UsageSample(zeitpunkt, v);
     }
 

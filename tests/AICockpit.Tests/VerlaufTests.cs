@@ -40,11 +40,12 @@ public sealed class VerlaufTests : IDisposable
     [Fact]
     public void Verlauf_ueberspringt_unlesbare_Zeile()
     {
-        // Mittendrin eine abgebrochene Zeile, wie sie ein Absturz beim Anhängen hinterlässt.
+        // Mittendrin eine abgebrochene Zeile, wie sie ein Absturz beim Anhängen hinterlässt, und
+        // eine Zeit in Millisekunden statt Sekunden, die weit hinter jedem Datum liegt.
         long vorher = Jetzt.AddMinutes(-10).ToUnixTimeSeconds();
         long nachher = Jetzt.ToUnixTimeSeconds();
         File.WriteAllText(Path.Combine(_ordner, "codex-5h.jsonl"),
-            $"{{\"at\":{vorher},\"v\":12.5}}\n{{\"at\":{vorher + 60},\"v\":\n{{\"at\":{nachher},\"v\":14}}\n");
+            $"{{\"at\":{vorher},\"v\":12.5}}\n{{\"at\":{vorher + 60},\"v\":\n{{\"at\":{(vorher + 120) * 1000},\"v\":13}}\n{{\"at\":{nachher},\"v\":14}}\n");
 
         var werte = new UsageHistory(_ordner).Samples(UsageHistory.Series.CodexFiveHour);
 
