@@ -122,14 +122,14 @@ public sealed class AnthropicAdminClient(HttpClient? client = null)
             }
         }
 
-        decimal insgesamt = 0, monat = 0, woche = 0;
-        DateTimeOffset? letztesMitVerbrauch = null;
+        decimal insgesamt = 0, monat = 0, heute = 0;
+        DateTimeOffset? erstesMitVerbrauch = null;
         foreach ((DateTimeOffset tag, decimal dollar) in tagessummen)
         {
             insgesamt += dollar;
             if (tag >= monatsbeginn) monat += dollar;
-            if (tag >= tagDesJetzt) woche += dollar;
-            if (dollar > 0 && (letztesMitVerbrauch is null || tag < letztesMitVerbrauch)) letztesMitVerbrauch = tag;
+            if (tag >= tagDesJetzt) heute += dollar;
+            if (dollar > 0 && (erstesMitVerbrauch is null || tag < erstesMitVerbrauch)) erstesMitVerbrauch = tag;
         }
 
         // The history runs in ascending day order. Amounts become double here, so precision may be
@@ -150,7 +150,7 @@ public sealed class AnthropicAdminClient(HttpClient? client = null)
             ? rechts.Month.CompareTo(links.Month)
             : rechts.Total.CompareTo(links.Total));
 
-        return new AnthropicCosts(woche, monat, insgesamt, letztesMitVerbrauch,
+        return new AnthropicCosts(heute, monat, insgesamt, erstesMitVerbrauch,
             waehrung ?? "USD", jetzt, benennungen, verlauf);
     }
 
