@@ -5,7 +5,7 @@ using AICockpit.Core;
 namespace AICockpit.Oberflaeche.Modell;
 
 /// <summary>
-/// Die reine Berechnung hinter der Kennzahlen-Reihe (Schritte 505–518): welche
+/// Die reine Berechnung hinter der Kennzahlen-Reihe: welche
 /// Kennzahl zu welcher Kachelkennung gehört, in welcher Reihenfolge die Kacheln
 /// stehen, welche gerade versteckt sind — und die 8-Kachel-Obergrenze. Rein,
 /// ohne UI und ohne Speicher.
@@ -84,7 +84,7 @@ internal static class Kennzahlenauswahl
         return reihe;
     }
 
-    /// <summary>Die gespeicherten versteckten Kacheln als Kennungsmenge — nur bekannte (Schritt 512).</summary>
+    /// <summary>Die gespeicherten versteckten Kacheln als Kennungsmenge — nur bekannte.</summary>
     internal static System.Collections.Generic.HashSet<string> Versteckt(string gespeichert)
     {
         var versteckt = new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
@@ -102,7 +102,7 @@ internal static class Kennzahlenauswahl
     /// <summary>
     /// Die sichtbaren Kennzahlen in Kachelreihenfolge, nach Kachelkennung
     /// gruppiert; Kennzahlen ohne Kachelkennung kommen ans Ende. Darüber die
-    /// feste Obergrenze (Schritt 518).
+    /// feste Obergrenze.
     /// </summary>
     internal static System.Collections.Generic.List<Kennzahl> Anordnen(
         System.Collections.Generic.IEnumerable<Kennzahl> vorhanden,

@@ -15,10 +15,10 @@ internal sealed record Kennzahlenbeitrag(
 
 /// <summary>
 /// Das Gedächtnis der Kennzahl-Kacheln: was eine Quelle zuletzt hergab, bleibt
-/// stehen und verblasst (Schritt 509), solange die Quelle gerade nichts liefert,
+/// stehen und verblasst, solange die Quelle gerade nichts liefert,
 /// aber weiter Zugang hat — bis sie sich erholt. Die Sitzungen veralten nie.
 /// Zuletzt wird nach Reihenfolge und versteckten Kacheln angeordnet
-/// (Obergrenze acht, Schritt 518).
+/// (Obergrenze acht).
 /// </summary>
 internal sealed class Kennzahlengedaechtnis
 {
@@ -61,7 +61,7 @@ internal sealed class Kennzahlengedaechtnis
 
     /// <summary>
     /// Die Kachelbeiträge dieses Durchgangs einsammeln, das Gedächtnis
-    /// nachführen und die Kennzahlen anordnen (Schritt 511).
+    /// nachführen und die Kennzahlen anordnen.
     /// </summary>
     internal System.Collections.Generic.List<Kennzahl> Zusammenstellen(
         System.Collections.Generic.IEnumerable<Kennzahlenbeitrag> beitraege, string reihenfolge, string versteckt)
@@ -103,8 +103,7 @@ internal sealed class Kennzahlengedaechtnis
                 continue;
             }
             // Die Quelle liefert den Schritt gerade nicht: die bekannten
-            // Kennzahlen bleiben stehen, verblassen und warnen nicht mehr
-            // (Schritt 509).
+            // Kennzahlen bleiben stehen, verblassen und warnen nicht mehr.
             alle = alle.Concat(Gemerkte(beitrag.Kennung).Select(k => k with { Warnt = false, Veraltet = true }));
         }
         return Kennzahlenauswahl.Anordnen(alle, reihenfolge, versteckt);

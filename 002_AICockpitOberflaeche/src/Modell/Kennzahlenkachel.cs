@@ -1,7 +1,7 @@
 namespace AICockpit.Oberflaeche.Modell;
 
 /// <summary>
-/// Die festen Kennungen der neun Kennzahlenkacheln (Schritt 461) — je ein
+/// Die festen Kennungen der neun Kennzahlenkacheln — je ein
 /// Wert hinter einer Datenquelle, die das Cockpit schon beobachtet. Die
 /// <b>Vorgabereihenfolge</b> ist die, in der die Kacheln ohne gespeicherte
 /// Reihenfolge stehen.
