@@ -50,8 +50,8 @@ internal static class Budgetbremse
         }
         // The level comes from the reported month values, not from the api amount shown. With no
         // value it falls back to the enum default.
-        Kostenbremse.Stufe stufe = Kostenbremse.Ausgaben(werte, jetzt) is { } andere
-            ? Kostenbremse.Einstufen(andere, budget)
+        Kostenbremse.Stufe stufe = Kostenbremse.Ausgaben(werte, jetzt) is { } ausgaben
+            ? Kostenbremse.Einstufen(ausgaben, budget)
             : default;
         // Prozent can exceed 100 while Anteil stays capped. For example, spending 150 against 100
         // gives 150 percent and a share of 1.0.

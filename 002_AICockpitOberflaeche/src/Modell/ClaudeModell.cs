@@ -83,8 +83,8 @@ public sealed class ClaudeModell : Kartenmodell
         get
         {
             if (_limits is not { } limits) yield break;
-            if (limits.FiveHour is { } bundle)
-                yield return new Ringwert(Kennung + "-5h", Texte.KennzahlFenster(Titel, Texte.KurzFuenfStunden), bundle.UsedPercent);
+            if (limits.FiveHour is { } fuenf)
+                yield return new Ringwert(Kennung + "-5h", Texte.KennzahlFenster(Titel, Texte.KurzFuenfStunden), fuenf.UsedPercent);
             if (limits.Weekly is { } week)
                 yield return new Ringwert(Kennung + "-7d", Texte.KennzahlFenster(Titel, Texte.KurzSiebenTage), week.UsedPercent);
         }
@@ -132,7 +132,7 @@ public sealed class ClaudeModell : Kartenmodell
         if (_limits is not { } limits) return zeilen.Append('\n').Append(Fehler ?? Texte.KurzinfoWirdGeladen).ToString();
         if (limits.IsEmpty) return zeilen.Append('\n').Append(Texte.KurzinfoKeineKontingente).ToString();
 
-        if (limits.FiveHour is { } bundle) zeilen.Append('\n').Append(Zeile(Texte.FensterFuenfStunden, bundle));
+        if (limits.FiveHour is { } fuenf) zeilen.Append('\n').Append(Zeile(Texte.FensterFuenfStunden, fuenf));
         if (limits.Weekly is { } week) zeilen.Append('\n').Append(Zeile(Texte.FensterSiebenTage, week));
         foreach (var scoped in limits.WeeklyScoped)
             zeilen.Append('\n').Append(Zeile(Texte.FensterSiebenTageModell(scoped.Label), scoped));
@@ -353,7 +353,7 @@ public sealed class ClaudeModell : Kartenmodell
     {
         // The status text doubles as a progress note while the browser sign-in is open.
         Fehlschlag(Texte.AnmeldungLaeuft);
-        MeldenOeffentlich();
+        Melden();
         try
         {
             var tokens = await _anmeldedienst.SignInAsync(uri => UrlOeffner.Oeffnen(uri), _anmeldeabbruch.Token).ConfigureAwait(true);
@@ -369,7 +369,7 @@ public sealed class ClaudeModell : Kartenmodell
         catch (Exception ex) when (Quellenzustand.IstAbbruch(ex)) { Fehler = null; }
         catch (ProviderError ex) { Fehlschlag(Texte.AnmeldungFehlgeschlagen(Texte.Fehlertext(ex))); }
         catch (Exception ex) { Fehlschlag(Texte.AnmeldungFehlgeschlagen(ex.Message)); }
-        finally { MeldenOeffentlich(); }
+        finally { Melden(); }
     }
 
     /// <summary>Vergisst die hinterlegten Tokens.</summary>
@@ -384,7 +384,7 @@ public sealed class ClaudeModell : Kartenmodell
         KennzahlZugang = false;
         ZugangszustandLesen();
         Fehlschlag(Texte.NichtAngemeldet);
-        MeldenOeffentlich();
+        Melden();
     }
 
     /// <summary>Prüft, ob unter dem konfigurierten Schlüssel Tokens hinterlegt sind.</summary>
@@ -439,8 +439,6 @@ public sealed class ClaudeModell : Kartenmodell
         Melden(nameof(Kurzinfo));
         base.Melden();
     }
-
-    private void MeldenOeffentlich() => Melden();
 
     /// <summary>Bricht eine noch laufende Browser-Anmeldung ab.</summary>
     public override void Dispose()

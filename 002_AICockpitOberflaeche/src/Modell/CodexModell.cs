@@ -439,7 +439,7 @@ public sealed class CodexModell : Kartenmodell
         // account.
         _guthabenFaellig = DateTimeOffset.MinValue;
         Fehler = null;
-        MeldenOeffentlich();
+        Melden();
         JetztAbrufen();
     }
     public void Abmelden()
@@ -457,7 +457,7 @@ public sealed class CodexModell : Kartenmodell
         _guthabenFaellig = DateTimeOffset.MinValue;
         InhaltLeeren();
         Fehlschlag(Texte.NichtAngemeldet);
-        MeldenOeffentlich();
+        Melden();
         JetztAbrufen();
     }
     private void ZugangszustandLesen()
@@ -507,7 +507,6 @@ public sealed class CodexModell : Kartenmodell
         Melden(nameof(ZeigtBefehle));
         base.Melden();
     }
-    private void MeldenOeffentlich() => Melden();
 
     public override void DemowerteZeigen()
     {

@@ -93,8 +93,8 @@ public sealed class CopilotModell : Kartenmodell
             Werte.Add(new Wertzeile(Sprache.AusDemKern(posten.Modell),
                 Texte.CopilotAnfragenzahl(posten.Anfragen)));
         }
-        if (stand.Zuruecksetzung is { } frueher)
-            Werte.Add(new Wertzeile(Texte.CopilotZaehlerBeginntNeu(Texte.CopilotStichtag(frueher)), string.Empty));
+        if (stand.Zuruecksetzung is { } stichtag)
+            Werte.Add(new Wertzeile(Texte.CopilotZaehlerBeginntNeu(Texte.CopilotStichtag(stichtag)), string.Empty));
         // Always shown, even when no requests were counted.
         Werte.Add(new Wertzeile(Texte.CopilotNurPrivateAbos, string.Empty));
         Kurzfassung = stand.Betrag > 0m

@@ -43,7 +43,7 @@ public sealed class KimiModell : Kartenmodell
     protected override double TaktSekunden => Einstellungen.KimiInterval;
 
     /// <summary>
-    /// Unknown or empty region text falls back to Global; parsing ignores case.
+    /// Unknown or empty region text falls back to International; parsing ignores case.
     /// </summary>
     private KimiClient.Region Region =>
         Enum.TryParse(Einstellungen.KimiRegion, ignoreCase: true, out KimiClient.Region gewaehlt)
@@ -131,8 +131,7 @@ public sealed class KimiModell : Kartenmodell
         {
             try
             {
-                var kontingent = await _abfrage.CodingQuotaAsync(token, abbruch).ConfigureAwait(true);
-                _kontingent = kontingent;
+                _kontingent = await _abfrage.CodingQuotaAsync(token, abbruch).ConfigureAwait(true);
                 geglueckt = true;
             }
             catch (ProviderError fehler) when (!Quellenzustand.IstAbbruch(fehler))
@@ -183,12 +182,12 @@ public sealed class KimiModell : Kartenmodell
         Werte.Clear();
         // das Coding-Kontingent als Limitzeile; der Kontostand als Werte
         // darunter, das Guthaben mit eigenem Verlauf
-        if (_kontingent is { } wochenkarte)
+        if (_kontingent is { } kontingent)
         {
             var fenster = new LimitWindow(
                 Texte.FensterCodingKontingent,
-                wochenkarte.UsedPercent,
-                wochenkarte.ResetsAt);
+                kontingent.UsedPercent,
+                kontingent.ResetsAt);
             Zeilen.Add(new Limitzeile(
                 Texte.FensterCodingKontingent,
                 fenster,
@@ -215,9 +214,9 @@ public sealed class KimiModell : Kartenmodell
         get
         {
             // Without a coding quota there is no ring; the balance alone gives none.
-            if (_kontingent is not { } wochenkarte)
+            if (_kontingent is not { } kontingent)
                 yield break;
-            yield return new Ringwert(Kennung + "-coding", Texte.AnbieterKimi, wochenkarte.UsedPercent);
+            yield return new Ringwert(Kennung + "-coding", Texte.AnbieterKimi, kontingent.UsedPercent);
         }
     }
 

@@ -16,7 +16,7 @@ public static class Kontenuebersicht
     {
         var dienste = new List<KontoDienst>();
         dienste.AddRange(Alle.Where(d => Gruppe(d) == gruppe));
-        return new EingefrorenerStapel<KontoDienst>(dienste);
+        return dienste.AsReadOnly();
     }
 
     /// <summary>
@@ -99,7 +99,7 @@ public static class Kontenuebersicht
         // is stable.
         geordnet.AddRange(alle.Where(x => x.Da).Select(x => x.Dienst));
         geordnet.AddRange(alle.Where(x => !x.Da).Select(x => x.Dienst));
-        return new EingefrorenerStapel<KontoDienst>(geordnet);
+        return geordnet.AsReadOnly();
     }
 
     public static string? Vorschau(string? schluessel)

@@ -46,17 +46,17 @@ public sealed class Limitzeile
         // point, otherwise the list is used as given.
         Verlauf = verlauf is { Count: >= 2 }
             ? (anzeige == ProzentAnzeige.Verbleibend
-                ? new EingefrorenerStapel<double>(verlauf.Select(w => ProzentAnzeigeRegel.Wert(anzeige, w)).ToList())
+                ? verlauf.Select(w => ProzentAnzeigeRegel.Wert(anzeige, w)).ToList().AsReadOnly()
                 : verlauf)
             : null;
         // A given projection suppresses the pace calculation, and pace runs only when pace or a
         // time mark was asked for.
         if (hochrechnung is null && (tempo || zeitmarke)
-            && Tempo.Berechnen(fenster, jetztWert) is { } temptwert)
+            && Tempo.Berechnen(fenster, jetztWert) is { } tempowert)
         {
-            Tempo = temptwert;
-            Hochrechnung = Texte.TempoText(temptwert);
-            HochrechnungWarnt = temptwert.Knapp(95);
+            Tempo = tempowert;
+            Hochrechnung = Texte.TempoText(tempowert);
+            HochrechnungWarnt = tempowert.Knapp(95);
         }
         else
         {

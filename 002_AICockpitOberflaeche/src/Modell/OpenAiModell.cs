@@ -5,7 +5,6 @@ using static AICockpit.Core.UsageHistory;
 using AICockpit.Core.Verbrauch;
 using AICockpit.Platform;
 
-using OAuszug = AICockpit.Core.OpenAIUsageClient;
 
 namespace AICockpit.Oberflaeche.Modell;
 
@@ -29,7 +28,7 @@ public sealed class OpenAiModell : Kartenmodell
 
     private readonly ICredentialStore _zugangsdaten;
     private readonly OpenAIUsageClient _abfrage;
-    private OAuszug.Snapshot? _stand;
+    private OpenAIUsageClient.Snapshot? _stand;
 
     public OpenAiModell(ICredentialStore zugangsdaten, Einstellungen einstellungen, HttpClient? netz = null)
         : base("openai", Texte.AnbieterOpenAi, "openAI", einstellungen)
@@ -56,7 +55,7 @@ public sealed class OpenAiModell : Kartenmodell
             return;
         }
 
-        OAuszug.Snapshot stand;
+        OpenAIUsageClient.Snapshot stand;
         try
         {
             // The recorded top-up day is passed so the client can report spending since that day;
@@ -169,7 +168,7 @@ public sealed class OpenAiModell : Kartenmodell
     /// aufgelaufenen Kosten. Ohne erfassten Betrag, ohne Angabe aus OpenAI oder wenn diese
     /// zu einem anderen Tag gehört, gibt es keinen Wert.
     /// </summary>
-    private decimal? Guthabenrest(OAuszug.Snapshot stand)
+    private decimal? Guthabenrest(OpenAIUsageClient.Snapshot stand)
     {
         // A credit figure from OpenAI that belongs to a different top-up day than the one now set
         // is ignored; otherwise changing the day in the settings would subtract spending counted
@@ -204,10 +203,8 @@ public sealed class OpenAiModell : Kartenmodell
         var jetzt = DateTimeOffset.Now;
         if (Berichtseingabe(jetzt) is not { } eingabe) return;
 
-        var sprache = eingabe.Sprache;
-        var grob = bauen(eingabe);
         // The file name suggestion uses the same time stamp and language as the report content.
-        Berichtsexport.Sichern(grob, CostReport.SuggestedFilename(jetzt, sprache), endung, filter);
+        Berichtsexport.Sichern(bauen(eingabe), CostReport.SuggestedFilename(jetzt, eingabe.Sprache), endung, filter);
     }
 
     /// <summary>Die Eingabe der Berichte aus dem gehaltenen Stand; ohne Stand keine.</summary>
@@ -241,7 +238,7 @@ public sealed class OpenAiModell : Kartenmodell
     /// Kurzfassung: Guthaben, heute und Monat; warnt bei einem auffälligen Tag, aufgebrauchtem
     /// Guthaben oder kritisch ausgeschöpftem Monatsbudget.
     /// </summary>
-    private void Kurzfassungbauen(OAuszug.Snapshot stand, string waehrung, bool auffaellig)
+    private void Kurzfassungbauen(OpenAIUsageClient.Snapshot stand, string waehrung, bool auffaellig)
     {
         var zeilen = new List<string>();
         var warnt = auffaellig;
@@ -269,7 +266,7 @@ public sealed class OpenAiModell : Kartenmodell
     /// Das wirkende Monatsbudget: Ausgabendeckel des Kontos, sonst das
     /// in den Einstellungen erfasste Monatsbudget.
     /// </summary>
-    private decimal? Wirkgrenze(OAuszug.Snapshot stand) => stand.SpendLimit is > 0 and var deckel
+    private decimal? Wirkgrenze(OpenAIUsageClient.Snapshot stand) => stand.SpendLimit is > 0 and var deckel
         ? deckel
         : Monatsbudget;
 
@@ -342,7 +339,7 @@ public sealed class OpenAiModell : Kartenmodell
         Restzeile(modelle.Count);
     }
 
-    private void Projektliste(IReadOnlyList<OAuszug.Project> projekte, string waehrung)
+    private void Projektliste(IReadOnlyList<OpenAIUsageClient.Project> projekte, string waehrung)
     {
         foreach (var zeile in projekte.Take(Listendeckel))
         {

@@ -21,7 +21,7 @@ public sealed class SitzungenModell : Kartenmodell
     public IReadOnlyList<SessionActivity> Sitzungen => _sitzungen;
     private IReadOnlyList<SessionActivity> _sitzungen = Array.Empty<SessionActivity>();
 
-    /// <summary>Ohne <paramref name="pfade"/> löst der Windows-Einzug den Ablageort selbst auf.</summary>
+    /// <summary>Ohne <paramref name="pfade"/> löst der PathProvider den Ablageort selbst auf.</summary>
     public SitzungenModell(Einstellungen einstellungen, IPathProvider pfade = null)
         : base("sitzungen", Texte.AnbieterSitzungen, "sessions", einstellungen)
     {

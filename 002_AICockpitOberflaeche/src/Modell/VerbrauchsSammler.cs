@@ -97,7 +97,7 @@ public sealed class VerbrauchsSammler : IDisposable
     }
 
     // Startet die Hintergrundschleife, die im Takt nachliest.
-    public void Starte(Func<IEnumerable<(MessReihe Reihe, UsageSample Beispiel)>?>? verlauf = null)
+    public void Starte(Func<IEnumerable<(MessReihe Reihe, UsageSample Messpunkt)>?>? verlauf = null)
     {
         lock (_sperre)
         {
@@ -118,8 +118,8 @@ public sealed class VerbrauchsSammler : IDisposable
                 // Was das Verlaufsprotokoll an Messpunkten kennt, geht nachträglich ein.
                 try
                 {
-                    foreach (var (reihe, beispiel) in verlauf())
-                        _archiv.NimmMessung(reihe, beispiel.At, beispiel.Value, null);
+                    foreach (var (reihe, messpunkt) in verlauf())
+                        _archiv.NimmMessung(reihe, messpunkt.At, messpunkt.Value, null);
                 }
                 catch (IOException) { }
             }
