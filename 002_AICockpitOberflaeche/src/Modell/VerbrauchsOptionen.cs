@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using AICockpit.Core.Verbrauch;
 
 // Die Verbrauchs-Einstellungen: der Schalter „Verbrauch mitschreiben“, Vorgabe an,
 // und die Aufbewahrung in Tagen.
@@ -10,7 +11,7 @@ namespace AICockpit.Oberflaeche.Modell;
 public sealed class VerbrauchsOptionen
 {
     [JsonPropertyName("sichern")] public bool Sichern { get; set; } = true;
-    [JsonPropertyName("fristTage")] public int FristTage { get; set; } = 180;
+    [JsonPropertyName("fristTage")] public int FristTage { get; set; } = VerbrauchsArchiv.StandardFrist;
 
     // Ob die Erklärung beim ersten Öffnen schon einmal erschienen ist.
     [JsonPropertyName("hinweisGesehen")] public bool HinweisGesehen { get; set; }
