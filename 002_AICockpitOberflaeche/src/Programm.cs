@@ -77,12 +77,12 @@ public partial class Programm : Application
     {
         // Taking initial ownership means the first process holds the session mutex from the moment
         // it is created; "neu" is false when another process already made it.
-        var neuenKeim = new Mutex(initiallyOwned: true, InstanzName, out var neu);
+        var instanzSperre = new Mutex(initiallyOwned: true, InstanzName, out var neu);
         if (!neu)
         {
             // A second process never owns this handle, so it only disposes it and never releases
             // it.
-            neuenKeim.Dispose();
+            instanzSperre.Dispose();
             // Nur der laufende Prozess trägt die Ereignis-Kennung; eine fehlende
             // Kennung ist das Zeichen, dass es ihn nicht mehr gibt.
             try
@@ -99,7 +99,7 @@ public partial class Programm : Application
         }
         // Kept in a field so the mutex stays alive; OnExit releases it on the same UI thread that
         // created it, as a mutex must be released by its owning thread.
-        _instanz = neuenKeim; // bis Programmende gehalten
+        _instanz = instanzSperre; // bis Programmende gehalten
         // Der Anklopfer der zweiten Instanz: Das Ereignis holt das laufende
         // Panel nach vorn.
         var weckruf = new EventWaitHandle(false, EventResetMode.AutoReset, WeckName);

@@ -283,7 +283,7 @@ public partial class PanelFenster : Window
                 karte.Visibility = KartenFilter.Zeigt(_segment, kennung) ? Visibility.Visible : Visibility.Collapsed;
             }
         }
-        var querDaBeKarten = false;
+        var querbereichBelegt = false;
         foreach (var kind in Querbereich.Children)
         {
             if (kind is not Anbieterkarte karte || karte.Kennung is not { Length: > 0 } kennung)
@@ -292,7 +292,7 @@ public partial class PanelFenster : Window
             }
             // Any card with a Kennung in Querbereich sets the flag, whether or not the filter
             // shows it.
-            querDaBeKarten = true;
+            querbereichBelegt = true;
             karte.Visibility = KartenFilter.Zeigt(_segment, kennung) ? Visibility.Visible : Visibility.Collapsed;
         }
         // Der Sitzungen-Schnitt blendet die Spalten aus.
@@ -300,7 +300,7 @@ public partial class PanelFenster : Window
             ? Visibility.Collapsed : Visibility.Visible;
         Leerhinweis.Text = Texte.FilterNichtsEingeblendet;
         // Whether the empty notice shows is left entirely to KartenFilter.SegmentIstLeer.
-        Leerhinweis.Visibility = KartenFilter.SegmentIstLeer(_segment, kennungen, querDaBeKarten)
+        Leerhinweis.Visibility = KartenFilter.SegmentIstLeer(_segment, kennungen, querbereichBelegt)
             ? Visibility.Visible : Visibility.Collapsed;
     }
 

@@ -140,9 +140,9 @@ public sealed class Sparkline : FrameworkElement
             // A base of min-0.5 with a span of 1 maps every value at min to 0.5.
             return (min - 0.5, 1); // Flacher Verlauf: die Linie liegt in der Mitte.
         }
-        var kern0 = spanne * 0.1;
+        var luft = spanne * 0.1;
         // Zehn Prozent Luft je Seite, damit die Linie nicht am Rand klebt.
-        return (min - kern0, spanne + kern0 * 2);
+        return (min - luft, spanne + luft * 2);
     }
 
     protected override Size MeasureOverride(Size verfuegbar)

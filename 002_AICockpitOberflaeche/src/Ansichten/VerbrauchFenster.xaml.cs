@@ -311,17 +311,17 @@ public partial class VerbrauchFenster : Window
   private static UIElement Kennzahlen(VerbrauchsAnsicht ansicht)
   {
     var summe = ansicht.Summe;
-    var sparte = ansicht.Quelle == VerbrauchsAnsicht.Quellen.Codex;
+    var istCodex = ansicht.Quelle == VerbrauchsAnsicht.Quellen.Codex;
     // Counts only real projects, not the rows for unmeasured or unassignable usage.
     var projekte = ansicht.Zeilen().Count(z => z.Art == VerbrauchsAnsicht.Zeilenart.Projekt);
-    var eine = new UniformGrid { Rows = 1, Columns = 4, Margin = new Thickness(0, 0, 0, 18) };
-    eine.Children.Add(Kachel(Texte.VerbrauchRoheTokens, Texte.Kompakt(summe.Werte.RohTokens)));
+    var kachelreihe = new UniformGrid { Rows = 1, Columns = 4, Margin = new Thickness(0, 0, 0, 18) };
+    kachelreihe.Children.Add(Kachel(Texte.VerbrauchRoheTokens, Texte.Kompakt(summe.Werte.RohTokens)));
     // Codex shows no dollar value, so a dash stands in its place.
-    eine.Children.Add(Kachel(Texte.VerbrauchGegenwert, sparte ? "–" : Usd(summe.Werte.GegenwertUsd)));
-    eine.Children.Add(Kachel(sparte ? Texte.VerbrauchZuege : Texte.VerbrauchAntworten,
+    kachelreihe.Children.Add(Kachel(Texte.VerbrauchGegenwert, istCodex ? "–" : Usd(summe.Werte.GegenwertUsd)));
+    kachelreihe.Children.Add(Kachel(istCodex ? Texte.VerbrauchZuege : Texte.VerbrauchAntworten,
         Texte.Kompakt(summe.Werte.Anzahl)));
-    eine.Children.Add(Kachel(Texte.VerbrauchProjekte, projekte.ToString(CultureInfo.InvariantCulture)));
-    return eine;
+    kachelreihe.Children.Add(Kachel(Texte.VerbrauchProjekte, projekte.ToString(CultureInfo.InvariantCulture)));
+    return kachelreihe;
   }
 
   private static Border Kachel(string titel, string wert)
@@ -354,15 +354,15 @@ public partial class VerbrauchFenster : Window
     // by zero.
     var maximum = proSlot.Select(d => d.Values.Sum()).DefaultIfEmpty(0).Max();
 
-    string Beschriftung(int agr) => heute
-        ? agr.ToString("00", CultureInfo.InvariantCulture) + ":00"
-        : startTag.AddDays(agr).ToString("dd.MM.", CultureInfo.InvariantCulture);
+    string Beschriftung(int spalte) => heute
+        ? spalte.ToString("00", CultureInfo.InvariantCulture) + ":00"
+        : startTag.AddDays(spalte).ToString("dd.MM.", CultureInfo.InvariantCulture);
 
     if (maximum <= 0)
       maximum = 1;
 
     var saeulen = new UniformGrid { Rows = 1, Columns = anzahl, Height = DiagrammHoehe };
-    for (var agr = 0; agr < anzahl; agr++)
+    for (var spalte = 0; spalte < anzahl; spalte++)
     {
       var stapel = new StackPanel { VerticalAlignment = VerticalAlignment.Bottom,
           Margin = new Thickness(anzahl <= 90 ? 1 : 0, 0, anzahl <= 90 ? 1 : 0, 0) };
@@ -370,7 +370,7 @@ public partial class VerbrauchFenster : Window
       // bottom-aligned stack.
       foreach (var serie in reihen.Reverse())
       {
-        if (!proSlot[agr].TryGetValue(serie, out var wert) || wert <= 0)
+        if (!proSlot[spalte].TryGetValue(serie, out var wert) || wert <= 0)
           continue;
         // Height is proportional to the tallest column, e.g. 50 of a 100 maximum gives 95 px; at
         // least 1 px so tiny values stay visible.
@@ -381,13 +381,13 @@ public partial class VerbrauchFenster : Window
       }
       // The transparent background makes the whole column hit-testable, so the tooltip also shows
       // over empty space.
-      var fuller = new Border { Background = Brushes.Transparent, Child = stapel };
-      var summe = proSlot[agr].Values.Sum();
-      fuller.ToolTip = (heute
-          ? agr.ToString("00", CultureInfo.InvariantCulture) + ":00"
-          : startTag.AddDays(agr).ToString("d", CultureInfo.CurrentCulture))
+      var saeule = new Border { Background = Brushes.Transparent, Child = stapel };
+      var summe = proSlot[spalte].Values.Sum();
+      saeule.ToolTip = (heute
+          ? spalte.ToString("00", CultureInfo.InvariantCulture) + ":00"
+          : startTag.AddDays(spalte).ToString("d", CultureInfo.CurrentCulture))
           + " · " + Achse(ansicht, summe);
-      saeulen.Children.Add(fuller);
+      saeulen.Children.Add(saeule);
     }
 
     var flaeche = new Grid { Height = DiagrammHoehe };
@@ -487,22 +487,22 @@ public partial class VerbrauchFenster : Window
       Grid.SetColumn(stunde, s + 1);
       feld.Children.Add(stunde);
     }
-    for (var woWoche = 0; woWoche < 7; woWoche++)
+    for (var wochentag = 0; wochentag < 7; wochentag++)
     {
       // Falls back to an empty label if the weekday list has fewer than seven names.
-      var tag = Text(woWoche < tage.Count ? tage[woWoche] : "", 10, "secondary");
-      Grid.SetRow(tag, woWoche + 1);
+      var tag = Text(wochentag < tage.Count ? tage[wochentag] : "", 10, "secondary");
+      Grid.SetRow(tag, wochentag + 1);
       feld.Children.Add(tag);
       for (var stunde = 0; stunde < 24; stunde++)
       {
         // Assumes 168 cells ordered weekday-major, 24 per day.
-        var wert = felder[woWoche * 24 + stunde].Wert;
+        var wert = felder[wochentag * 24 + stunde].Wert;
         var zelle = new Border { Height = 14, Margin = new Thickness(1), CornerRadius = new CornerRadius(2),
             Opacity = maximum > 0 && wert > 0 ? 0.12 + 0.88 * wert / maximum : 0.05,
-            ToolTip = (woWoche < tage.Count ? tage[woWoche] : "") + " " + stunde + ":00 · "
+            ToolTip = (wochentag < tage.Count ? tage[wochentag] : "") + " " + stunde + ":00 · "
                 + Achse(ansicht, wert) };
         zelle.SetResourceReference(Border.BackgroundProperty, "accent");
-        Grid.SetRow(zelle, woWoche + 1);
+        Grid.SetRow(zelle, wochentag + 1);
         Grid.SetColumn(zelle, stunde + 1);
         feld.Children.Add(zelle);
       }
@@ -554,7 +554,7 @@ public partial class VerbrauchFenster : Window
     Zelle(trenner, 0);
     zeile++;
 
-    var sparte = ansicht.Quelle == VerbrauchsAnsicht.Quellen.Codex;
+    var istCodex = ansicht.Quelle == VerbrauchsAnsicht.Quellen.Codex;
     foreach (var eintrag in ansicht.Zeilen())
     {
       NeueZeile();
@@ -578,7 +578,7 @@ public partial class VerbrauchFenster : Window
       string[] werte =
       [
         unzugeordnet ? "–" : Texte.Kompakt(eintrag.RohTokens),
-        unzugeordnet || sparte ? "–" : Usd(eintrag.Gegenwert),
+        unzugeordnet || istCodex ? "–" : Usd(eintrag.Gegenwert),
         Punkte(eintrag.Anteil5h),
         Punkte(eintrag.Anteil7d),
       ];

@@ -104,10 +104,10 @@ internal static class Verbrauchsanschluss
     private static IEnumerable<(MessReihe reihe, AICockpit.Core.UsageSample punkt)> Verlaufspunkte(Verlaufsdienst verlauf)
     {
         // History from the last 9600 seconds, about 2 hours 40 minutes, for both series.
-        const double fuerJeneSekunden = 9600d;
-        foreach (var w in verlauf.Werte(UsageHistory.Series.ClaudeFiveHour, fuerJeneSekunden / 3600d))
+        const double rueckblickSekunden = 9600d;
+        foreach (var w in verlauf.Werte(UsageHistory.Series.ClaudeFiveHour, rueckblickSekunden / 3600d))
             yield return (MessReihe.Claude5h, w);
-        foreach (var w in verlauf.Werte(UsageHistory.Series.ClaudeWeekly, fuerJeneSekunden / 3600d))
+        foreach (var w in verlauf.Werte(UsageHistory.Series.ClaudeWeekly, rueckblickSekunden / 3600d))
             yield return (MessReihe.Claude7d, w);
     }
 }

@@ -202,7 +202,7 @@ internal sealed class Kontenansicht : ContentControl
 
 		// Beim Abo erklärt der letzte Abschnitt das Anmelden, beim Schlüssel
 		// den Ort, an dem es ihn gibt.
-		bool karteOben = Kontenuebersicht.Gruppe(dienst) == KontoGruppe.Abo;
+		bool istAbo = Kontenuebersicht.Gruppe(dienst) == KontoGruppe.Abo;
 		seite.Children.Add(Bausteine.Abschnitt(Texte.KontenWasEsBringt));
 		seite.Children.Add(Bausteine.Fliesstext(Texte.KontoNutzen(dienst)));
 		seite.Children.Add(Bausteine.Abschnitt(Dienstname(dienst)));
@@ -227,7 +227,7 @@ internal sealed class Kontenansicht : ContentControl
 					EinstellungenModell.Schluesselkennung(dienst), Feldtitel(dienst)));
 				break;
 		}
-		seite.Children.Add(Bausteine.Abschnitt(karteOben ? Texte.KontenWieAnmelden : Texte.KontenWoEsIhnGibt));
+		seite.Children.Add(Bausteine.Abschnitt(istAbo ? Texte.KontenWieAnmelden : Texte.KontenWoEsIhnGibt));
 		seite.Children.Add(Bausteine.Erlaeuterung(Fundort(dienst)));
 		// The link is computed once when the sheet is built; changing the Kimi region takes effect
 		// on the next opening.
@@ -433,7 +433,7 @@ internal sealed class Kontenansicht : ContentControl
 	// Die kleine Stand-Pille, von der Farbe des Standes gehalten.
 	private static Grid Pille(KontoStatus status)
 	{
-		string hausfarbe = status.Ton switch
+		string tonfarbe = status.Ton switch
 		{
 			KontoTon.Gut => "green",
 			KontoTon.Achtung => "orange",
@@ -441,7 +441,7 @@ internal sealed class Kontenansicht : ContentControl
 		};
 		// An empty status gets a fainter background so unset services stand back from set-up ones.
 		Border kreis = new() { CornerRadius = new System.Windows.CornerRadius(9), Opacity = status.Ton == KontoTon.Leer ? 0.12 : 0.18 };
-		kreis.SetResourceReference(Border.BackgroundProperty, hausfarbe);
+		kreis.SetResourceReference(Border.BackgroundProperty, tonfarbe);
 		TextBlock text = new()
 		{
 			Text = Texte.KontoStatusText(status), FontSize = 11,
@@ -451,7 +451,7 @@ internal sealed class Kontenansicht : ContentControl
 		// Previews are shown in a monospaced font so key characters stay distinct.
 		if (status.Art == KontoStatusArt.Vorschau)
 			text.FontFamily = new System.Windows.Media.FontFamily("Consolas");
-		text.SetResourceReference(TextBlock.ForegroundProperty, hausfarbe);
+		text.SetResourceReference(TextBlock.ForegroundProperty, tonfarbe);
 		Grid pille = new() { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Left };
 		pille.Children.Add(kreis);
 		pille.Children.Add(text);
