@@ -10,14 +10,12 @@ using AICockpit.Oberflaeche.Modell;
 namespace AICockpit.Oberflaeche.Ansichten.Einstellungsseiten;
 
 /// <summary>
-/// Die Anzeige-Seite der Einstellungen (PORTING.md §6) — macOS
-/// EinstellungenFenster.baueAnzeigeAbschnitt (Z. 67-128) und
-/// baueKennzahlenAuswahl (Z. 130-188). Die Abschnitte in Mac-Reihenfolge:
+/// Die Anzeige-Seite der Einstellungen. Die Abschnitte in dieser Reihenfolge:
 /// Erscheinungsbild, Prozentwerte (+Zeitmarke), Karten, Aufbau
 /// (+Kennzahlenliste), Abokosten inkl. Währung, Budget, Sprache mit
 /// Neustart-Knopf, Ring und Kartenanordnung. Jedes Steuerelement sichert über
-/// das Modell (§6.4, HINWEISE 13) und stellt die Menüleistenanzeige nach; der
-/// FENSTERschlüssel der Ausklapp-Option zieht sich selbst im Modell nach (§6.5).
+/// das Modell und stellt die Menüleistenanzeige nach; die Ausklapp-Option
+/// überstimmt beim Bau des Panels die eingeklappten Karten (CollapsedCards).
 /// </summary>
 internal static class AnzeigeSeite
 {
@@ -31,7 +29,7 @@ internal static class AnzeigeSeite
         var seite = Bausteine.Seite();
         var w = modell.Werte;
 
-        // Erscheinungsbild — index.html:720-722.
+        // Erscheinungsbild.
         seite.Children.Add(Bausteine.Abschnitt(Texte.AbschnittErscheinungsbild));
         var erscheinung = Bausteine.Auswahl(
             [
@@ -48,8 +46,7 @@ internal static class AnzeigeSeite
         seite.Children.Add(erscheinung);
         seite.Children.Add(Bausteine.Erlaeuterung(Texte.ErscheinungErlaeuterung));
 
-        // Prozentwerte — index.html:743-747 (+ Zeitmarkenschalter aus
-        // peakCheckbox, 755-760).
+        // Prozentwerte (+ Zeitmarkenschalter).
         seite.Children.Add(Bausteine.Abschnitt(Texte.AbschnittProzentwerte));
         var prozent = Bausteine.Auswahl(
             [
@@ -71,7 +68,7 @@ internal static class AnzeigeSeite
         }));
         seite.Children.Add(Bausteine.Erlaeuterung(Texte.ZeitmarkeErlaeuterung));
 
-        // Karten — index.html:748-759.
+        // Karten.
         seite.Children.Add(Bausteine.Abschnitt(Texte.AbschnittKarten));
         seite.Children.Add(Bausteine.Schalter(Texte.KarteCodex, w.ShowCodex, wert =>
         {
@@ -120,8 +117,7 @@ internal static class AnzeigeSeite
         }));
         seite.Children.Add(Bausteine.Erlaeuterung(Texte.KartenErlaeuterung));
 
-        // Aufbau — index.html:761-770 (Ausklapp-Option setzt auch den
-        // FENSTERschlüssel nach; das zieht sich im Modell von selbst).
+        // Aufbau.
         seite.Children.Add(Bausteine.Abschnitt(Texte.AbschnittAufbau));
         seite.Children.Add(Bausteine.Schalter(Texte.AufbauSparklines, w.ShowSparklines, wert =>
         {
@@ -141,11 +137,11 @@ internal static class AnzeigeSeite
         }));
         seite.Children.Add(Bausteine.Erlaeuterung(Texte.AufbauErlaeuterung));
 
-        // Kennzahlen — baueKennzahlenAuswahl.
+        // Kennzahlen.
         seite.Children.Add(Bausteine.Abschnitt(Texte.AbschnittKennzahlen));
         seite.Children.Add(Kennzahlenauswahlbereich(modell));
 
-        // Abokosten inkl. Währung — index.html:803-810 / 812-819 / 821-822.
+        // Abokosten inkl. Währung.
         seite.Children.Add(Bausteine.Abschnitt(Texte.AbschnittAbokosten));
         var kostenschalter = Bausteine.Schalter(Texte.AbokostenSchalter, w.ZeigeGesamtkosten, wert =>
         {
@@ -165,7 +161,7 @@ internal static class AnzeigeSeite
             wert => w.FixkostenClaudeZwei = wert, modell, Gesamtaktiv));
         seite.Children.Add(Betragszeile(Texte.AbokostenChatGpt, w.FixkostenChatGPT,
             wert => w.FixkostenChatGPT = wert, modell, Gesamtaktiv));
-        // Währung ist menschenlesbarer Freitext, kein Zahlenfeld (HINWEISE 16).
+        // Währung ist menschenlesbarer Freitext, kein Zahlenfeld.
         var waehrungsfeld = Bausteine.Eingabefeld(w.KostenWaehrung, 90);
         waehrungsfeld.LostFocus += (_, _) =>
         {
@@ -184,13 +180,12 @@ internal static class AnzeigeSeite
         seite.Children.Add(kostenschalter);
         seite.Children.Add(Bausteine.Erlaeuterung(Texte.AbokostenErlaeuterung));
 
-        // Budget — index.html:826-831.
+        // Budget.
         seite.Children.Add(Bausteine.Abschnitt(Texte.AbschnittBudget));
         seite.Children.Add(Budgetzeile(modell, Gesamtaktiv));
         seite.Children.Add(Bausteine.Erlaeuterung(Texte.BudgetErlaeuterung));
 
-        // Sprache — baeueSpracheAuswahl, durch den Neustart-Knopf (§6.3)
-        // ersetzt statt mit Trailing-Hinweis.
+        // Sprache, mit Neustart-Knopf statt nachgestelltem Hinweis.
         seite.Children.Add(Bausteine.Abschnitt(Texte.AbschnittSprache));
         var neustart = Bausteine.Knopf(Texte.SpracheNeustart, Neustarten);
         // Stays disabled until the language is changed on this page. Before that a restart would
@@ -258,9 +253,8 @@ internal static class AnzeigeSeite
         return seite;
     }
 
-    /// <summary>Die Mac-Kennzahlenauswahl: je Kachel Schalter, Name im
-    /// Anzeige-Wording, Pfeilknöpfe (Anzeige-Texte.pfeilKnopfAttribute) und
-    /// der Zurücksetzen-Knopf (EinstellungenFenster.swift:144-176 / 817-819).</summary>
+    /// <summary>Die Kennzahlenauswahl: je Kachel Schalter, Name im
+    /// Anzeige-Wording, Pfeilknöpfe und der Zurücksetzen-Knopf.</summary>
     private static FrameworkElement Kennzahlenauswahlbereich(EinstellungenModell modell)
     {
         var werte = modell.Werte;
@@ -326,7 +320,7 @@ internal static class AnzeigeSeite
 
                 // Schalter links (*), Pfeilknöpfe rechts je fest breit: Grid statt
                 // geteiltem Stapel, damit die Knöpfe nie über den Schalter rutschen
-                // und die Spaltenbreiten über die Zeilen stimmen (PORTING.md §6.3).
+                // und die Spaltenbreiten über die Zeilen stimmen.
                 var zeile = new Grid { Margin = new Thickness(0, 2, 0, 2) };
                 zeile.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 zeile.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -359,8 +353,7 @@ internal static class AnzeigeSeite
         return gesamt;
     }
 
-    /// <summary>Ein Pfeilknopf der Mac-Form — benutzbar oder deaktiviert
-    /// (pfeilKnopfAttribute, Z. 222-241).
+    /// <summary>Ein Pfeilknopf — benutzbar oder deaktiviert.
     /// Name und Werkzeugtipp tragen die Bedeutung (ARIA-Label).</summary>
     private static Button Pfeilknopf(string zeichen, string bedeutung, bool nutzbar, Action gedrueckt)
     {
@@ -377,8 +370,7 @@ internal static class AnzeigeSeite
     }
 
     /// <summary>Die Budgetzeile: Feld (90 Punkte) plus grauer
-    /// Währungstext, mit Warnung bei unleserlicher Eingabe
-    /// (index.html:826-831).</summary>
+    /// Währungstext, mit Warnung bei unleserlicher Eingabe.</summary>
     private static FrameworkElement Budgetzeile(EinstellungenModell modell, Action nachziehen)
     {
         var werte = modell.Werte;
@@ -419,9 +411,7 @@ internal static class AnzeigeSeite
     }
 
     /// <summary>Eine Zeile mit Betragsfeld: übernimmt den getrimmten Text,
-    /// zieht den Gesamtkostenschalter nach und warnt bei unleserlicher Eingabe
-    /// (eingabeNachWinkeln + fehlerhinweisNachWinkeln, index.html:1026-1031 /
-    /// 843-854).</summary>
+    /// zieht den Gesamtkostenschalter nach und warnt bei unleserlicher Eingabe.</summary>
     private static FrameworkElement Betragszeile(string beschriftung, string anfang,
         Action<string> gesetzt, EinstellungenModell modell, Action nachziehen)
     {
@@ -432,7 +422,7 @@ internal static class AnzeigeSeite
         {
             var wert = feld.Text.Trim();
             // Only surrounding whitespace is removed. The text itself is kept as typed.
-            feld.Text = wert; // leserlich zurückgesetzt (Mac-Z. 1027)
+            feld.Text = wert; // leserlich zurückgesetzt
             // An empty field is not flagged as an error. Only non-empty text that Betragswert
             // cannot read shows the warning.
             fehler.Visibility = wert.Length > 0 && Einstellungen.Betragswert(wert) is null

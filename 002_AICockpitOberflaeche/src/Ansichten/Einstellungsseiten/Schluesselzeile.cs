@@ -5,7 +5,7 @@ using AICockpit.Oberflaeche.Modell;
 namespace AICockpit.Oberflaeche.Ansichten.Einstellungsseiten;
 
 /// Eine Schlüsselzeile: das Feld, das Sichern, das Entfernen und was im
-/// Schlüsselbund steht, darunter. Der Klartext verlässt das Feld in diesem
+/// der Anmeldeinformationsverwaltung steht, darunter. Der Klartext verlässt das Feld in diesem
 /// Augenblick; einen Speicher kennt die Zeile sonst keinen.
 internal sealed class Schluesselzeile : StackPanel
 {
@@ -62,7 +62,7 @@ internal sealed class Schluesselzeile : StackPanel
         ZustandNachziehen();
     }
 
-    /// Holt den Stand aus dem Schlüsselbund.
+    /// Holt den Stand aus der Anmeldeinformationsverwaltung.
     internal void ZustandNachziehen()
     {
         // The keychain decides the colour and whether Remove is enabled; the row keeps no copy of

@@ -6,7 +6,7 @@ using AICockpit.Platform;
 
 namespace AICockpit.Oberflaeche.Ansichten.Einstellungsseiten;
 
-/// Die Seite „Sonstiges“: der Bediengriff dieses Fensters, der Verlauf der
+/// Die Seite „Sonstiges“: das Tastenkürzel dieses Fensters, der Verlauf der
 /// Nutzung, das Zurücksetzen auf die Werkseinstellung, Budget und Guthaben
 /// für OpenAI und der Start mit Windows.
 internal static class SonstigesSeite
