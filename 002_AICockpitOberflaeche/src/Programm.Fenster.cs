@@ -537,8 +537,7 @@ public partial class Programm
             ringwert => string.Equals(ringwert.Kennung, _einstellungen.MenuBarPrimary, StringComparison.Ordinal));
         if (wahl is null)
         {
-            var erster = ringwerte.FirstOrDefault();
-            return erster?.Prozent ?? _claude?.RingProzent;
+            return ringwerte.FirstOrDefault()?.Prozent ?? _claude?.RingProzent;
         }
         return wahl.Prozent;
     }

@@ -96,7 +96,7 @@ internal static class Verbrauchsanschluss
         // file would be written back with the old values.
         sammler.Optionen.Sichern = true;
         sammler.Optionen.HinweisGesehen = false;
-        sammler.SetzeFrist(180);
+        sammler.SetzeFrist(VerbrauchsArchiv.StandardFrist);
         sammler.LoescheAllesAsync();
     }
 
