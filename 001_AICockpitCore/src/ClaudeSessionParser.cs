@@ -76,14 +76,14 @@ public static class ClaudeSessionParser
                 // Each line is parsed on its own, so a truncated or malformed line, such as the
                 // half-written last line of a file still being appended to, is skipped by the
                 // catch below and does not end the scan.
-                using var doppelt = JsonDocument.Parse(zeile, JsonOptionen.Lesen);
-                if (doppelt.RootElement.ValueKind != JsonValueKind.Object)
+                using var dokument = JsonDocument.Parse(zeile, JsonOptionen.Lesen);
+                if (dokument.RootElement.ValueKind != JsonValueKind.Object)
                 {
                     // Valid JSON that is not an object, such as an array or a bare number, is
                     // skipped without touching the scan state.
                     continue;
                 }
-                ZeileLesen(doppelt.RootElement, ziel);
+                ZeileLesen(dokument.RootElement, ziel);
             }
             catch (JsonException)
             {
@@ -381,8 +381,8 @@ public static class ClaudeSessionParser
             }
             try
             {
-                using var doppelt = JsonDocument.Parse(zeile, JsonOptionen.Lesen);
-                var root = doppelt.RootElement;
+                using var dokument = JsonDocument.Parse(zeile, JsonOptionen.Lesen);
+                var root = dokument.RootElement;
                 if (root.ValueKind != JsonValueKind.Object || Objekt(root, "message") is not { } message)
                 {
                     continue;
@@ -692,8 +692,8 @@ public static class ClaudeSessionParser
                 break;
 
             case "user":
-                var murmeltext = Objekt(root, "message") is { } u ? Feld(u, "content") : null;
-                scan.LastKind = Contains("tool_result", murmeltext) ? EntryKind.ToolResult : EntryKind.UserText;
+                var inhalt = Objekt(root, "message") is { } u ? Feld(u, "content") : null;
+                scan.LastKind = Contains("tool_result", inhalt) ? EntryKind.ToolResult : EntryKind.UserText;
                 break;
         }
 

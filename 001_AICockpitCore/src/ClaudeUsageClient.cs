@@ -196,13 +196,13 @@ public sealed class ClaudeUsageClient
                 {
                     continue;
                 }
-                var genutzt = Sanitize.Line(name, 40);
+                var bezeichnung = Sanitize.Line(name, 40);
                 // A name that Sanitize.Line reduces to nothing drops the entry.
-                if (genutzt.Length == 0)
+                if (bezeichnung.Length == 0)
                 {
                     continue;
                 }
-                var window = Window(genutzt, post, minutes: 7 * 1440);
+                var window = Window(bezeichnung, post, minutes: 7 * 1440);
                 if (window is not null)
                 {
                     scoped.Add(window);
@@ -274,10 +274,10 @@ public sealed class ClaudeUsageClient
         {
             // A culture comparison can call different strings equal. The ordinal tie-break keeps
             // the order deterministic.
-            var ursprungsorientiert = string.Compare(links.Label, rechts.Label, StringComparison.CurrentCulture);
-            return ursprungsorientiert == 0
+            var vergleich = string.Compare(links.Label, rechts.Label, StringComparison.CurrentCulture);
+            return vergleich == 0
                 ? string.CompareOrdinal(links.Label, rechts.Label)
-                : ursprungsorientiert;
+                : vergleich;
         });
         // The cap applies after sorting, so the alphabetically first twelve windows survive.
         return tidy.Count <= MaximumScopedWindows

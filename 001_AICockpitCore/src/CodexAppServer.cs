@@ -54,14 +54,14 @@ namespace AICockpit.Core
 
         internal static CodexLimits Kontingente(JsonElement ergebnis, DateTimeOffset jetzt)
         {
-            if (!ergebnis.TryGetProperty("rateLimits", out var pakete) || pakete.ValueKind != JsonValueKind.Object)
+            if (!ergebnis.TryGetProperty("rateLimits", out var grenzen) || grenzen.ValueKind != JsonValueKind.Object)
             {
                 throw ProviderError.Decoding("keine Kontingente in der Antwort");
             }
             var fenster = new List<LimitWindow>();
             foreach (var name in new[] { "primary", "secondary" })
             {
-                if (pakete.TryGetProperty(name, out var element) && element.ValueKind == JsonValueKind.Object &&
+                if (grenzen.TryGetProperty(name, out var element) && element.ValueKind == JsonValueKind.Object &&
                     Zahl(element, "usedPercent") is { } prozent)
                 {
                     const decimal IntMin = int.MinValue;
@@ -79,16 +79,16 @@ namespace AICockpit.Core
                 }
             }
             string? credits = null;
-            if (pakete.TryGetProperty("credits", out var kontingent) && kontingent.ValueKind == JsonValueKind.Object)
+            if (grenzen.TryGetProperty("credits", out var kredit) && kredit.ValueKind == JsonValueKind.Object)
             {
                 // The balance is kept only when it arrives as a string; a numeric balance yields
                 // null.
-                credits = Text(kontingent, "balance");
+                credits = Text(kredit, "balance");
             }
             return new CodexLimits(
                 fenster.FirstOrDefault(w => w.WindowMinutes == 300),
                 fenster.FirstOrDefault(w => w.WindowMinutes == 10080),
-                Text(pakete, "planType"), credits, jetzt, CodexSource.AppServer);
+                Text(grenzen, "planType"), credits, jetzt, CodexSource.AppServer);
         }
 
         private async Task EnsureRunningAsync(CancellationToken cancellationToken)

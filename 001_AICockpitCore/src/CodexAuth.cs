@@ -267,7 +267,7 @@ public sealed class CodexAuth
     public async Task<CodexToken> ErneuereAsync(CodexToken token, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(token);
-        if (token.RefreshToken is not { Length: > 0 } noetig)
+        if (token.RefreshToken is not { Length: > 0 } refreshToken)
         {
             throw ProviderError.NotSignedIn("Kein Refresh-Token vorhanden — bitte neu anmelden");
         }
@@ -275,7 +275,7 @@ public sealed class CodexAuth
         {
             ["client_id"] = ClientID,
             ["grant_type"] = "refresh_token",
-            ["refresh_token"] = noetig,
+            ["refresh_token"] = refreshToken,
         });
         using HttpRequestMessage anfrage = JsonAnfrage(TokenUrl, koerper);
         return WerteTokenAus(await FuehreAusAsync(anfrage, "Erneuerung", ct).ConfigureAwait(false), token);

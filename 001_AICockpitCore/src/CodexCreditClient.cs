@@ -176,9 +176,9 @@ public sealed class CodexCreditClient
             // Expiries that cannot be read are ignored; if none can be read, the expiry is null
             // while the count still stands.
             if (gutschrift.TryGetProperty("expires_at", out var ablauf) && ablauf.ValueKind == JsonValueKind.String
-                && Iso8601.Date(ablauf.GetString()) is { } jetzt && (fruehestes is null || jetzt < fruehestes))
+                && Iso8601.Date(ablauf.GetString()) is { } verfall && (fruehestes is null || verfall < fruehestes))
             {
-                fruehestes = jetzt;
+                fruehestes = verfall;
             }
         }
         return new ResetInfo(anzahl, fruehestes);

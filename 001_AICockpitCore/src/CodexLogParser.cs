@@ -123,8 +123,8 @@ public static class CodexLogParser
     {
         // The whole tree is searched only when the dated folders hold no rollout file, which keeps
         // the usual lookup down to a few folders.
-        var inHochkant = DatedRolloutFiles(root);
-        return (inHochkant.Count == 0 ? AllRolloutFiles(root) : inHochkant)
+        var datierte = DatedRolloutFiles(root);
+        return (datierte.Count == 0 ? AllRolloutFiles(root) : datierte)
             .OrderByDescending(e => e.Item2)
             .Take(limit)
             .Select(e => e.Item1)

@@ -311,13 +311,13 @@ public sealed class CodexUsageClient
         }
 
         var fenster = new List<LimitWindow>();
-        if (Objekt(wurzel, "rate_limit") is { } bergrenze)
+        if (Objekt(wurzel, "rate_limit") is { } ratenlimit)
         {
             foreach (var schluessel in new[] { "primary_window", "secondary_window" })
             {
                 // A window without a finite used_percent yields null and is skipped, so the other
                 // window can still carry the result.
-                if (Objekt(bergrenze, schluessel) is { } roh && FensterAus(roh) is { } erkannt)
+                if (Objekt(ratenlimit, schluessel) is { } roh && FensterAus(roh) is { } erkannt)
                 {
                     fenster.Add(erkannt);
                 }
@@ -328,7 +328,7 @@ public sealed class CodexUsageClient
         // without limit_window_seconds, are parsed but dropped. If two windows share a length, the
         // first one in key order wins.
         var fuenfStunden = fenster.FirstOrDefault(f => f.WindowMinutes == 300);
-        var woch = fenster.FirstOrDefault(f => f.WindowMinutes == 10080);
+        var woche = fenster.FirstOrDefault(f => f.WindowMinutes == 10080);
 
         // Plan and balance are only taken when they are JSON strings. Numbers or other kinds are
         // ignored and stay null.
@@ -340,7 +340,7 @@ public sealed class CodexUsageClient
             guthaben = Sanitize.Line(stand, 40);
         }
 
-        var ergebnis = new CodexLimits(fuenfStunden, woch, plan, guthaben, now, CodexSource.AppServer);
+        var ergebnis = new CodexLimits(fuenfStunden, woche, plan, guthaben, now, CodexSource.AppServer);
         // A body with neither known window is a decoding error even when plan or credits are
         // present. One known window is enough.
         if (ergebnis.FiveHour is null && ergebnis.Weekly is null)

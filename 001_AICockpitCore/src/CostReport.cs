@@ -143,11 +143,11 @@ public static class CostReport
 
     private static NumberFormatInfo ErzeugeBerichtszahlen()
     {
-        NumberFormatInfo a = (NumberFormatInfo)Berichtskultur.NumberFormat.Clone();
-        a.NumberGroupSeparator = "'";
-        a.NumberDecimalSeparator = ".";
-        a.NumberGroupSizes = new[] { 3 };
-        return a;
+        NumberFormatInfo zahlenformat = (NumberFormatInfo)Berichtskultur.NumberFormat.Clone();
+        zahlenformat.NumberGroupSeparator = "'";
+        zahlenformat.NumberDecimalSeparator = ".";
+        zahlenformat.NumberGroupSizes = new[] { 3 };
+        return zahlenformat;
     }
 
     /// <summary>
@@ -159,15 +159,15 @@ public static class CostReport
         DateTimeOffset month,
         Verbrauch.BerichtSprache sprache = Verbrauch.BerichtSprache.De)
     {
-        string a = month.ToString(
+        string monatskennung = month.ToString(
             "yyyy-MM",
             CultureInfo.InvariantCulture);
         return sprache == Verbrauch.BerichtSprache.En
             ? string.Format(
                 CultureInfo.InvariantCulture,
                 "AI-Cockpit Costs {0}",
-                a)
-            : CoreTexte.KostenberichtDateiname(a);
+                monatskennung)
+            : CoreTexte.KostenberichtDateiname(monatskennung);
     }
 
 
@@ -182,8 +182,8 @@ public static class CostReport
         string monat = MonthTitleText(input.Month, sp);
         string erstellt = input.GeneratedAt
             .ToString(sp == Verbrauch.BerichtSprache.De ? DatumZeitMuster : DatumZeitMusterEn, Kultur(sp));
-        decimal anthropicMonat = input.MonthTotal + (input.AnthropicMonth ?? 0m);
-        decimal anthropicGesamt = input.GrandTotal + (input.AnthropicTotal ?? 0m);
+        decimal kombinierterMonat = input.MonthTotal + (input.AnthropicMonth ?? 0m);
+        decimal kombinierterGesamt = input.GrandTotal + (input.AnthropicTotal ?? 0m);
         string waehrung = Escaped(input.Currency);
 
         StringBuilder report = new StringBuilder();
@@ -198,7 +198,7 @@ public static class CostReport
         report.Append($"  <h1>{Escaped(T("AI-Cockpit — Kostenbericht"))}</h1>\n");
         report.Append(
             $"  <p class=\"meta\">{Escaped(In("Berichtsmonat {0} · erstellt am {1}", sp, monat, erstellt))}</p>\n");
-        decimal hauptsumme = input.AnthropicMonth.HasValue ? anthropicMonat : input.MonthTotal;
+        decimal hauptsumme = input.AnthropicMonth.HasValue ? kombinierterMonat : input.MonthTotal;
         report.Append($"  <p class=\"headline\">{FormatAmount(hauptsumme, waehrung)}</p>\n");
         string hauptHinweis = input.AnthropicMonth.HasValue ? " (OpenAI + Anthropic)" : string.Empty;
         report.Append($"  <p class=\"meta\">{Escaped(In("Summe des Berichtsmonats", sp))}{hauptHinweis}</p>\n");
@@ -216,8 +216,8 @@ public static class CostReport
             report.Append(OverviewRow(T("Gesamt (Anthropic)"), aGesamt, waehrung));
         if (input.AnthropicMonth is not null || input.AnthropicTotal is not null)
         {
-            report.Append(OverviewRow(T("Monat (beide Anbieter)"), anthropicMonat, waehrung, emphasize: true));
-            report.Append(OverviewRow(T("Gesamt (beide Anbieter)"), anthropicGesamt, waehrung, emphasize: true));
+            report.Append(OverviewRow(T("Monat (beide Anbieter)"), kombinierterMonat, waehrung, emphasize: true));
+            report.Append(OverviewRow(T("Gesamt (beide Anbieter)"), kombinierterGesamt, waehrung, emphasize: true));
         }
         report.Append("</table>\n</section>\n");
 
@@ -308,21 +308,21 @@ public static class CostReport
     /// </summary>
     internal static string Escaped(string text)
     {
-        StringBuilder a = new StringBuilder(text.Length);
+        StringBuilder ergebnis = new StringBuilder(text.Length);
         foreach (char c in text)
         {
             switch (c)
             {
-                case '&': a.Append("&amp;"); break;
-                case '<': a.Append("&lt;"); break;
-                case '>': a.Append("&gt;"); break;
-                case '"': a.Append("&quot;"); break;
-                case '\'': a.Append("&#39;"); break;
-                default: a.Append(c); break;
+                case '&': ergebnis.Append("&amp;"); break;
+                case '<': ergebnis.Append("&lt;"); break;
+                case '>': ergebnis.Append("&gt;"); break;
+                case '"': ergebnis.Append("&quot;"); break;
+                case '\'': ergebnis.Append("&#39;"); break;
+                default: ergebnis.Append(c); break;
             }
         }
 
-        return a.ToString();
+        return ergebnis.ToString();
     }
 
     /// <summary>
@@ -435,22 +435,22 @@ public static class CostReport
             return raw;
         }
 
-        string umgebung = raw;
-        char anfang = umgebung.SkipWhile(c => c == ' ' || c == '\u00a0')
+        string feld = raw;
+        char anfang = feld.SkipWhile(c => c == ' ' || c == '\u00a0')
             .FirstOrDefault();
         if (anfang != 0 && "=+-@\t\r".Contains(anfang, StringComparison.Ordinal))
-            umgebung = "'" + umgebung;
-        if (umgebung.Contains(';', StringComparison.Ordinal)
-            || umgebung.Contains('"', StringComparison.Ordinal)
-            || umgebung.Contains('\n', StringComparison.Ordinal)
-            || umgebung.Contains('\r', StringComparison.Ordinal))
+            feld = "'" + feld;
+        if (feld.Contains(';', StringComparison.Ordinal)
+            || feld.Contains('"', StringComparison.Ordinal)
+            || feld.Contains('\n', StringComparison.Ordinal)
+            || feld.Contains('\r', StringComparison.Ordinal))
         {
-            umgebung = "\""
-                + umgebung.Replace("\"", "\"\"", StringComparison.Ordinal)
+            feld = "\""
+                + feld.Replace("\"", "\"\"", StringComparison.Ordinal)
                 + "\"";
         }
 
-        return umgebung;
+        return feld;
     }
 
     /// <summary>

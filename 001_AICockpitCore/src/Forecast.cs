@@ -31,11 +31,11 @@ public sealed record Forecast(
         TimeSpan?                lookback     = null,
         TimeSpan?                minimumSpan  = null)
     {
-        var today   = now ?? DateTimeOffset.UtcNow;
+        var jetzt   = now ?? DateTimeOffset.UtcNow;
         var window  = lookback    ?? TimeSpan.FromMinutes(90);
         var minSpan = minimumSpan ?? TimeSpan.FromMinutes(10);
 
-        var recent = Relevant(samples, today, window);
+        var recent = Relevant(samples, jetzt, window);
         // A slope needs at least two points in the window.
         if (recent.Count < 2)
             return null;
@@ -60,7 +60,7 @@ public sealed record Forecast(
         if (hours > 24)
             return new Forecast(rate, null, resetsAt, recent.Count);
 
-        return new Forecast(rate, today.AddHours(hours), resetsAt, recent.Count);
+        return new Forecast(rate, jetzt.AddHours(hours), resetsAt, recent.Count);
     }
 
     /// <summary>

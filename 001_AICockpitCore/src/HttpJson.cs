@@ -49,9 +49,8 @@ public static class HttpJson
         {
             // The body is read inside the try so that timeouts and network failures while reading
             // map to the same errors as during sending.
-            var antwort = await client.SendAsync(request, ct).ConfigureAwait(false);
-            response = antwort;
-            body = await antwort.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+            response = await client.SendAsync(request, ct).ConfigureAwait(false);
+            body = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
         }
         catch (TaskCanceledException error) when (!ct.IsCancellationRequested)
         {

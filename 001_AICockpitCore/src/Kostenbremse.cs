@@ -57,14 +57,13 @@ public static class Kostenbremse
     {
         ArgumentNullException.ThrowIfNull(werte);
         // Null entries are dropped here before summing.
-        var im = werte.OfType<Monatswert>().ToList();
+        var vorhanden = werte.OfType<Monatswert>().ToList();
         // One entry outside the current UTC month voids the whole sample rather than dropping that
         // entry; an empty list passes this check.
-        if (!im.All(w => ImMonat(w.Abgerufen, jetzt))) return null;
+        if (!vorhanden.All(w => ImMonat(w.Abgerufen, jetzt))) return null;
         // Only API amounts are passed; the subscription list is empty, so the result is read from
         // Api.
-        var pro = Gesamtkosten.Rechne(Array.Empty<decimal?>(), im.Select(w => (decimal?)w.Betrag).ToList());
-        return pro.Api;
+        return Gesamtkosten.Rechne(Array.Empty<decimal?>(), vorhanden.Select(w => (decimal?)w.Betrag).ToList()).Api;
     }
 
     /// <summary>

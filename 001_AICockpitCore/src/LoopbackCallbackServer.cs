@@ -243,9 +243,9 @@ public sealed class LoopbackCallbackServer : IDisposable
         }
         foreach (var paar in pfad[(frage + 1)..].Split('&', StringSplitOptions.RemoveEmptyEntries))
         {
-            var teile = paar.IndexOf('=');
-            var name = teile < 0 ? paar : paar[..teile];
-            var wert = teile < 0 ? "" : paar[(teile + 1)..];
+            var trenner = paar.IndexOf('=');
+            var name = trenner < 0 ? paar : paar[..trenner];
+            var wert = trenner < 0 ? "" : paar[(trenner + 1)..];
             try
             {
                 // Duplicate names keep the first value. A pair with an invalid percent escape is

@@ -422,10 +422,10 @@ public sealed class OpenAIUsageClient
                 // The fast path covers plain integers. Only fractional or exponent forms fall
                 // through to decimal.
                 if (roh.TryGetInt64(out var ganz)) return ganz;
-                var gerundet = AusText(roh.GetRawText()) ?? 0;
+                var zahl = AusText(roh.GetRawText()) ?? 0;
                 // Values outside the long range are clamped, so 1e20 becomes long.MaxValue. The
                 // cast drops any fraction, so 12.7 becomes 12.
-                return gerundet > long.MaxValue ? long.MaxValue : gerundet < long.MinValue ? long.MinValue : (long)gerundet;
+                return zahl > long.MaxValue ? long.MaxValue : zahl < long.MinValue ? long.MinValue : (long)zahl;
             default:
                 return 0;
         }

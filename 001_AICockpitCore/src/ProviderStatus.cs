@@ -149,10 +149,10 @@ public static class ProviderStatus
             || status.ValueKind != JsonValueKind.Object) return null;
         // An indicator of "none" ends here too: an operational provider produces no message at
         // all, so callers treat null as "nothing to show".
-        if (!status.TryGetProperty("indicator", out JsonElement roheInfame)
-            || roheInfame.ValueKind != JsonValueKind.String
-            || Stufe(roheInfame.GetString()) is not { } infame
-            || infame == ProviderStatusIndicator.None) return null;
+        if (!status.TryGetProperty("indicator", out JsonElement roheStufe)
+            || roheStufe.ValueKind != JsonValueKind.String
+            || Stufe(roheStufe.GetString()) is not { } stufe
+            || stufe == ProviderStatusIndicator.None) return null;
         // A missing or non-string description rejects the whole message even when the indicator
         // reports a disruption.
         if (!status.TryGetProperty("description", out JsonElement roheBeschreibung)
@@ -162,7 +162,7 @@ public static class ProviderStatus
         string beschreibung = Sanitize.Line(roheBeschreibung.GetString(), beschreibungsgrenze);
         // After cleaning, an empty text would give a message with a provider name and no content,
         // so it is dropped.
-        return beschreibung.Length == 0 ? null : new Meldung(infame, beschreibung, geprueftAm);
+        return beschreibung.Length == 0 ? null : new Meldung(stufe, beschreibung, geprueftAm);
     }
 
     /// <summary>

@@ -166,8 +166,8 @@ public sealed class UsageHistory
                     string rest = name.Substring(praefix.Length);
                     // The title is rebuilt from the slug because the original display name is not
                     // stored. For example, "opus-4-1" becomes "Opus 4 1".
-                    string name2 = string.Join(" ", rest.Split('-').Select(Grossgeschrieben));
-                    ergebnis.Add(new Series(name, Konto.Vorgabename(konto) + " · 7 Tage · " + name2));
+                    string modellname = string.Join(" ", rest.Split('-').Select(Grossgeschrieben));
+                    ergebnis.Add(new Series(name, Konto.Vorgabename(konto) + " · 7 Tage · " + modellname));
                     break;
                 }
             }
@@ -190,8 +190,7 @@ public sealed class UsageHistory
         {
             // Only *.jsonl files are removed, and a file that cannot be deleted is traced and
             // skipped.
-            System.Collections.Generic.IReadOnlyList<string> namen = GespeicherteNamen();
-            foreach (string name in namen)
+            foreach (string name in GespeicherteNamen())
             {
                 try
                 {

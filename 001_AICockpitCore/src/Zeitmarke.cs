@@ -42,16 +42,16 @@ public sealed record Zeitmarke(double Verstrichen, double Abweichung)
         if (Fensterminuten(fenster) is not { } minuten || minuten <= 0) return null;
         // This is the share of the window still ahead, e.g. 120 minutes left of 300 gives 0.4, so
         // 60 % has elapsed after the inversion below.
-        var verstrichen = (reset - jetzt).TotalMinutes / minuten;
+        var verbleibend = (reset - jetzt).TotalMinutes / minuten;
         // A reset further ahead than the window span gives a negative elapsed share, which the
         // clamp pins to zero.
-        var clamped = Math.Clamp(1 - verstrichen, 0, 1);
+        var verstrichen = Math.Clamp(1 - verbleibend, 0, 1);
         // NaN usage counts as zero so the deviation stays a number; usage is held to 0–100 like
         // the elapsed share.
         var verbrauch = double.IsNaN(fenster.UsedPercent) ? 0 : Math.Clamp(fenster.UsedPercent, 0, 100);
         // Deviation is in percentage points, e.g. 75 % used with 60 % elapsed gives +15, above the
         // tolerance and thus over plan.
-        return new Zeitmarke(clamped, verbrauch - clamped * 100);
+        return new Zeitmarke(verstrichen, verbrauch - verstrichen * 100);
     }
 
     /// <summary>
