@@ -11,7 +11,7 @@ namespace AICockpit.Core;
 /// <para>
 /// Reines Parsen ohne Datei- oder Zeitzugriff, damit es sich mit synthetischen Zeilen
 /// belegen lässt. Die Nutzungsangaben (<c>message.usage</c>) sind der maßgebliche Ausweis
-/// des Kontextverbrauchs (<c>docs/claude-session-ux.md</c> § 4): Eine Antwort kann auf
+/// des Kontextverbrauchs: Eine Antwort kann auf
 /// mehrere Zeilen verteilt werden, die dieselbe Nutzung mit unterschiedlichem
 /// <c>output_tokens</c> tragen. Beim Zusammenfassen gewinnt der höchste Wert des Blocks;
 /// denselben Block mehrfach zu zählen wäre über-, ihn bis zur letzten Zeile abzuschneiden
@@ -93,8 +93,8 @@ public static class ClaudeSessionParser
 
     /// <summary>
     /// Baut aus einem Lauf die Momentaufnahme einer Sitzung.
-    /// Beendete Hintergrundsnutzung zurechnet, entfällt beim klaren <b>Zustand</b>
-    /// (§ 6 Nr. 4), die gesammelte <b>Nutzung</b> nicht (§ 5).
+    /// Beendete Hintergrundsnutzung zurechnet, entfällt beim klaren <b>Zustand</b>,
+    /// die gesammelte <b>Nutzung</b> nicht.
     /// </summary>
     public static SessionActivity MakeActivity(
         string sessionId,
@@ -143,9 +143,9 @@ public static class ClaudeSessionParser
         var schwelle = nun - zeitraum;
 
         // Füllstand aus derselben Nutzungsangabe wie der Zähler, nicht aus dem höchsten je
-        // beobachteten Wert: Kompaktieren senkt den Füllstand, das Fenster aber nicht
-        // (§ 4, Wurzel 2). Eine Zeile mit unplausiblen oder fehlenden Kennzahlen hebt die
-        // zuletzt gelesene Nutzungsangabe nicht auf (§ 9).
+        // beobachteten Wert: Kompaktieren senkt den Füllstand, das Fenster aber nicht.
+        // Eine Zeile mit unplausiblen oder fehlenden Kennzahlen hebt die
+        // zuletzt gelesene Nutzungsangabe nicht auf.
         var nutzung = scan.LastUsage;
         // Output tokens are left out of the fill level. Example: input 5, cache read 120,000 and
         // cache write 3,000 give a fill of 123,005.
@@ -177,7 +177,7 @@ public static class ClaudeSessionParser
     /// </summary>
     /// <remarks>
     /// Anthropic liefert in <c>message.model</c> sowohl die amtliche Kennung als auch den
-    /// nackten Modellnamen (§ 4). Kennt das Programm die Kennung nicht, oder übersteigt
+    /// nackten Modellnamen. Kennt das Programm die Kennung nicht, oder übersteigt
     /// der beobachtete Füllstand das bekannte Fenster, klassifiziert es danach, ob das
     /// bisher beobachtete über 200.000 Token hinausgeht.
     /// </remarks>
@@ -223,7 +223,7 @@ public static class ClaudeSessionParser
 
     internal static SessionState State(SessionScan scan, IReadOnlyList<AgentRun> agents, DateTimeOffset now, TimeSpan idleAfter)
     {
-        // Mehrere Hintergrundaufträge gelten erst zusammen als beendet (§ 6.4 Nr. 4).
+        // Mehrere Hintergrundaufträge gelten erst zusammen als beendet.
         if (agents.Any(a => a.Status == AgentStatus.Running))
         {
             return SessionState.Working;
@@ -354,7 +354,7 @@ public static class ClaudeSessionParser
 
     /// <summary>
     /// Schlüssel, über den sich die in mehreren Zeilen verteilten Blöcke einer Antwort
-    /// wiederfinden (§ 4.4.9): Vorzug die amtliche Nachrichtenkennung, ohne sie die
+    /// wiederfinden: Vorzug die amtliche Nachrichtenkennung, ohne sie die
     /// <c>requestId</c>, sonst die Eintragskennung.
     /// </summary>
     internal static string? AntwortSchluessel(JsonElement root, JsonElement message)
@@ -363,7 +363,7 @@ public static class ClaudeSessionParser
 
     /// <summary>
     /// Nutzungsangaben einer <b>eigenständigen Blockzeile</b> lesen, ohne den übrigen
-    /// Vertrag mitzulesen (§ 3.2, § 4.4.9).
+    /// Vertrag mitzulesen.
     /// </summary>
     public static void ScanUsage(IEnumerable<string> zeilen, TokenLedger ledger)
         => ScanUsage(zeilen, ledger, new VerbuchteAntworten());
@@ -393,7 +393,7 @@ public static class ClaudeSessionParser
                 }
                 // A line whose timestamp yields no date is booked at the current time.
                 var zeit = ParseTimestamp(Text(root, "timestamp")!) ?? DateTimeOffset.UtcNow;
-                // Über Zeilen hinweg zusammenfassen (§ 4.4.8): eine aufgeteilte Antwort führt
+                // Über Zeilen hinweg zusammenfassen: eine aufgeteilte Antwort führt
                 // in jeder Teilzeile dieselbe Nutzungsangabe, zählt aber genau einmal; unter
                 // demselben Schlüssel zählt nur der Zuwachs gegenüber dem schon verbuchten Stand.
                 if (verbucht.Neu(t, AntwortSchluessel(root, message)) is { } dt)
@@ -454,7 +454,7 @@ public static class ClaudeSessionParser
     private static JsonElement? Feld(JsonElement objekt, string name)
         => objekt.TryGetProperty(name, out var v) ? v : null;
 
-    /// <summary>Die Hinweisdatei eines Hintergrundauftrags; <b>nichts</b> ist das, bei dem nichts stimmt (§ 9).</summary>
+    /// <summary>Die Hinweisdatei eines Hintergrundauftrags; <b>nichts</b> ist das, bei dem nichts stimmt.</summary>
     public sealed record AgentMeta(string? AgentType, string? Description, string? Model, int? SpawnDepth);
 
     internal static AgentMeta? MetaLesen(string json)
@@ -490,17 +490,17 @@ public static class ClaudeSessionParser
     /// <summary>
     /// Aufgehobener Stand eines gestarteten Hintergrundauftrags. Der Start steht in der
     /// <b>Ergebniszeile des Aufrufs</b> (<c>Agent</c>-Werkzeugergebnis, <c>status:
-    /// "async_launched"</c>), nicht in dem Zeilenlauf, der den Aufruf anweist (§ 6.4 Nr. 4).
-    /// <c>resolvedModel</c> ordnet den Auftrag in die gemischte Modellangabe (§ 6.4 Nr. 2).
+    /// "async_launched"</c>), nicht in dem Zeilenlauf, der den Aufruf anweist.
+    /// <c>resolvedModel</c> ordnet den Auftrag in die gemischte Modellangabe.
     /// </summary>
     public readonly record struct Launch(string Description, string? Model, DateTimeOffset At);
 
     /// <summary>
-    /// Abschluss eines Hintergrundauftrags. Ein Auftrag ohne Abschluss gilt als laufend (§ 5).
+    /// Abschluss eines Hintergrundauftrags. Ein Auftrag ohne Abschluss gilt als laufend.
     /// </summary>
     /// <remarks>
     /// Der Abschluss steht in einer Nutzereingabe mit <c>&lt;task-notification&gt;</c>, die
-    /// Kennung und Befund des Auftrags trägt (§ 6.4 Nr. 4).
+    /// Kennung und Befund des Auftrags trägt.
     /// </remarks>
     public readonly record struct Finish(string Status, DateTimeOffset At);
 
@@ -518,19 +518,19 @@ public static class ClaudeSessionParser
         public DateTimeOffset? LastTimestamp { get; set; }
         public EntryKind? LastKind { get; set; }
 
-        /// <summary>Nutzungsangabe der letzten Assistenten-Nachricht (§ 4.2): der Füllstand ist der Kontextverbrauch in ihr.</summary>
+        /// <summary>Nutzungsangabe der letzten Assistenten-Nachricht: der Füllstand ist der Kontextverbrauch in ihr.</summary>
         public SessionTokens? LastUsage { get; set; }
 
-        /// <summary>Gestartete Hintergrundaufträge, mit der Beschriftung des Starts (§ 6.4 Nr. 4): Auftragsablage und Start liefern Beschriftung, Modell und Beginn gemeinsam.</summary>
+        /// <summary>Gestartete Hintergrundaufträge, mit der Beschriftung des Starts: Auftragsablage und Start liefern Beschriftung, Modell und Beginn gemeinsam.</summary>
         public Dictionary<string, Launch> Launched { get; } = new();
 
-        /// <summary>Bemühungsstufe je Auftrag (§ 6.4 Nr. 6).</summary>
+        /// <summary>Bemühungsstufe je Auftrag.</summary>
         public Dictionary<string, string> Efforts { get; } = new();
 
-        /// <summary>Abgeschlossene Hintergrundaufträge (§ 6.4 Nr. 4).</summary>
+        /// <summary>Abgeschlossene Hintergrundaufträge.</summary>
         public Dictionary<string, Finish> Finished { get; } = new();
 
-        /// <summary>Schon verbuchte und teilweise beobachtete Antworten (§ 4.4.9).</summary>
+        /// <summary>Schon verbuchte und teilweise beobachtete Antworten.</summary>
         public VerbuchteAntworten Verbucht { get; set; } = new();
 
         /// <summary>Kopie mit eigenen Wörterbüchern; <see cref="Ledger"/> und <see cref="Verbucht"/> werden übernommen, nicht kopiert.</summary>
@@ -552,7 +552,7 @@ public static class ClaudeSessionParser
     }
 
     /// <summary>
-    /// Teilweise beobachtete Antworten (§ 4.4.9): Blöcke einer Antwort stehen als eigene
+    /// Teilweise beobachtete Antworten: Blöcke einer Antwort stehen als eigene
     /// Zeilen unter demselben Schlüssel. Überholt eine Zeile den letzten verbuchten Stand
     /// (<c>output_tokens</c> ist je Antwort nicht fallend), zählt die Differenz; Zeilen, die
     /// keinen neuen Stand bringen, verbuchen nichts.
@@ -568,7 +568,7 @@ public static class ClaudeSessionParser
         /// </summary>
         public VerbuchteAntworten(int kapazitaet = 512) => Kapazitaet = Math.Max(1, kapazitaet);
 
-        /// <summary>Höchstzahl gemerkter Antworten; ältere fallen heraus (§ 9 keine Abdrift in unbegrenzte Lebensdauer).</summary>
+        /// <summary>Höchstzahl gemerkter Antworten; ältere fallen heraus.</summary>
         public int Kapazitaet { get; }
 
         /// <summary>Vom Vorgänger übernommener Stand: der gemeinsame Fortschreibungspfad reicht mehrere Zeilen-Umläufe durch dieselbe Instanz.</summary>
@@ -577,7 +577,7 @@ public static class ClaudeSessionParser
         /// <summary>
         /// Verbucht eine Blockzeile; liefert bei einer neuen Antwort deren Stand, sonst den
         /// Zuwachs einer überholten (<c>null</c>, wenn sich der Schlüssel ohne Zuwachs
-        /// wiederholt: kein Zählstand, § 4.4.9 Nr. 3).
+        /// wiederholt: kein Zählstand).
         /// </summary>
         public SessionTokens? Neu(SessionTokens tokens, string? schluessel)
         {
@@ -605,7 +605,7 @@ public static class ClaudeSessionParser
             // answer. It books nothing and does not lower the stored state.
             if (tokens.Output < alt.Output)
             {
-                return null; // veraltete Zeile derselben Antwort (§ 4.4.9 v5)
+                return null; // veraltete Zeile derselben Antwort
             }
             // Example: the stored state has output 10 and input 500, and the new line has output
             // 25 and input 500. The delta is input 0 and output 15, and only these 15 are booked.
@@ -698,7 +698,7 @@ public static class ClaudeSessionParser
         }
 
         // Start im Werkzeugergebnis des Aufrufs, Abschluss in der Einsatzeingabe desselben
-        // Auftrags (§ 6.4 Nr. 4). Eine Ergebniszeile ohne Auftragskennung wird übergangen.
+        // Auftrags. Eine Ergebniszeile ohne Auftragskennung wird übergangen.
         if (Objekt(root, "toolUseResult") is { } ergebnis
             && Text(ergebnis, "status") == "async_launched"
             && Text(ergebnis, "agentId") is { } id)

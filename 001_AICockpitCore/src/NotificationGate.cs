@@ -1,7 +1,7 @@
 namespace AICockpit.Core;
 
 /// <summary>
-/// Entprellt Benachrichtigungen für Verbrauchs-Schwellenwerte (Spec §12 Desktop-Notifications).
+/// Entprellt Benachrichtigungen für Verbrauchs-Schwellenwerte.
 ///
 /// Die Oberfläche prüft bei jedem Anzeige-Filter einen Verbrauchswert gegen konfigurierbare
 /// Warn- und Kritisch-Schwellen. Würden bei jedem Refresh neue Toasts entstehen, überfluteten sie

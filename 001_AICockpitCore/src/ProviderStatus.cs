@@ -5,7 +5,7 @@ namespace AICockpit.Core;
 
 /// <summary>
 /// Liest die öffentliche <b>Anbieterseite</b> — die von den Anbietern selbst betriebene
-/// Statusseite auf den von ihnen verwalteten Seitenadressen (Abs. 1.14).
+/// Statusseite auf den von ihnen verwalteten Seitenadressen.
 /// </summary>
 /// <remarks>
 /// Ein überlanger Text wird gekürzt — und einer ohne verwertbaren Text weist man ab, statt ihn zu

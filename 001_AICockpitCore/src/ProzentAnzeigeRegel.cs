@@ -1,8 +1,7 @@
 namespace AICockpit.Core;
 
 /// <summary>
-/// Die reine Regel der wählbaren Anzeige — für Karte, Anzeigeblock und Lauferkennung gleich
-/// (Abs. 4.3; A-22880/A-22877/A-22893–A-22895).
+/// Die reine Regel der wählbaren Anzeige — für Karte, Anzeigeblock und Lauferkennung gleich.
 /// </summary>
 public static class ProzentAnzeigeRegel
 {
@@ -30,7 +29,7 @@ public static class ProzentAnzeigeRegel
     /// </summary>
     /// <remarks>
     /// Die Auslastung wird auf 0 bis 100 begrenzt, <c>NaN</c> zählt als 0. Der verbleibende Anteil wird
-    /// mit A-22894 aus der auf ganze Zahlen gerundeten Quote gebildet.
+    /// aus der auf ganze Zahlen gerundeten Quote gebildet.
     /// </remarks>
     public static double Wert(this ProzentAnzeige anzeige, double auslastung)
     {
@@ -43,7 +42,7 @@ public static class ProzentAnzeigeRegel
     }
 
     /// <summary>
-    /// Die kaufmännisch gerundete ganze Zahl einer Quote (Abs. 4.3, A-22894).
+    /// Die kaufmännisch gerundete ganze Zahl einer Quote.
     /// </summary>
     public static double Gerundet(double prozent) => Math.Round(prozent, MidpointRounding.AwayFromZero);
 

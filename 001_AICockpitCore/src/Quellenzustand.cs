@@ -1,7 +1,7 @@
 namespace AICockpit.Core;
 
 /// <summary>
-/// Der Rückzug einer Quelle nach Fehlschlägen (Abs. 1.11): die Wartefrist bis zum nächsten Versuch
+/// Der Rückzug einer Quelle nach Fehlschlägen: die Wartefrist bis zum nächsten Versuch
 /// wächst mit jedem Fehlschlag in Folge.
 /// </summary>
 public sealed class Quellenzustand
@@ -47,7 +47,7 @@ public sealed class Quellenzustand
     /// <summary>
     /// Den Fehlschlag verbuchen: die Wartefrist verdoppelt sich am Zeittakt, höchstens am
     /// <see cref="Rueckzugsdeckel"/>, und eine vom Anbieter gemeldete Mindestwartefrist wird
-    /// eingehalten (Abs. 1.12).
+    /// eingehalten.
     /// </summary>
     /// <returns>
     /// <c>false</c> bei Abbruch: ein Stillsetzen ist kein Fehlversuch, verlangt also keinen längeren Abstand.
@@ -95,7 +95,7 @@ public sealed class Quellenzustand
     }
 
     /// <summary>
-    /// Ein Abbruch ist ein Stillsetzen, kein Fehlschlag (Abs. 1.12) — darum verlangt er keine Wartefrist.
+    /// Ein Abbruch ist ein Stillsetzen, kein Fehlschlag — darum verlangt er keine Wartefrist.
     /// </summary>
     public static bool IstAbbruch(Exception fehler) =>
         fehler is OperationCanceledException

@@ -4,7 +4,7 @@ using System.Text;
 namespace AICockpit.Core;
 
 /// <summary>
-/// Reinigung von Anzeige-Zeichenketten (§11.24, R-992).
+/// Reinigung von Anzeige-Zeichenketten.
 /// </summary>
 /// <remarks>
 /// Anzeigename, Planbezeichnung, Seitenkennung und jeder weitere Anzeigetext kommen von der Gegenstelle.

@@ -1,13 +1,13 @@
 namespace AICockpit.Core;
 
 /// <summary>
-/// Der Prüfschritt für Störungsmeldungen der Anbieterseiten (Abs. 2.3).
+/// Der Prüfschritt für Störungsmeldungen der Anbieterseiten.
 /// </summary>
 public static class Stoerungsanzeige
 {
     /// <summary>
     /// Ob diese Quelle bei einem Prüfschritt einzubeziehen ist: nie während eines Kurzlaufs, sonst
-    /// sobald eine ihrer Kartenarten zählt (A-22846).
+    /// sobald eine ihrer Kartenarten zählt.
     /// </summary>
     /// <param name="quelle">Die Quelle, über deren Einbezug zu entscheiden ist.</param>
     /// <param name="demoLaeuft">Ob ein Kurzlauf läuft.</param>
@@ -28,7 +28,7 @@ public static class Stoerungsanzeige
     public static string? Text(ProviderStatus.Meldung? meldung, string anbieter) =>
         meldung is null ? null : CoreTexte.AnbieterMeldet(anbieter, meldung.Beschreibung);
 
-    /// <summary>Ob die Meldung die kritische Stufe trägt (A-22946).</summary>
+    /// <summary>Ob die Meldung die kritische Stufe trägt.</summary>
     public static bool IstKritisch(ProviderStatus.Meldung? meldung) =>
         meldung?.Indicator == ProviderStatusIndicator.Critical;
 }

@@ -1,7 +1,7 @@
 namespace AICockpit.Core.Abstractions;
 
 /// <summary>
-/// Konto-Schlüssel der lokalen Secret-Ablage (<c>ISecretStore</c>).
+/// Konto-Schlüssel der lokalen Secret-Ablage (<c>ICredentialStore</c>).
 /// </summary>
 public static class CredentialAccount
 {
