@@ -75,7 +75,7 @@ public sealed class Abfragetakt
         _letzteDrosselung = jetzt;
 
         // Once the effective interval reaches the cap, further refusals do not raise the stage.
-        if (frisch && Stufe < 8 && Wirksam(eingestellt) < Deckel && eingestellt > TimeSpan.Zero)
+        if (frisch && Stufe < Stufengrenze && Wirksam(eingestellt) < Deckel && eingestellt > TimeSpan.Zero)
         {
             Stufe++;
         }

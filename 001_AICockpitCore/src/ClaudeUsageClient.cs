@@ -173,10 +173,10 @@ public sealed class ClaudeUsageClient
         // The windows may sit under a "usage" object, a "limits" object or directly at the root. A
         // "limits" array is not an object, so u stays the root and the array is found below.
         var u = Objekt(root, "usage") ?? Objekt(root, "limits") ?? root;
-        var session = Window("5 Stunden", Feld(u, "five_hour"), minutes: 300);
+        var session = Window("5 Stunden", Feld(u, "five_hour"), minutes: Zeitmarke.FuenfStunden);
 
         var weeklyValue = Feld(u, "seven_day") ?? Feld(u, "weekly");
-        var weekly = Window("7 Tage", weeklyValue, minutes: 7 * 1440);
+        var weekly = Window("7 Tage", weeklyValue, minutes: Zeitmarke.SiebenTage);
 
         var scoped = new List<LimitWindow>();
         if (u.TryGetProperty("limits", out var posten) && posten.ValueKind == JsonValueKind.Array)
@@ -202,7 +202,7 @@ public sealed class ClaudeUsageClient
                 {
                     continue;
                 }
-                var window = Window(bezeichnung, post, minutes: 7 * 1440);
+                var window = Window(bezeichnung, post, minutes: Zeitmarke.SiebenTage);
                 if (window is not null)
                 {
                     scoped.Add(window);
@@ -228,13 +228,13 @@ public sealed class ClaudeUsageClient
             {
                 foreach (var eintrag in rohWert.EnumerateObject())
                 {
-                    if (Window(GrossGeschrieben(eintrag.Name), eintrag.Value, minutes: 7 * 1440) is { } rueckfallfenster)
+                    if (Window(GrossGeschrieben(eintrag.Name), eintrag.Value, minutes: Zeitmarke.SiebenTage) is { } rueckfallfenster)
                     {
                         scoped.Add(rueckfallfenster);
                     }
                 }
             }
-            else if (Window(rueckfall, rohWert, minutes: 7 * 1440) is { } rueckfallfenster)
+            else if (Window(rueckfall, rohWert, minutes: Zeitmarke.SiebenTage) is { } rueckfallfenster)
             {
                 scoped.Add(rueckfallfenster);
             }

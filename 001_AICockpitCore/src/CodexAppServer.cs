@@ -86,8 +86,8 @@ namespace AICockpit.Core
                 credits = Text(kredit, "balance");
             }
             return new CodexLimits(
-                fenster.FirstOrDefault(w => w.WindowMinutes == 300),
-                fenster.FirstOrDefault(w => w.WindowMinutes == 10080),
+                fenster.FirstOrDefault(w => w.WindowMinutes == Zeitmarke.FuenfStunden),
+                fenster.FirstOrDefault(w => w.WindowMinutes == Zeitmarke.SiebenTage),
                 Text(grenzen, "planType"), credits, jetzt, CodexSource.AppServer);
         }
 

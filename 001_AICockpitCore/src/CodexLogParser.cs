@@ -57,8 +57,8 @@ public static class CodexLogParser
             // Das 5-Stunden-Fenster und das Wochenfenster werden an ihrer Größe erkannt, nicht an
             // ihrer Position.
             return new CodexLimits(
-                fenster.FirstOrDefault(w => w.WindowMinutes == 300),
-                fenster.FirstOrDefault(w => w.WindowMinutes == 10080),
+                fenster.FirstOrDefault(w => w.WindowMinutes == Zeitmarke.FuenfStunden),
+                fenster.FirstOrDefault(w => w.WindowMinutes == Zeitmarke.SiebenTage),
                 Text(grenzen, "plan_type"),
                 guthaben,
                 stand,
@@ -215,8 +215,8 @@ public static class CodexLogParser
     /// <summary>Beschriftung einer Fenstergröße in Minuten.</summary>
     internal static string Label(int? minutes) => minutes switch
     {
-        300 => "5 Stunden",
-        10080 => "7 Tage",
+        Zeitmarke.FuenfStunden => "5 Stunden",
+        Zeitmarke.SiebenTage => "7 Tage",
         { } n when n % 1440 == 0 => CoreTexte.FensterTage(n / 1440),
         { } n when n % 60 == 0 => CoreTexte.FensterStunden(n / 60),
         { } n => CoreTexte.FensterMinuten(n),

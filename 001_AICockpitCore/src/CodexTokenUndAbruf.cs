@@ -327,8 +327,8 @@ public sealed class CodexUsageClient
         // Only windows of exactly 300 or 10080 minutes are kept. Windows of other lengths, or
         // without limit_window_seconds, are parsed but dropped. If two windows share a length, the
         // first one in key order wins.
-        var fuenfStunden = fenster.FirstOrDefault(f => f.WindowMinutes == 300);
-        var woche = fenster.FirstOrDefault(f => f.WindowMinutes == 10080);
+        var fuenfStunden = fenster.FirstOrDefault(f => f.WindowMinutes == Zeitmarke.FuenfStunden);
+        var woche = fenster.FirstOrDefault(f => f.WindowMinutes == Zeitmarke.SiebenTage);
 
         // Plan and balance are only taken when they are JSON strings. Numbers or other kinds are
         // ignored and stay null.

@@ -42,11 +42,11 @@ public static class DemoWerte
     // repeatable figures. Without one, the current UTC time is used.
     var t = jetzt ?? DateTimeOffset.UtcNow;
     return new ClaudeLimits(
-      FiveHour: new LimitWindow("5 Stunden", 63.4, t.AddSeconds(7860), WindowMinutes: 5 * 60),
-      Weekly: new LimitWindow("7 Tage", 81.7, t.AddSeconds(280800), WindowMinutes: 7 * 24 * 60),
+      FiveHour: new LimitWindow("5 Stunden", 63.4, t.AddSeconds(7860), WindowMinutes: Zeitmarke.FuenfStunden),
+      Weekly: new LimitWindow("7 Tage", 81.7, t.AddSeconds(280800), WindowMinutes: Zeitmarke.SiebenTage),
       WeeklyScoped: new[]
       {
-        new LimitWindow("Fable", 37.2, t.AddSeconds(280800), WindowMinutes: 7 * 24 * 60),
+        new LimitWindow("Fable", 37.2, t.AddSeconds(280800), WindowMinutes: Zeitmarke.SiebenTage),
       },
       FetchedAt: t.AddSeconds(-142));
   }
@@ -55,8 +55,8 @@ public static class DemoWerte
   {
     var t = jetzt ?? DateTimeOffset.UtcNow;
     return new ClaudeLimits(
-      FiveHour: new LimitWindow("5 Stunden", 12.8, t.AddSeconds(16620), WindowMinutes: 5 * 60),
-      Weekly: new LimitWindow("7 Tage", 24.1, t.AddSeconds(439200), WindowMinutes: 7 * 24 * 60),
+      FiveHour: new LimitWindow("5 Stunden", 12.8, t.AddSeconds(16620), WindowMinutes: Zeitmarke.FuenfStunden),
+      Weekly: new LimitWindow("7 Tage", 24.1, t.AddSeconds(439200), WindowMinutes: Zeitmarke.SiebenTage),
       WeeklyScoped: Array.Empty<LimitWindow>(),
       FetchedAt: t.AddSeconds(-71));
   }
@@ -65,8 +65,8 @@ public static class DemoWerte
   {
     var t = jetzt ?? DateTimeOffset.UtcNow;
     return new CodexLimits(
-      FiveHour: new LimitWindow("5 Stunden", 49.0, t.AddSeconds(5160), WindowMinutes: 5 * 60),
-      Weekly: new LimitWindow("7 Tage", 72.0, t.AddSeconds(374400), WindowMinutes: 7 * 24 * 60),
+      FiveHour: new LimitWindow("5 Stunden", 49.0, t.AddSeconds(5160), WindowMinutes: Zeitmarke.FuenfStunden),
+      Weekly: new LimitWindow("7 Tage", 72.0, t.AddSeconds(374400), WindowMinutes: Zeitmarke.SiebenTage),
       PlanType: "plus",
       CreditBalance: "1284.50",
       ObservedAt: t.AddSeconds(-361),

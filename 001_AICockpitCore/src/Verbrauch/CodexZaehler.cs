@@ -292,8 +292,8 @@ public sealed class CodexZaehler
                 // 300 minutes is the five-hour window and 10080 the weekly one. The first match
                 // wins and other lengths are ignored, regardless of whether it is primary or
                 // secondary.
-                if (minuten == 300 && fuenfStunden is null) fuenfStunden = stand;
-                else if (minuten == 10080 && woche is null) woche = stand;
+                if (minuten == Zeitmarke.FuenfStunden && fuenfStunden is null) fuenfStunden = stand;
+                else if (minuten == Zeitmarke.SiebenTage && woche is null) woche = stand;
             }
             // Invariant culture and the round-trip format keep the text, and so the key, identical
             // across machines. A missing window is written as -1.
