@@ -13,7 +13,7 @@ namespace AICockpit.Core.Verbrauch;
 public sealed class CodexZaehler
 {
     /// <summary>Die voreingestellte Stückgröße eines Lesevorgangs.</summary>
-    public const int StueckGroesse = 4 * 1024 * 1024;
+    public const int StueckGroesse = TranskriptZaehler.StueckGroesse;
 
     // Vorfilter: nur Zeilen, die eines dieser Schlüsselwörter enthalten, werden als JSON gelesen.
     private static ReadOnlySpan<byte> MarkeTokenCount => "\"token_count\""u8;
@@ -25,7 +25,7 @@ public sealed class CodexZaehler
     private readonly int _hoechsteZeile;
 
     public CodexZaehler(Func<string, string>? projektName = null, int stueckGroesse = StueckGroesse,
-        int hoechsteZeilenlaenge = 64 * 1024 * 1024)
+        int hoechsteZeilenlaenge = TranskriptZaehler.HoechsteZeilenlaenge)
     {
         _projektName = projektName ?? ProjektNameAusCwd;
         // A chunk size below 1 would make every read return nothing, so both limits are raised to
@@ -87,36 +87,36 @@ public sealed class CodexZaehler
         if (dateigroesse <= stand.Offset)
             return new CodexLeseErgebnis(ereignisse, stand with { Kopf = Dateikopf.Fuer(datei, dateigroesse) }, 0, 0, verworfen);
 
-        using var akku = new FileStream(datei, FileMode.Open, FileAccess.Read,
+        using var strom = new FileStream(datei, FileMode.Open, FileAccess.Read,
             FileShare.ReadWrite | FileShare.Delete, bufferSize: 1, FileOptions.SequentialScan);
-        akku.Seek(stand.Offset, SeekOrigin.Begin);
+        strom.Seek(stand.Offset, SeekOrigin.Begin);
         long zeilenOffset = stand.Offset;
         byte[] puffer = new byte[_stueck];
         int gefuellt = 0;
         var kontext = new Kontext(stand);
-        bool raum = false;
+        bool ueberspringen = false;
         // Counts the bytes of an overlong line dropped so far. They are added to the offset only
         // once that line's newline is found.
-        long ueberworfeneGarantiert = 0;
+        long uebersprungen = 0;
         for (;;)
         {
             abbruch.ThrowIfCancellationRequested();
             // The buffer grows so a full chunk always fits behind the unconsumed rest. A line
             // longer than one chunk keeps growing it up to the line limit.
             if (puffer.Length - gefuellt < _stueck) Array.Resize(ref puffer, gefuellt + _stueck);
-            int gelesen = akku.Read(puffer, gefuellt, _stueck);
+            int gelesen = strom.Read(puffer, gefuellt, _stueck);
             if (gelesen <= 0) break;
             gefuellt += gelesen;
             int konsumiert = 0;
-            if (raum)
+            if (ueberspringen)
             {
                 // Skip mode: everything up to the next newline still belongs to the overlong line.
                 int ende = Array.IndexOf(puffer, (byte)'\n', 0, gefuellt);
-                if (ende < 0) { ueberworfeneGarantiert += gefuellt; gefuellt = 0; continue; }
+                if (ende < 0) { uebersprungen += gefuellt; gefuellt = 0; continue; }
                 // The skipped bytes plus the tail up to the newline, added below, move the offset
                 // past the overlong line. If the file ends first, the offset stays at that line's
                 // start.
-                konsumiert = ende + 1; zeilenOffset += ueberworfeneGarantiert; ueberworfeneGarantiert = 0; raum = false;
+                konsumiert = ende + 1; zeilenOffset += uebersprungen; uebersprungen = 0; ueberspringen = false;
             }
             while (konsumiert < gefuellt)
             {
@@ -133,7 +133,7 @@ public sealed class CodexZaehler
             gefuellt = rest;
             // An overlong line counts once as broken. Its bytes are dropped and the oversized
             // buffer is replaced with a fresh one.
-            if (gefuellt > _hoechsteZeile) { kaputt++; ueberworfeneGarantiert = gefuellt; gefuellt = 0; raum = true; puffer = new byte[_stueck]; }
+            if (gefuellt > _hoechsteZeile) { kaputt++; uebersprungen = gefuellt; gefuellt = 0; ueberspringen = true; puffer = new byte[_stueck]; }
             // Reports bytes of complete lines since this call's starting offset, so an unfinished
             // tail is not included.
             if (fortschritt is not null) fortschritt(zeilenOffset - stand.Offset);

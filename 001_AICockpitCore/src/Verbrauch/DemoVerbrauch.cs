@@ -43,19 +43,19 @@ public static class DemoVerbrauch
         var preise = ListenPreise.Standard;
         // 74 * 24 = 1776 hours back. Because the loop includes ende, that makes 1777 hours.
         // Multiplying as long avoids an overflow before the cast.
-        int ende = UtcStunde.Index(jetzt), anfang = (int)(ende - (long)Tage * 24L);
+        int ende = UtcStunde.Index(jetzt), anfang = (int)(ende - Tage * 24L);
         var stundenzeile = new List<StundenZeile>();
         var messzeile = new List<MessZeile>();
         // Vor 20 bis 23 Tagen fehlen die Claude-Messwerte.
-        int luckeVon = ende - 552, luckeBis = ende - 480;
-        bool inLuecke(int r) => r >= luckeVon && r <= luckeBis;
+        int lueckeVon = ende - 552, lueckeBis = ende - 480;
+        bool inLuecke(int r) => r >= lueckeVon && r <= lueckeBis;
         for (int h = anfang; h <= ende; h++)
         {
             // The seed depends only on the hour index, so an hour looks the same whatever jetzt
             // is. Adding or reordering Naechste calls changes every value after them.
             var keim = new Keim((ulong)h);
-            var bis = UtcStunde.Beginn(h);
-            var lokal = TimeZoneInfo.ConvertTime(bis, zone);
+            var beginn = UtcStunde.Beginn(h);
+            var lokal = TimeZoneInfo.ConvertTime(beginn, zone);
             int stunde = lokal.Hour;
             bool wochenende = lokal.DayOfWeek == DayOfWeek.Saturday || lokal.DayOfWeek == DayOfWeek.Sunday;
             double tempo = stunde switch
@@ -82,7 +82,7 @@ public static class DemoVerbrauch
                 continue;
             }
 
-            double cu5 = 0, cu7 = 0;
+            double kosten5h = 0, kosten7d = 0;
             for (int pi = 0; pi < Projekte.Length; pi++)
             {
                 var projekt = Projekte[pi];
@@ -94,13 +94,13 @@ public static class DemoVerbrauch
                     // for the last.
                     if (keim.Naechste() >= modell.gewicht * 1.6) continue;
                     double uml = projekt.gewicht * modell.gewicht * tempo * (0.5 + keim.Naechste());
-                    long cr = (long)(1200 + 9000 * uml), wx = (long)(9000 + 60000 * uml);
-                    long wz = (long)(40000 * uml), z = (long)(160000 * uml), zg = (long)(2.4e6 * uml);
-                    var tok = new VerbrauchsTokens(cr, wx, wz, z, zg);
-                    double betrag = preise.Gegenwert(modell.modell, bis, tok);
+                    long eingabe = (long)(1200 + 9000 * uml), ausgabe = (long)(9000 + 60000 * uml);
+                    long cache5m = (long)(40000 * uml), cache1h = (long)(160000 * uml), cacheLesen = (long)(2.4e6 * uml);
+                    var tok = new VerbrauchsTokens(eingabe, ausgabe, cache5m, cache1h, cacheLesen);
+                    double betrag = preise.Gegenwert(modell.modell, beginn, tok);
                     // Both sums are equal here; they differ only by the factors applied when the
                     // measurements are written.
-                    cu5 += betrag; cu7 += betrag;
+                    kosten5h += betrag; kosten7d += betrag;
                     stundenzeile.Add(new StundenZeile(
                         new StundenSchluessel(h, VerbrauchsQuelle.Claude, projekt.projekt, modell.modell, modell.effort),
                         new VerbrauchsWerte(tok.Input, tok.Output, tok.CacheRead, tok.CacheWrite5m, tok.CacheWrite1h,
@@ -123,10 +123,10 @@ public static class DemoVerbrauch
                 }
             }
             // Claude measurements exist only for hours with a cost and outside the gap.
-            if (cu5 > 0 && !inLuecke(h))
+            if (kosten5h > 0 && !inLuecke(h))
             {
-                messzeile.Add(new MessZeile(new MessSchluessel(MessReihe.Claude5h, h, h), cu5 * (2.6 + 0.6 * keim.Naechste()), 0, 4));
-                messzeile.Add(new MessZeile(new MessSchluessel(MessReihe.Claude7d, h, h), cu7 * (0.26 + 0.06 * keim.Naechste()), 0, 4));
+                messzeile.Add(new MessZeile(new MessSchluessel(MessReihe.Claude5h, h, h), kosten5h * (2.6 + 0.6 * keim.Naechste()), 0, 4));
+                messzeile.Add(new MessZeile(new MessSchluessel(MessReihe.Claude7d, h, h), kosten7d * (0.26 + 0.06 * keim.Naechste()), 0, 4));
             }
         }
         return new ArchivDaten(stundenzeile, [], messzeile);

@@ -68,8 +68,8 @@ public static class ProjektName
         {
             // Without a collection folder, only the last segment that is not a filing folder is
             // kept.
-            var bunt = OhneAblageordner(teile);
-            teile = [bunt[^1]];
+            var ohneAblage = OhneAblageordner(teile);
+            teile = [ohneAblage[^1]];
         }
         return string.Join('/', OhneAblageordner(teile));
     }

@@ -96,13 +96,13 @@ public static class TranskriptZaehler
         stueck = Math.Max(1, stueck);
         var puffer = new byte[stueck];
         var rest = 0;
-        var abOffsetAnkommend = start;
+        var zeilenOffset = start;
 
         // Ab hier wird eine zu lange Zeile verworfen, bis ihr Umbruch
-        // vorüberkommt; "ueberspringKommend" merkt sich, wie viele ihrer
+        // vorüberkommt; "uebersprungen" merkt sich, wie viele ihrer
         // Bytes davor liegen.
-        var endeDerZeile = false;
-        long ueberspringKommend = 0;
+        var ueberspringen = false;
+        long uebersprungen = 0;
 
         while (true)
         {
@@ -125,13 +125,13 @@ public static class TranskriptZaehler
 
             // A line that overran the limit is still being skipped; everything up to its newline
             // belongs to it and is dropped, and only bytes after it start new lines.
-            if (endeDerZeile)
+            if (ueberspringen)
             {
                 var umbruch = Array.IndexOf(puffer, (byte)'\n', 0, rest);
                 if (umbruch < 0)
                 {
                     // Noch kein Ende in Sicht: die Bytes der Zeile zählen und verwerfen.
-                    ueberspringKommend += rest;
+                    uebersprungen += rest;
                     rest = 0;
                     continue;
                 }
@@ -139,9 +139,9 @@ public static class TranskriptZaehler
                 anfang = umbruch + 1;
                 // The skipped bytes before this buffer are added here, while the bytes up to and
                 // including the newline are counted below through anfang.
-                abOffsetAnkommend += ueberspringKommend;
-                ueberspringKommend = 0;
-                endeDerZeile = false;
+                zeilenOffset += uebersprungen;
+                uebersprungen = 0;
+                ueberspringen = false;
             }
 
             int ende;
@@ -157,7 +157,7 @@ public static class TranskriptZaehler
 
             // The offset only moves past complete lines, so an unfinished last line is read again
             // on the next incremental run instead of being lost.
-            abOffsetAnkommend += anfang;
+            zeilenOffset += anfang;
             var übrig = rest - anfang;
             // Move the unfinished tail to the front so the next read appends to it; with anfang at
             // zero it is already there.
@@ -175,13 +175,13 @@ public static class TranskriptZaehler
                 leser.Verworfen++;
                 // The bytes held so far count toward the skipped line; the buffer is replaced so a
                 // grown array is not kept alive.
-                ueberspringKommend = rest;
+                uebersprungen = rest;
                 rest = 0;
-                endeDerZeile = true;
+                ueberspringen = true;
                 puffer = new byte[stueck];
             }
 
-            fortschritt?.Invoke(abOffsetAnkommend - start);
+            fortschritt?.Invoke(zeilenOffset - start);
         }
 
         // Gesehen keeps one record per key and Reihenfolge the order of first appearance, so
@@ -190,7 +190,7 @@ public static class TranskriptZaehler
         ergebnis.Kandidaten = leser.Kandidaten;
         ergebnis.Verworfen = leser.Verworfen;
         ergebnis.Projekt = leser.Projekt;
-        ergebnis.NeuerOffset = abOffsetAnkommend;
+        ergebnis.NeuerOffset = zeilenOffset;
         return ergebnis;
     }
 

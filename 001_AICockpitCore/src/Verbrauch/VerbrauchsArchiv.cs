@@ -467,8 +467,8 @@ namespace AICockpit.Core.Verbrauch
       }
 
       var stunde = UtcStunde.Index(d.Zeit);
-      var anz = p.Stunden.GetValueOrDefault(new StundenSchluessel(stunde, VerbrauchsQuelle.Claude, d.Projekt, d.Modell, d.Effort ?? ""));
-      p.Stunden[new StundenSchluessel(stunde, VerbrauchsQuelle.Claude, d.Projekt, d.Modell, d.Effort ?? "")] = anz + werte;
+      var bisher = p.Stunden.GetValueOrDefault(new StundenSchluessel(stunde, VerbrauchsQuelle.Claude, d.Projekt, d.Modell, d.Effort ?? ""));
+      p.Stunden[new StundenSchluessel(stunde, VerbrauchsQuelle.Claude, d.Projekt, d.Modell, d.Effort ?? "")] = bisher + werte;
       p.NimmSitzung(new SitzungsSchluessel(tag, VerbrauchsQuelle.Claude, d.SitzungId, d.Projekt), werte);
     }
 
@@ -525,17 +525,17 @@ namespace AICockpit.Core.Verbrauch
             continue;
           }
 
-          var jetzt = new Messpunkt(ereignis.Zeit, fenster.BelegtProzent, fenster.Zuruecksetzung);
+          var punkt = new Messpunkt(ereignis.Zeit, fenster.BelegtProzent, fenster.Zuruecksetzung);
           // A point that gives no step does not move the last point forward.
-          if (Zuordnung.Schritt(letzter, jetzt, MessReiheInfo.FensterLaenge(reihe)) is { } schritt)
+          if (Zuordnung.Schritt(letzter, punkt, MessReiheInfo.FensterLaenge(reihe)) is { } schritt)
           {
-            letzter = jetzt;
+            letzter = punkt;
             // Der Schritt fällt in die Stunde des Ereignisses
             var stunde = UtcStunde.Index(ereignis.Zeit);
             var ziel = new MessZiel(ereignis.Projekt ?? "_unbekannt",
               ereignis.Modell ?? "_unbekannt", ereignis.Aufwand ?? "");
             p.Nimm(new MessZeile(new MessSchluessel(reihe, stunde, stunde, ziel), schritt.Delta, schritt.Reset ? 1 : 0, 1,
-              jetzt.Prozent, Charge: 0));
+              punkt.Prozent, Charge: 0));
             lauf.NeueMesspunkte++;
           }
         }
@@ -555,24 +555,24 @@ namespace AICockpit.Core.Verbrauch
       var grenze = UtcStunde.Beginn((UtcStunde.Tag(_jetzt()) - FristTage) * 24);
       foreach (var reihe in new[] { MessReihe.Claude5h, MessReihe.Claude7d })
       {
-        if (!_messPuffer.TryGetValue(reihe, out var fertig) || fertig.Count == 0)
+        if (!_messPuffer.TryGetValue(reihe, out var punkte) || punkte.Count == 0)
         {
           continue;
         }
 
         // Only the points present now are removed afterwards. Points that arrive while sealing
         // stay in the buffer for the next batch.
-        genommen[reihe] = fertig.Count;
+        genommen[reihe] = punkte.Count;
         var letzter = p.MessStand.TryGetValue(MessReiheInfo.Roh(reihe), out var a) ? (Messpunkt?)a
           : _zustand.Lesestand.Mess.TryGetValue(MessReiheInfo.Roh(reihe), out var b) ? b.Punkt : null;
-        var (messungen, vorhanden) = Zuordnung.MessZeilen(fertig.Where(x => x.Zeit >= grenze).ToList(), reihe, letzter);
+        var (messungen, neuerStand) = Zuordnung.MessZeilen(punkte.Where(x => x.Zeit >= grenze).ToList(), reihe, letzter);
         foreach (var m in messungen)
         {
           p.Nimm(m);
           lauf.NeueMesspunkte += m.Punkte;
         }
 
-        if (vorhanden is { } v)
+        if (neuerStand is { } v)
         {
           p.MessStand[MessReiheInfo.Roh(reihe)] = v;
         }
@@ -586,10 +586,10 @@ namespace AICockpit.Core.Verbrauch
     {
       foreach (var (reihe, anzahl) in genommen)
       {
-        if (_messPuffer.TryGetValue(reihe, out var fertig))
+        if (_messPuffer.TryGetValue(reihe, out var punkte))
         {
           // The count is capped, in case the list was cleared in between by LoescheAlles.
-          fertig.RemoveRange(0, Math.Min(anzahl, fertig.Count));
+          punkte.RemoveRange(0, Math.Min(anzahl, punkte.Count));
         }
       }
     }
@@ -606,7 +606,7 @@ namespace AICockpit.Core.Verbrauch
         // An empty string sorts before every month, so with no start point all files are read.
         var ersterMonat = ab != null ? UtcStunde.Monat(UtcStunde.Tag(ab.Value)) : "";
         // Stunden und Messungen reichen eine Woche und eine Stunde vor den Zeitpunkt zurück
-        var ersterStundenMonat = ab != null ? UtcStunde.Monat(UtcStunde.Tag(UtcStunde.Index(ab.Value) - 169)) : "";
+        var ersterStundenMonat = ab != null ? UtcStunde.Monat(UtcStunde.Tag(UtcStunde.Index(ab.Value) - Zuordnung.LaengsteSpanne)) : "";
 
         var stunden = new Dictionary<StundenSchluessel, StundenZeile>();
         var sitzungen = new Dictionary<SitzungsSchluessel, SitzungsZeile>();
@@ -759,9 +759,9 @@ namespace AICockpit.Core.Verbrauch
       // still reads as counted and is not added again as new.
       var gesehenGrenze = grenzTag - 2;
       var anzahl = z.Gesehen.Count;
-      foreach (var kv in z.Gesehen.Where(kv => kv.Value.Tag < gesehenGrenze).Select(kv => kv.Key).ToList())
+      foreach (var schluessel in z.Gesehen.Where(kv => kv.Value.Tag < gesehenGrenze).Select(kv => kv.Key).ToList())
       {
-        z.Gesehen.Remove(kv);
+        z.Gesehen.Remove(schluessel);
       }
 
       if (z.Gesehen.Count != anzahl || z.GesehenGroesse > GesehenGroesse(z.Gesehen.Count) * 2 + 256 * 1024)
@@ -949,21 +949,21 @@ namespace AICockpit.Core.Verbrauch
       foreach (var name in namen)
       {
         var pfad = Datei(name);
-        long gross;
+        long groesse;
         try
         {
-          gross = new FileInfo(pfad).Length;
+          groesse = new FileInfo(pfad).Length;
         }
         catch (IOException)
         {
           continue;
         }
 
-        long gueltig = z.Lesestand.Kompakt.GetValueOrDefault(name);
+        long kompaktGroesse = z.Lesestand.Kompakt.GetValueOrDefault(name);
         // A file is rewritten only when it is larger than 64 KiB and more than twice its size
         // after the last compaction. For example, a file compacted to 100 KiB is rewritten again
         // once it passes 200 KiB.
-        if (gross <= Math.Max(64 * 1024, gueltig * 2))
+        if (groesse <= Math.Max(64 * 1024, kompaktGroesse * 2))
         {
           continue;
         }
@@ -1075,7 +1075,7 @@ namespace AICockpit.Core.Verbrauch
 
       // Eine offene Charge, die der Lesestand nicht bestätigt, wird aus den Monatsdateien entfernt.
       var offen = Datei(OffenName);
-      var neuGesiegelt = false;
+      var zurueckgerollt = false;
       // An open batch whose number is above the confirmed batch was never sealed, so its lines are
       // stripped from every month file it names. A number at or below the confirmed batch means
       // the read state was already written and only the marker was left behind.
@@ -1100,7 +1100,7 @@ namespace AICockpit.Core.Verbrauch
 
             // This flag is set even when no named file existed, because the seen file may still
             // hold records of the unconfirmed batch.
-            neuGesiegelt = true;
+            zurueckgerollt = true;
           }
         }
         catch (Exception ex) when (ex is JsonException or IOException)
@@ -1136,7 +1136,7 @@ namespace AICockpit.Core.Verbrauch
       // After an unsealed batch is rolled back, the seen file is rewritten from the entries just
       // filtered to confirmed batches, so the tail records of the failed batch are dropped from
       // disk as well.
-      if (neuGesiegelt)
+      if (zurueckgerollt)
       {
         _zustand.GesehenGroesse = SchreibeGesehen(gesehen, lesestand.Charge);
       }

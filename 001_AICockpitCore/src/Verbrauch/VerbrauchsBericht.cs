@@ -140,7 +140,7 @@ public static class VerbrauchsBericht
     {
         ArgumentNullException.ThrowIfNull(e);
         var s = e.Sprache;
-        var bericht = new Format(s, e.Zeitzone);
+        var format = new Format(s, e.Zeitzone);
         // Namen werden nur hier, am HTML-Rand aufgelöst; intern rechnet alles mit Schlüsseln.
         var namen = e.Anonymisieren ? Anonymisierung(e.Ergebnis) : new Dictionary<string, string>();
         // An anonymised name takes precedence. Otherwise the key's display form is used, and
@@ -163,16 +163,16 @@ public static class VerbrauchsBericht
         html.Append("<header>\n<h1>").Append(T(Text.Titel)).Append("</h1>\n<p class=\"sub\">");
         // The time zone Id is shown as it is, so readers can see which zone the local times refer
         // to.
-        html.Append(T(Text.Stand)).Append(' ').Append(Esc(bericht.DatumZeit(e.Jetzt)))
+        html.Append(T(Text.Stand)).Append(' ').Append(Esc(format.DatumZeit(e.Jetzt)))
             .Append(" · ").Append(T(Text.Zeitzone)).Append(' ').Append(Esc(e.Zeitzone.Id))
             .Append(" · ").Append(T(e.Ergebnis.Gewicht == Gewicht.Gegenwert ? Text.GewichtGegenwert : Text.GewichtTokens));
         if (e.RueckwirkendAb is { } rueckwirkendAb)
         {
-            html.Append("<br>").Append(T(Text.Rueckwirkend)).Append(' ').Append(Esc(bericht.Datum(rueckwirkendAb)));
+            html.Append("<br>").Append(T(Text.Rueckwirkend)).Append(' ').Append(Esc(format.Datum(rueckwirkendAb)));
         }
         if (e.GesichertSeit is { } gesichertSeit)
         {
-            html.Append(" · ").Append(T(Text.Gesichert)).Append(' ').Append(Esc(bericht.Datum(gesichertSeit)));
+            html.Append(" · ").Append(T(Text.Gesichert)).Append(' ').Append(Esc(format.Datum(gesichertSeit)));
         }
         html.Append("</p>\n<p class=\"hinweis\"><strong>").Append(T(Text.HinweisGegenwert)).Append("</strong> · ");
         html.Append("<strong>").Append(T(Text.HinweisSchaetzung)).Append("</strong></p>\n</header>\n");
@@ -186,26 +186,26 @@ public static class VerbrauchsBericht
         }
 
         // Summenkarten: Heute / 7 Tage / 30 Tage / Gesamt.
-        var zeitverlauf = new (Text Titel, Zeitraum Raum)[]
+        var kartenzeitraeume = new (Text Titel, Zeitraum Raum)[]
         {
             (Text.Heute, Zeitraum.Heute), (Text.Tage7, Zeitraum.Tage7), (Text.Tage30, Zeitraum.Tage30), (Text.Gesamt, Zeitraum.Alles),
         };
         html.Append("<div class=\"cards\">\n");
-        foreach (var (titel, raum) in zeitverlauf)
+        foreach (var (titel, raum) in kartenzeitraeume)
         {
             // Each card filters by period relative to Jetzt in the display zone, so "Today" means
             // the local calendar day.
             var summe = claude.Gefiltert(raum, e.Jetzt, e.Zeitzone).Summe;
             html.Append("<div class=\"card\"><div class=\"k\">").Append(T(titel)).Append("</div>");
-            html.Append("<div class=\"v\">").Append(Esc(bericht.Usd(summe.Werte.GegenwertUsd))).Append("</div>");
-            html.Append("<div class=\"t\">").Append(Esc(bericht.Tokens(summe.Werte.RohTokens))).Append(" · ").Append(Esc(bericht.Ganz(summe.Werte.Anzahl))).Append(' ').Append(T(Text.Antworten)).Append("</div>");
-            html.Append("<div class=\"t\">5h ≈ ").Append(Esc(bericht.Pp(summe.Anteil5h))).Append(" · 7d ≈ ").Append(Esc(bericht.Pp(summe.Anteil7d))).Append("</div></div>\n");
+            html.Append("<div class=\"v\">").Append(Esc(format.Usd(summe.Werte.GegenwertUsd))).Append("</div>");
+            html.Append("<div class=\"t\">").Append(Esc(format.Tokens(summe.Werte.RohTokens))).Append(" · ").Append(Esc(format.Ganz(summe.Werte.Anzahl))).Append(' ').Append(T(Text.Antworten)).Append("</div>");
+            html.Append("<div class=\"t\">5h ≈ ").Append(Esc(format.Pp(summe.Anteil5h))).Append(" · 7d ≈ ").Append(Esc(format.Pp(summe.Anteil7d))).Append("</div></div>\n");
         }
         html.Append("</div>\n");
 
         // Tageschart (SVG, gestapelt nach Modell, letzte 8 Wochen).
         html.Append("<section>\n<h2>").Append(T(Text.Tageschart)).Append("</h2>\n");
-        html.Append(Tageschart(claude, e, bericht));
+        html.Append(Tageschart(claude, e, format));
         html.Append("</section>\n");
 
         // Zeitverlauf: Tage/Wochen/Monate, neueste zuerst, Tage auf 31 gekappt;
@@ -230,7 +230,7 @@ public static class VerbrauchsBericht
             // The panes must stay siblings after the radios inside div.tabs. The CSS "~" selector
             // only reaches later siblings.
             html.Append("<div class=\"pane p-").Append(kennung).Append("\">\n");
-            html.Append(Tabelle(TextIn(Text.Zeitraum, s), zeilen.Select(z => (z.Schluessel, z)), bericht, s, ohneSpalte: false));
+            html.Append(Tabelle(TextIn(Text.Zeitraum, s), zeilen.Select(z => (z.Schluessel, z)), format, s, ohneSpalte: false));
             html.Append("</div>\n");
         }
 
@@ -243,46 +243,46 @@ public static class VerbrauchsBericht
         // Only the project table gets the extra "not measured" column, the unattributable row and
         // the not-measured row. The other Claude tables pass ohneSpalte: false with no rest and no
         // ohne.
-        html.Append(Tabelle(TextIn(Text.Projekt, s), claude.NachProjekt().Select(z => (Anzeige(z.Schluessel), z)), bericht, s,
+        html.Append(Tabelle(TextIn(Text.Projekt, s), claude.NachProjekt().Select(z => (Anzeige(z.Schluessel), z)), format, s,
             ohneSpalte: true, rest: (restClaude5h, restClaude7d), ohne: claude.Summe.OhneMessung5h));
         html.Append("<p class=\"mut\">").Append(T(Text.Erklaerung)).Append("</p>\n</section>\n");
 
         // Modelle
         html.Append("<section>\n<h2>").Append(T(Text.Modelle)).Append("</h2>\n");
-        html.Append(Tabelle(TextIn(Text.Modell, s), claude.NachModell().Select(z => (ModellName(z.Schluessel, s), z)), bericht, s, ohneSpalte: false));
+        html.Append(Tabelle(TextIn(Text.Modell, s), claude.NachModell().Select(z => (ModellName(z.Schluessel, s), z)), format, s, ohneSpalte: false));
         html.Append("</section>\n");
 
         // Effort
         html.Append("<section>\n<h2>").Append(T(Text.Effort)).Append("</h2>\n");
         // An empty effort key is shown as «(ohne)».
-        html.Append(Tabelle(TextIn(Text.Effort, s), claude.NachEffort().Select(z => (z.Schluessel.Length == 0 ? TextIn(Text.OhneEffort, s) : z.Schluessel, z)), bericht, s, ohneSpalte: false));
+        html.Append(Tabelle(TextIn(Text.Effort, s), claude.NachEffort().Select(z => (z.Schluessel.Length == 0 ? TextIn(Text.OhneEffort, s) : z.Schluessel, z)), format, s, ohneSpalte: false));
         html.Append("</section>\n");
 
         // Heatmap (Tooltips sind native title-Attribute, kein JS)
         html.Append("<section>\n<h2>").Append(T(Text.Heatmap)).Append("</h2>\n")
-            .Append(Heatmap(claude, e.Zeitzone, bericht, s)).Append("</section>\n");
+            .Append(Heatmap(claude, e.Zeitzone, format, s)).Append("</section>\n");
 
         // Codex: Fensterprozente je Zug - die Anteile sind direkte Zuordnungen, kein Gegenwert
         if (codex.Posten.Count > 0)
         {
             html.Append("<section>\n<h2>").Append(T(Text.Codex)).Append("</h2>\n<p class=\"mut\">").Append(T(Text.CodexHinweis)).Append("</p>\n");
             html.Append("<div class=\"cards\">\n");
-            foreach (var (titel, raum) in zeitverlauf)
+            foreach (var (titel, raum) in kartenzeitraeume)
             {
                 var summe = codex.Gefiltert(raum, e.Jetzt, e.Zeitzone).Summe;
                 html.Append("<div class=\"card\"><div class=\"k\">").Append(T(titel)).Append("</div>");
                 // Codex cards show raw tokens where the Claude cards show USD, because Codex has
                 // no list-price equivalent.
-                html.Append("<div class=\"v\">").Append(Esc(bericht.Tokens(summe.Werte.RohTokens))).Append("</div>");
-                html.Append("<div class=\"t\">").Append(Esc(bericht.Ganz(summe.Werte.Anzahl))).Append(' ').Append(T(Text.Zuege)).Append("</div>");
-                html.Append("<div class=\"t\">5h ≈ ").Append(Esc(bericht.Pp(summe.Anteil5h))).Append(" · 7d ≈ ").Append(Esc(bericht.Pp(summe.Anteil7d))).Append("</div></div>\n");
+                html.Append("<div class=\"v\">").Append(Esc(format.Tokens(summe.Werte.RohTokens))).Append("</div>");
+                html.Append("<div class=\"t\">").Append(Esc(format.Ganz(summe.Werte.Anzahl))).Append(' ').Append(T(Text.Zuege)).Append("</div>");
+                html.Append("<div class=\"t\">5h ≈ ").Append(Esc(format.Pp(summe.Anteil5h))).Append(" · 7d ≈ ").Append(Esc(format.Pp(summe.Anteil7d))).Append("</div></div>\n");
             }
             html.Append("</div>\n");
-            html.Append(CodexTabelle(TextIn(Text.Projekt, s), codex.NachProjekt().Select(z => (Anzeige(z.Schluessel), z)), bericht, s,
+            html.Append(CodexTabelle(TextIn(Text.Projekt, s), codex.NachProjekt().Select(z => (Anzeige(z.Schluessel), z)), format, s,
                 (codex.NichtZuordenbarSumme(MessReihe.Codex5h), codex.NichtZuordenbarSumme(MessReihe.Codex7d)), codex.Summe.OhneMessung5h));
             // The model table passes neither rest nor ohne, so those rows appear only in the Codex
             // project table.
-            html.Append(CodexTabelle(TextIn(Text.Modell, s), codex.NachModell().Select(z => (VerbrauchsName.Anzeige(z.Schluessel, TextIn(Text.Unbekannt, s)), z)), bericht, s,
+            html.Append(CodexTabelle(TextIn(Text.Modell, s), codex.NachModell().Select(z => (VerbrauchsName.Anzeige(z.Schluessel, TextIn(Text.Unbekannt, s)), z)), format, s,
                 rest: null, ohne: null));
             html.Append("</section>\n");
         }

@@ -131,12 +131,12 @@ public static class UtcStunde
         // This is a floor division by 400, so years before 0 land in the right 400-year era.
         var aera = (j >= 0 ? j : j - 399) / 400;
         var yoe = j - aera * 400;
-        var doy = monat > 2 ? monat - 3 : monat + 9;
-        var doe = (153 * doy + 2) / 5 + tag - 1;
-        var doee = yoe * 365 + yoe / 4 - yoe / 100 + doe;
+        var mp = monat > 2 ? monat - 3 : monat + 9;
+        var doy = (153 * mp + 2) / 5 + tag - 1;
+        var doe = yoe * 365 + yoe / 4 - yoe / 100 + doy;
         // 719468 is the day count from 0000-03-01 to 1970-01-01. Subtracting it makes day 0 the
         // Unix epoch.
-        return (int)(aera * 146_097L + doee - 719_468L);
+        return (int)(aera * 146_097L + doe - 719_468L);
     }
 
     /// <summary>Tag &rarr; Kalenderdatum (`civil_from_days`).</summary>
@@ -149,12 +149,12 @@ public static class UtcStunde
         var doe = z - aera * 146097;
         var yoe = (doe - doe / 1460 + doe / 36_524 - doe / 146_096) / 365;
         var doy = doe - (365 * yoe + yoe / 4 - yoe / 100);
-        var toc = (5 * doy + 2) / 153;
-        var tag = doy - (153 * toc + 2) / 5 + 1;
-        var monat = toc < 10 ? toc + 3 : toc - 9;
+        var mp = (5 * doy + 2) / 153;
+        var tag = doy - (153 * mp + 2) / 5 + 1;
+        var monat = mp < 10 ? mp + 3 : mp - 9;
         // Months 1 and 2 are the tail of the March-based year, so they belong to the next calendar
         // year.
-        return ((int)(yoe + aera * 400 + (monat <= 2 ? 1 : 0)), monat, tag);
+        return (yoe + aera * 400 + (monat <= 2 ? 1 : 0), monat, tag);
     }
 
     private static int? Zahl(string t, int von, int anzahl)

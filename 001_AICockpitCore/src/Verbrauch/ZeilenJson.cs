@@ -179,8 +179,8 @@ internal static class ZeilenJson
     /// <summary>Die Charge einer Zeile, ohne ihren übrigen Inhalt zu lesen.</summary>
     public static int? Charge(JsonElement o)
     {
-        if (!o.TryGetProperty("b", out var was) || was.ValueKind != JsonValueKind.Number
-            || !was.TryGetInt64(out var v))
+        if (!o.TryGetProperty("b", out var wert) || wert.ValueKind != JsonValueKind.Number
+            || !wert.TryGetInt64(out var v))
         {
             return null;
         }
@@ -190,8 +190,8 @@ internal static class ZeilenJson
     }
 
     internal static string? Text(JsonElement o, string name)
-        => o.TryGetProperty(name, out var was) && was.ValueKind == JsonValueKind.String
-            ? was.GetString()
+        => o.TryGetProperty(name, out var wert) && wert.ValueKind == JsonValueKind.String
+            ? wert.GetString()
             : null;
 
     /// <summary>
@@ -199,8 +199,8 @@ internal static class ZeilenJson
     /// is why zero fields can be omitted when writing.
     /// </summary>
     internal static long Ganz(JsonElement o, string name)
-        => o.TryGetProperty(name, out var was) && was.ValueKind == JsonValueKind.Number
-           && was.TryGetInt64(out var v)
+        => o.TryGetProperty(name, out var wert) && wert.ValueKind == JsonValueKind.Number
+           && wert.TryGetInt64(out var v)
             ? v
             : 0;
 
@@ -208,8 +208,8 @@ internal static class ZeilenJson
     /// Non-finite values count as absent, matching the writer, which never stores NaN or infinity.
     /// </summary>
     internal static double? Bruch(JsonElement o, string name)
-        => o.TryGetProperty(name, out var was) && was.ValueKind == JsonValueKind.Number
-           && was.TryGetDouble(out var v) && double.IsFinite(v)
+        => o.TryGetProperty(name, out var wert) && wert.ValueKind == JsonValueKind.Number
+           && wert.TryGetDouble(out var v) && double.IsFinite(v)
             ? v
             : null;
 

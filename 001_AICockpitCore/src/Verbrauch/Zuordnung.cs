@@ -197,33 +197,33 @@ public static class Zuordnung
             // Anteile ∝ Gewicht je Stunde (Gegenwert bzw. Rohtokens),
             // Summe = Delta. Negative Gewichte würden das Normieren brechen:
             // sie werden auf 0 gezwungen (k trägt nur positiv bei).
-            var entstunden = new List<int>();
+            var postennummern = new List<int>();
             for (int h = von; h <= bis; h++)
-                if (nachStunde.TryGetValue((quelle, h), out var l)) entstunden.AddRange(l);
+                if (nachStunde.TryGetValue((quelle, h), out var l)) postennummern.AddRange(l);
 
             // Every hour in the span is marked as measured, even when the delta is 0 or it gets no
             // share.
-            foreach (var i in entstunden)
+            foreach (var i in postennummern)
                 Schreibe(i, reihe, 0d);
             // Zero deltas only set the measured flag; there is nothing to distribute.
             if (m.Delta <= 0) continue;
 
-            var gewichte = entstunden.Select(i => GewichtVon(posten[i].Werte, gewicht)).ToList();
+            var gewichte = postennummern.Select(i => GewichtVon(posten[i].Werte, gewicht)).ToList();
             double summe = gewichte.Sum();
             // If no hour has a positive value in USD, raw tokens are used instead, so a measured
             // delta is not lost just because models have no price.
             if (summe <= 0d && gewicht != Gewicht.RohTokens)   // Fallback auf Rohtokens
             {
-                gewichte = entstunden.Select(i => GewichtVon(posten[i].Werte, Gewicht.RohTokens)).ToList();
+                gewichte = postennummern.Select(i => GewichtVon(posten[i].Werte, Gewicht.RohTokens)).ToList();
                 summe = gewichte.Sum();
             }
             if (summe > 0d)
             {
                 // Shares are proportional to weight and sum to the delta. Example: delta 6,
                 // weights 1 and 2 give 2 and 4.
-                for (int n = 0; n < entstunden.Count; n++)
+                for (int n = 0; n < postennummern.Count; n++)
                     if (gewichte[n] > 0)
-                        Schreibe(entstunden[n], reihe, m.Delta * gewichte[n] / summe);
+                        Schreibe(postennummern[n], reihe, m.Delta * gewichte[n] / summe);
             }
             else
             {
